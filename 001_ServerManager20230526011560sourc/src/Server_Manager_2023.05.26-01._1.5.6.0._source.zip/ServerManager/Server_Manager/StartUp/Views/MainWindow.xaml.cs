@@ -1,0 +1,62 @@
+using Swan.IPCAS.Server.StartUpApp;
+using Prism.Ioc;
+using Swan.IPCAS.Server.StartUp.ViewModels;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+namespace Swan.IPCAS.Server.StartUp.Views
+{
+    /// <summary>
+    /// Interaction logic for MainWindowView.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private readonly IContainerProvider container;
+
+        public MainWindow(IContainerProvider container)
+        {
+            this.DataContext = new MainWindowViewModel();
+            XamlLanguageConfigHelper.Init();
+            InitializeComponent();
+
+            Loaded += (r, s) =>
+            {
+                this.MenuBar.MouseDown += (x, y) =>
+                {
+                    if (y.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
+                    {
+                        this.DragMove();
+                    }
+                };
+            };
+            this.container = container;
+        }
+
+        private void BtnClose_Click(object sender, RoutedEventArgs e) {
+            var m = container.Resolve<ExitNotisDialog>();
+            m.Owner = this; m.ShowDialog();
+        }
+        private bool ServerIsRunning() {
+            Process[] pro = Process.GetProcessesByName("IPCASServer");
+            return (pro.Length == 0 ? false : true);
+        }
+
+        private void BtnMin_Click(object sender, RoutedEventArgs e) {
+            this.Hide();
+        }
+
+        private void Chinese_Click(object sender, RoutedEventArgs e) {
+            XamlLanguageConfigHelper.SetLanguage("zh-cn");
+        }
+
+        private void English_Click(object sender, RoutedEventArgs e) {
+            XamlLanguageConfigHelper.SetLanguage("en-us");
+        }
+
+        private void language(object sender,RoutedEventArgs e) {
+            MenuItem menuItem=sender as MenuItem;
+            string tag=menuItem.Tag.ToString();
+            XamlLanguageConfigHelper.SetLanguage(tag);
+        }
+    }
+}

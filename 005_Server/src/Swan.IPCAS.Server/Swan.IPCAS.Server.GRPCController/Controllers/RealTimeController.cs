@@ -1,0 +1,194 @@
+using AutoMapper;
+using Google.Protobuf;
+using Grpc.Core;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Primitives;
+using NAudio.CoreAudioApi;
+using Swan.IPACS.Command.Controller.PlayService;
+using Swan.IPCAS.Audio;
+using Swan.IPCAS.Audio.NAudio.Wasapi.CoreAudioApi;
+using Swan.IPCAS.Audio.NAudio.Wave;
+using Swan.IPCAS.Command.Interface.SerialPorts.Models;
+using Swan.IPCAS.Protobuf;
+using Swan.IPCAS.Server.Core.Helpers;
+using Swan.IPCAS.Server.Core.NetWork.Packets.Models;
+using Swan.IPCAS.Server.Core.Settings;
+using Swan.IPCAS.Server.Core.Utils;
+using Swan.IPCAS.Server.Database.Entitys.Medias;
+using Swan.IPCAS.Server.Database.Entitys.Terms;
+using Swan.IPCAS.Server.Database.Entitys.TimeTasks;
+using Swan.IPCAS.Server.Services;
+using Swan.IPCAS.Server.Services.Medias;
+using Swan.IPCAS.Server.Services.Terms;
+using Swan.IPCAS.Server.Services.TimeTasks;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Swan.IPACS.Server.GRPCController.Controllers;
+
+[Authorize(AuthenticationSchemes = "Bearer")]
+public class RealTimeController : RealTimeRpc.RealTimeRpcBase
+{
+    private readonly ILogger<RealTimeController> _logger;
+    private readonly IServiceProvider serviceProvider;
+
+    private PlayTaskService? playTaskController;
+    public RealTimeController(ILogger<RealTimeController> logger, IServiceProvider serviceProvider)
+    {
+        this.serviceProvider = serviceProvider;
+        this.playTaskController = PlayTaskService.GetInstance();
+        _logger = logger;
+    }
+
+    public override async Task AudioStream(IAsyncStreamReader<AudioPackageRequest> requestStream, IServerStreamWriter<PlayingReply> responseStream, ServerCallContext context)
+    {
+        Metadata replyHeaders = context.RequestHeaders;
+        var token = context.CancellationToken;
+
+        if (playTaskController == null)
+            throw new ArgumentNullException();
+
+        playTaskController.streamWriter = responseStream;
+        var senders = playTaskController?.Senders;
+        if (senders == null)
+            throw new ArgumentNullException();
+
+        var time = DateTime.Now;
+        while (!token.IsCancellationRequested && await requestStream.MoveNext())
+        {
+            AudioPackageRequest req = requestStream.Current;
+            var taskId = req.TaskId;
+            if (taskId == 0)
+            {
+                _logger.LogDebug($"empty package count :{req.Priority}");
+                continue;
+            }
+
+            if (!senders.ContainsKey(taskId))
+            {
+                playTaskController?.CloseExistPlayer(req.TargetType, req.TargetIds.ToList(), req.Priority);
+                playTaskController?.CloseExistStream(req.TargetType, req.TargetIds.ToList(), req.Priority);
+                var cts = new CancellationTokenSource();
+                var sendAudioHandler = new SendAudioHandler(cts, req);
+                senders.Add(taskId, sendAudioHandler);
+                sendAudioHandler.StartSendAudio();
+            }
+            var count = 0;
+            SendAudioHandler? sender = senders[taskId];
+
+            foreach (var item in req.Data)
+            {
+                if (item.IsControlMessage)
+                {
+                    if (item.Command == PlayControlCommand.StopPlay)
+                    {
+                        sender?.Cts?.Cancel();
+                        senders.Remove(taskId);
+                    }
+                    sender?.SendPlayControlCommand(item.Command, item.CommandValue);
+                    continue;
+                }
+                var data = item.Data.ToByteArray();           // 这里有一次内存拷贝
+                var audioBuffer = new AudioBuffer()
+                {
+                    Key = item.Key,
+                    Count = item.Count,
+                    Data = data
+                };
+                sender?.AudioBuffers?.Enqueue(audioBuffer);
+                count += data.Length;
+            }
+            var span = DateTime.Now - time;
+            time = DateTime.Now;
+        }
+
+        foreach (var sender in senders.Values)
+        {
+            sender.Cts.Cancel();
+        }
+        senders.Clear();
+    }
+
+
+    public override async Task PlayControlStream(IAsyncStreamReader<RemoteTaskRequest> requestStream, 
+                                                    IServerStreamWriter<RemoteTaskReply> responseStream, 
+                                                    ServerCallContext context)
+    {
+        var playTaskController = PlayTaskService.GetInstance();
+        _ = Task.Run(async () =>
+        {
+            while (!context.CancellationToken.IsCancellationRequested && await requestStream.MoveNext())
+            {
+                try
+                {
+                    var request = requestStream.Current;
+                    if (request is null)
+                        continue;
+                    playTaskController?.RequestHandler(request);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        });
+
+        var stateList = new List<RemoteTaskState>();
+
+        void callback(RemoteTaskState state)
+        {
+            if (state == null)
+                return;
+            lock (stateList)
+            {
+                stateList.Add(state);
+            }
+        };
+
+        if (playTaskController != null)
+        {
+            playTaskController.RemotePalyInfoDelegate += callback;
+
+
+            // 任务添加 发送任务信息
+            foreach (var player in playTaskController.Players)
+            {
+                player.SendInfo();
+            }
+        }
+
+        // 等待，执行发送 后台常驻
+        await Task.Run(async () =>
+        {
+            while (!context.CancellationToken.IsCancellationRequested)
+            {
+                try
+                {
+                    if (stateList.Count > 0)
+                    {
+                        var allStatus = new RemoteTaskReply();
+                        allStatus.RemoteTaskStates.AddRange(stateList);
+                        stateList = new List<RemoteTaskState>();
+
+                        try
+                        {
+                            await responseStream.WriteAsync(allStatus);
+                        }
+                        catch
+                        {
+
+                        }
+                    }
+                    await Task.Delay(1);
+                }
+                catch
+                {
+                    stateList = new List<RemoteTaskState>();
+                }
+            }
+        });
+    }
+}
