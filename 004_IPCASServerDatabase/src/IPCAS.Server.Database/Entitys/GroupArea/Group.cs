@@ -1,5 +1,4 @@
 using Furion.DatabaseAccessor;
-using Furion.DatabaseAccessor.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Swan.IPCAS.Server.Database.Entitys.Account;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;

@@ -1,4 +1,3 @@
-using Furion.DatabaseAccessor.Extensions;
 using Furion.DatabaseAccessor;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;

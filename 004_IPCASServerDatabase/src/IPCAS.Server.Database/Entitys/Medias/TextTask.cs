@@ -1,5 +1,4 @@
 using Furion.DatabaseAccessor;
-using Furion.DatabaseAccessor.Extensions;
 using Microsoft.EntityFrameworkCore;
 using System;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;

@@ -38,7 +38,11 @@ public enum AlarmType : byte
     /// <summary>
     /// 航空火警
     /// </summary>
-    AviationFire = 64
+    AviationFire = 64,
+    /// <summary>
+    /// 终端报警
+    /// </summary>
+    TermAlarm = 128
 }
 
 [Table("alarm_log")]

@@ -1,0 +1,21 @@
+namespace Swan.IPCAS.Server.Database.Entitys.Account
+{
+    /// <summary>
+    /// 用户类型
+    /// </summary>
+    public enum UserType
+    {
+        Admin,
+        SuperAdmin
+    }
+
+    /// <summary>
+    /// 日志级别
+    /// </summary>
+    public enum LogType
+    {
+        Info,
+        Warning,
+        Error
+    }
+}
