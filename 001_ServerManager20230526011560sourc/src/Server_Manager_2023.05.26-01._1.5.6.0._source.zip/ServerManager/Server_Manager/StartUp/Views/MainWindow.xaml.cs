@@ -1,4 +1,5 @@
 using Swan.IPCAS.Server.StartUpApp;
+using CommunityToolkit.Mvvm.Messaging;
 using Prism.Ioc;
 using Swan.IPCAS.Server.StartUp.ViewModels;
 using System.Diagnostics;
@@ -30,6 +31,15 @@ namespace Swan.IPCAS.Server.StartUp.Views
                 };
             };
             this.container = container;
+            // true：同时结束服务程序；false：只关闭管理器
+            WeakReferenceMessenger.Default.Register<MainWindow, CloseServerMessage>(this, (r, m) =>
+            {
+                if (m.Value && r.ServerIsRunning())
+                {
+                    foreach (var p in Process.GetProcessesByName("IPCASServer")) p.Kill();
+                }
+                Application.Current.Shutdown();
+            });
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) {
