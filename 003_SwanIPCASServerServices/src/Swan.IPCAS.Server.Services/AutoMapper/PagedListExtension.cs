@@ -3,6 +3,7 @@ using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
 using AutoMapper;
 using Microsoft.Extensions.Logging;
+using Swan.IPCAS.Protobuf;
 
 namespace Swan.IPCAS.Server.Services.AutoMapper
 {
