@@ -33,6 +33,8 @@ namespace Swan.IPCAS.Command.Controller
 
             //后台服务监听UDP端口接收数据
             services.AddHostedService<UDPCommandListener>();
+            services.AddHostedService<TCPCommandListener>();
+            services.AddHostedService<SystemInitialize>();
             services.AddHostedService<RunTimeTaskController>();
             services.AddHostedService<ServerEnumWorker>();
         }
