@@ -16,20 +16,19 @@ using Swan.IPCAS.Audio;
 using Swan.IPCAS.Command;
 using Swan.IPCAS.Protobuf;
 using Swan.IPCAS.Server.Core.Utils;
-using Swan.IPCAS.Server.Database;
 using Swan.IPCAS.Server.Database.Entitys.Command;
 using Swan.IPCAS.Server.Database.Entitys.Terms;
 using Swan.IPCAS.Server.Services.AutoMapper;
 using Swan.IPCAS.Server.Services.Command;
 using Swan.IPCAS.Server.Services.Network;
 using Swan.IPCAS.Server.Services.Terms;
-using Swan.IPCAS.Server.Services.Ws;
 
 using System.Net;
 using Swan.IPCAS.Server.Services.GroupArea;
 using Grpc.Core;
 using Google.Protobuf.WellKnownTypes;
 using System;
+using Enum = System.Enum;
 
 namespace Swan.IPACS.Server.GRPCController.Controllers
 {

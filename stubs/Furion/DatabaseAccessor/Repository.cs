@@ -19,6 +19,7 @@ namespace Furion.DatabaseAccessor
         IQueryable<TEntity> AsQueryable() => Entities;
         IQueryable<TEntity> Where(Expression<Func<TEntity, bool>> predicate) => Entities.Where(predicate);
         IIncludableQueryable<TEntity, TProperty> Include<TProperty>(Expression<Func<TEntity, TProperty>> path) => Entities.Include(path);
+        TEntity First(Expression<Func<TEntity, bool>> predicate) => Entities.First(predicate);
         TEntity? FirstOrDefault(Expression<Func<TEntity, bool>> predicate) => Entities.FirstOrDefault(predicate);
         Task<TEntity?> FirstOrDefaultAsync(Expression<Func<TEntity, bool>> predicate) => Entities.FirstOrDefaultAsync(predicate);
         bool Any(Expression<Func<TEntity, bool>> predicate) => Entities.Any(predicate);

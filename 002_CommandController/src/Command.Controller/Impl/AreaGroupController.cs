@@ -1,7 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Swan.IPCAS.Command;
-using Swan.IPCAS.Server.Core.Services;
 using Furion;
 using Swan.IPACS.Command.Controller.Interface;
 using Swan.IPCAS.Server.Database.Entitys.GroupArea;

@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using Swan.IPACS.Command.Controller.Interface;
 using Swan.IPCAS.Command;
 using Swan.IPCAS.Server.Database.Entitys.Terms;
-using Swan.IPCAS.Server.Database.Entitys.Terms.Config;
 using Swan.IPCAS.Server.Services.Network;
 using Swan.IPCAS.Server.Services.Terms;
 

@@ -7,9 +7,6 @@ using Swan.IPCAS.Server.Services;
 using Swan.IPCAS.Server.Services.Network;
 using Microsoft.Extensions.DependencyInjection;
 using Swan.IPCAS.Server.Services.Terms;
-using Swan.IPCAS.Server.Database.Entitys.Terms.Terminals;
-using Swan.IPACS.Command.Controller.Models.SocketMessages;
-using Swan.IPCAS.Server.Services.Cpaas;
 using Swan.IPCAS.Server.Database.Entitys.Terms;
 
 namespace Swan.IPCAS.Command.Controller.Worker

@@ -11,23 +11,14 @@ using System.Buffers.Binary;
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Swan.IPCAS.Server.Services.Terms;
-using Swan.IPCAS.Server.Database.Entitys.Terms.Terminals;
 using System;
-using Swan.IPACS.Command.Controller.Models.SocketMessages;
 using Swan.IPCAS.Server.Services.Config;
-using Swan.IPCAS.Server.Services.Cpaas;
-using Swan.IPCAS.Server.Database.Entitys.Terms.Config;
 using Swan.IPCAS.Server.Database.Entitys;
 using Furion;
 using Swan.IPCAS.Server.Database.Entitys.Terms;
-using Swan.IPACS.Command.Controller.Entitys.Terms.Functions;
 using System.Text.Json;
-using Swan.IPCAS.Server.Database.Entitys.Terms.Functions.BackgroundSoundControl;
 using Swan.IPACS.Command.Controller.OnDemand;
-using Swan.IPCAS.Server.Database.Entitys.Terms.Functions.AmbientSoundMonitoring;
-using Swan.IPCAS.Server.Services.ViewModels.Inputs;
 using System.Threading;
-using Swan.IPCAS.Server.Database.Entitys.Cpaas.Functions;
 
 namespace Swan.IPCAS.Command.Controller.Worker
 {

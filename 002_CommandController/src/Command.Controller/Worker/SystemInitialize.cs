@@ -53,7 +53,7 @@ namespace Swan.IPCAS.Command.Controller.Worker
             while (!stoppingToken.IsCancellationRequested && (DateTime.Now - time).TotalSeconds < 10)
             {
                 await Task.Delay(500, stoppingToken);
-                _ = socketService.MultiNetworkCard(message, iPEndPoint);
+                socketService.MultiNetworkCard(message, iPEndPoint);
                 _logger.LogDebug($"自枚举第{++count}次。");
             }
             _logger.LogDebug("终端自枚举结束");

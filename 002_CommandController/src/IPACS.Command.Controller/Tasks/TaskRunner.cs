@@ -18,6 +18,9 @@ using Swan.IPCAS.Server.Core;
 using Swan.IPCAS.Server.Database.Entitys.GroupArea;
 using Swan.IPCAS.Server.Database.Entitys.Medias;
 using Swan.IPCAS.Server.Services.AutoMapper;
+using Furion;
+using TargetType = Swan.IPCAS.Server.Database.TargetType;
+using SysConfig = Swan.IPCAS.Server.Database.Entitys.Conf.SysConfig;
 
 namespace Swan.IPACS.Command.Controller.Tasks
 {

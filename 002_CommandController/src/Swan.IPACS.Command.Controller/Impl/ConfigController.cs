@@ -2,22 +2,18 @@ using AutoMapper;
 
 using Furion;
 using Furion.DatabaseAccessor;
-using Furion.FriendlyException;
 
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
-using Swan.IPACS.Command.Controller.Base;
 using Swan.IPACS.Command.Controller.Interface;
 using Swan.IPCAS.Command;
 using Swan.IPCAS.Protobuf;
 using Swan.IPCAS.Server.Database.Entitys.ActionTasks;
-using Swan.IPCAS.Server.Database.Entitys.Logging;
 using Swan.IPCAS.Server.Database.Entitys.Terms;
 using Swan.IPCAS.Server.Services.Command;
 using Swan.IPCAS.Server.Services.Network;
-using Swan.IPCAS.Server.Services.Notices;
 using Swan.IPCAS.Server.Services.Terms;
 
 using System;

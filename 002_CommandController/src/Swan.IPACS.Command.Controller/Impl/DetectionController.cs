@@ -1,6 +1,5 @@
 using AutoMapper;
 
-using Furion.FriendlyException;
 
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;

@@ -30,7 +30,7 @@ namespace Swan.IPACS.Command.Controller.PlayService
             logger = App.GetService<ILogger<PlayTaskService>>();
             Players = new List<PlayTask>();
             Senders=new();
-            MM_BeginPeriod(1);
+            if (OperatingSystem.IsWindows()) MM_BeginPeriod(1);
         }
         public static PlayTaskService? GetInstance()
         {

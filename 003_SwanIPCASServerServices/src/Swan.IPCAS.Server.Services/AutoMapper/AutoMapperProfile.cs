@@ -25,6 +25,8 @@ public class AutoMapperProfile: Profile
 {
     public AutoMapperProfile()
     {
+        // protobuf 的字符串不接受 null
+        ValueTransformers.Add<string>(s => s ?? string.Empty);
         CreateMap<Term, TermInfo>()
              .ForMember(d => d.OnlineTime , m=>m.MapFrom(s=> Timestamp.FromDateTime(s.OnlineTime.ToUniversalTime())))
              .ForMember(d => d.SpeakStatus , m=>m.MapFrom(s=> s.SpeakStatus.ToString()))
@@ -48,20 +50,25 @@ public class AutoMapperProfile: Profile
 
         CreateMap<TimeTaskInfo, TimeTask>();
 
+        CreateMap<Holiday, HolidayInfo>()
+            .ForMember(h => h.StartDate, m => m.MapFrom(h => h.StartDate.ToString("yyyy-MM-dd")))
+            .ForMember(h => h.EndDate, m => m.MapFrom(h => h.EndDate.ToString("yyyy-MM-dd")));
+        CreateMap<HolidayInfo, Holiday>();
+
         CreateMap<TaskTimeSetting, TimeSetting>()
             .ForMember(ts => ts.StartDate, tts => tts.MapFrom(tts => tts.StartDate.ToString("yyyy-MM-dd")))
             .ForMember(ts => ts.StopDate, tts => tts.MapFrom(tts => tts.StopDate.ToString("yyyy-MM-dd")));
         
         CreateMap<TimeSetting, TaskTimeSetting>();
 
-        CreateMap<TaskConfig, Config>();
+        CreateMap<TaskConfig, Protobuf.Config>();
         CreateMap<TaskGroup,Database.Entitys.TimeTasks.TaskGroup>();
         CreateMap<Database.Entitys.TimeTasks.TaskGroup, TaskGroup>();
         CreateMap<TaskTerm,Database.Entitys.TimeTasks.TaskTerm>();
         CreateMap<Database.Entitys.TimeTasks.TaskTerm, TaskTerm>();
         CreateMap<Database.Entitys.TimeTasks.TaskMedia, TaskMedia>();
         CreateMap<TaskMedia, Database.Entitys.TimeTasks.TaskMedia>();
-        CreateMap<Config,TaskConfig>();
+        CreateMap<Protobuf.Config,TaskConfig>();
         CreateMap<Ring, RingInfo>();
         CreateMap<RingInfo,Ring>();
         CreateMap<Group,GroupData>();

@@ -1,7 +1,6 @@
 using Furion;
 using Swan.IPACS.Command.Controller.Tasks;
 using Furion.DatabaseAccessor;
-using Furion.DatabaseAccessor.Extensions;
 using Grpc.Core;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
@@ -27,6 +26,7 @@ using System.Threading.Tasks;
 using Media = Swan.IPCAS.Server.Database.Entitys.Medias.Media;
 using TextMedia = Swan.IPCAS.Server.Database.Entitys.Medias.TextMedia;
 using TextTask = Swan.IPCAS.Server.Database.Entitys.Medias.TextTask;
+using SysConfig = Swan.IPCAS.Server.Database.Entitys.Conf.SysConfig;
 
 namespace Swan.IPACS.Server.GRPCController.Controllers
 {

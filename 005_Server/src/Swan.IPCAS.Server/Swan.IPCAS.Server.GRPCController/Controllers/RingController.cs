@@ -7,12 +7,12 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using Swan.IPACS.Command.Controller.Tasks;
 using Swan.IPCAS.Protobuf;
-using Swan.IPCAS.Server.Core.Helpers;
 using Swan.IPCAS.Server.Core.Utils;
 using Swan.IPCAS.Server.Database.Entitys.TimeTasks;
 using Swan.IPCAS.Server.Services;
 using Swan.IPCAS.Server.Services.AutoMapper;
 using Swan.IPCAS.Server.Services.TimeTasks;
+using TaskMedia = Swan.IPCAS.Protobuf.TaskMedia;
 
 namespace Swan.IPACS.Server.GRPCController.Controllers;
 [Authorize(AuthenticationSchemes = "Bearer")]

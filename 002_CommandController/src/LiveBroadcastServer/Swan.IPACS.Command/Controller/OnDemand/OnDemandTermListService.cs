@@ -10,7 +10,6 @@ using Swan.IPCAS.Server.Database.Entitys.Terms;
 using Swan.IPCAS.Server.Services.GroupArea;
 using Swan.IPCAS.Server.Services.Network;
 using Swan.IPCAS.Server.Services.Terms;
-using System.Data;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

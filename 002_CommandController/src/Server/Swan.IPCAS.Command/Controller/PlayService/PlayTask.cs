@@ -14,6 +14,7 @@ using Swan.IPCAS.Server.Services.Network;
 using Swan.IPCAS.Server.Services.Terms;
 using System.Runtime.InteropServices;
 using static Swan.IPCAS.Command.CommandHandler;
+using AudioFormat = Swan.IPCAS.Protobuf.AudioFormat;
 
 namespace Swan.IPACS.Command.Controller.PlayService;
 
@@ -126,7 +127,7 @@ public class PlayTask : IDisposable
         bool isSuccess = CreateInputStream(this.PlayingFile.FilePath);
         if (isSuccess)
         {
-            MM_BeginPeriod(1);//修改Windows系统的最小定时器间隔     
+            if (OperatingSystem.IsWindows()) MM_BeginPeriod(1);//修改Windows系统的最小定时器间隔     
 
             await this.SendPlayControlCommand(PlayControlCommand.Start, 0);
             musicNameCode = OnDemandBuilder.MusicName(this.PlayingFile.MediaName, OnDemandBuilder.GB2312);

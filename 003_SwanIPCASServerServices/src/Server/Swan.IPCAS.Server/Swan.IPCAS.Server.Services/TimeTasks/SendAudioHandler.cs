@@ -49,7 +49,7 @@ namespace Swan.IPCAS.Server.Services
                                     audioPackage.AudioFormat,
                                     audioPackage.Priority);
             delay = hCAPAudioConvert.delay;
-            _ = MM_BeginPeriod(1);
+            if (OperatingSystem.IsWindows()) _ = MM_BeginPeriod(1);
 
         }
 

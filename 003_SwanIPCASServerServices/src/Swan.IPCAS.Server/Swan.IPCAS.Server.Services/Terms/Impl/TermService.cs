@@ -19,6 +19,7 @@ using Swan.IPCAS.Server.Services.Command;
 using Swan.IPCAS.Server.Services.Command.Impl;
 using Swan.IPCAS.Server.Services.Network;
 using System.Net;
+using TaskTerm = Swan.IPCAS.Server.Database.Entitys.TimeTasks.TaskTerm;
 
 namespace Swan.IPCAS.Server.Services.Terms.Impl;
 

@@ -1,6 +1,4 @@
 using Furion.DatabaseAccessor;
-using Furion.DatabaseAccessor.Extensions;
-using Furion.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Swan.IPCAS.Protobuf;
 using Swan.IPCAS.Server.Database.Entitys.Medias;

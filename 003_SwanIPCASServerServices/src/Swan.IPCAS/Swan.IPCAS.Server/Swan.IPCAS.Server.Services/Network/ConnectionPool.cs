@@ -254,9 +254,9 @@ namespace Swan.IPCAS.Server.Services.Network
             }
         }
 
-        public void SendCommand(byte[] message, TargetType targetType, int idAddressesOrChannels, int priority = 0, bool usePirority = false)
+        public void SendCommand(byte[] message, TargetType targetType, int idAddress, int priority = 0, bool usePirority = false)
         {
-            var terms = GetLinks(targetType, new List<int> { idAddressesOrChannels });
+            var terms = GetLinks(targetType, new List<int> { idAddress });
             foreach (var item in terms)
             {
                 item.CommandEnqueue(message, priority, usePirority);
