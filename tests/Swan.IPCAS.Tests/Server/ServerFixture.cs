@@ -1,0 +1,77 @@
+using System.Net;
+using System.Net.Sockets;
+using Grpc.Core;
+using Grpc.Net.Client;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Swan.IPCAS.Protobuf;
+using Swan.IPCAS.Server;
+using Xunit;
+
+// 服务器用进程级单例（ConnectionPool、PlayTaskService…）与相对路径的数据库：测试依次运行
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Swan.IPCAS.Tests.Server;
+
+[CollectionDefinition("Server")]
+public class ServerCollection : ICollectionFixture<ServerFixture>
+{
+}
+
+/// <summary>
+/// 由 Program.cs 的 IPCASServerHost 建起的服务器，全部端口在回环上，数据库在临时目录
+/// </summary>
+public sealed class ServerFixture : IAsyncLifetime
+{
+    private readonly string oldDirectory = Environment.CurrentDirectory;
+    public DirectoryInfo Folder { get; } = Directory.CreateTempSubdirectory("ipcas");
+    public WebApplication Host { get; private set; } = null!;
+    public int GrpcPort { get; } = FreePort();
+    public int CommandPort { get; } = FreePort();
+    public int EnumPort { get; } = FreePort();
+    public int MulticastPort { get; } = FreePort();
+    public GrpcChannel Channel { get; private set; } = null!;
+    public IPEndPoint CommandEndPoint => new(IPAddress.Loopback, CommandPort);
+
+    public async Task InitializeAsync()
+    {
+        Environment.CurrentDirectory = Folder.FullName;
+        Host = IPCASServerHost.Build([], c => c.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["GrpcPort"] = GrpcPort.ToString(),
+            ["CommandRecivePort"] = CommandPort.ToString(),
+            ["CommandServerEnumPort"] = EnumPort.ToString(),
+            ["CommandMulticastPort"] = MulticastPort.ToString(),
+            ["MulticastAddress"] = "127.0.0.1",
+            ["Logging:LogLevel:Default"] = "Warning",
+        }));
+        await Host.StartAsync();
+        Channel = GrpcChannel.ForAddress($"http://127.0.0.1:{GrpcPort}");
+    }
+
+    public async Task DisposeAsync()
+    {
+        Channel.Dispose();
+        await Host.StopAsync(new CancellationTokenSource(5000).Token);
+        await Host.DisposeAsync();
+        SqliteConnection.ClearAllPools();
+        Environment.CurrentDirectory = oldDirectory;
+    }
+
+    /// <summary>
+    /// 通过 UserRpc.Login 登录，返回带 Bearer 令牌的调用头
+    /// </summary>
+    public async Task<Metadata> LoginAsync(string user = "admin", string password = "admin")
+    {
+        LoginReply reply = await new UserRpc.UserRpcClient(Channel).LoginAsync(new LoginRequest { UserName = user, Password = password });
+        Assert.True(reply.IsSuccess);
+        return new Metadata { { "Authorization", "Bearer " + reply.Token } };
+    }
+
+    private static int FreePort()
+    {
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
+    }
+}
