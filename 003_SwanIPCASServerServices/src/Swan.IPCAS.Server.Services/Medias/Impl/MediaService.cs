@@ -119,7 +119,7 @@ public class MediumService : IMediumService
         {
             info.Delete();
         }
-        if (medialibRepository.Any(m => m.Id == item.Id))
+        if (mediaRepository.Any(m => m.Id == item.Id))
         {
             await mediaRepository.DeleteNowAsync(item);
             var taskMediaService = serviceProvider.GetRequiredService<IRepository<TaskMedia>>();
@@ -304,7 +304,7 @@ public class MediumService : IMediumService
             {
                 File.Delete(path);
             }
-            if(medialibRepository.Any(m=>m.Id == textTask.TextMedia.Media.Id))await mediaRepository.DeleteNowAsync(textTask.TextMedia.Media.Id);
+            if(mediaRepository.Any(m=>m.Id == textTask.TextMedia.Media.Id))await mediaRepository.DeleteNowAsync(textTask.TextMedia.Media.Id);
         }
         await textRepository.DeleteNowAsync(textTask.Id);
     }
