@@ -45,7 +45,15 @@ namespace Furion.DatabaseAccessor
         EntityEntry<TEntity> UpdateInclude(TEntity entity, params IEnumerable<string> propertyNames)
         {
             EntityEntry<TEntity> entry = Context.Entry(entity);
-            if (entry.State == EntityState.Detached) entry = Entities.Attach(entity);
+            if (entry.State == EntityState.Detached)
+            {
+                // 与 Furion 相同：只附加根实体（不连带导航属性），并先放下同主键的旧跟踪实例
+                var key = entry.Metadata.FindPrimaryKey()!.Properties[0];
+                object? id = entry.Property(key.Name).CurrentValue;
+                foreach (var old in Context.ChangeTracker.Entries<TEntity>().Where(e => Equals(e.Property(key.Name).CurrentValue, id)).ToList())
+                    old.State = EntityState.Detached;
+                entry.State = EntityState.Unchanged;
+            }
             foreach (string name in propertyNames) entry.Property(name).IsModified = true;
             return entry;
         }

@@ -207,7 +207,7 @@ namespace Swan.IPACS.Command.Controller.Impl
                         if (names.Count > 0)
                         {
                             _logger.LogDebug($"参数已更新：{names.Count}");
-                            await termService.SaveChangesAsync();
+                            await termService.UpdateIncludeAsync(term, names.ToArray());
                             termService.CallClient(ReplyType.EditTerm, term);
                             if (names.Contains("IPAddress"))
                             {
@@ -251,6 +251,8 @@ namespace Swan.IPACS.Command.Controller.Impl
         private async void CreateTrigers(Term term)
         {
             var triggerRepo = App.GetRequiredService<IRepository<TermTrigger>>();
+            if (triggerRepo.Any(t => t.TermId == term.Id))//已有通道，不再重复添加
+                return;
             for(var i = 0; i < 16; i++)
             {
                 await triggerRepo.InsertAsync(new TermTrigger()

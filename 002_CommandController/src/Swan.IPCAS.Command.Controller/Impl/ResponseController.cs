@@ -10,7 +10,7 @@ namespace Swan.IPACS.Command.Controller.Impl
     {
         private readonly ILogger<ResponseController> _logger;
         private readonly IServiceProvider serviceProvider;
-        private Dictionary<int, DateTime> filter;
+        private Dictionary<(int, int), DateTime> filter;
         public ResponseController(ILogger<ResponseController> logger, IServiceProvider serviceProvider)
         {
             _logger = logger;
@@ -33,7 +33,7 @@ namespace Swan.IPACS.Command.Controller.Impl
                     var targetId = CommandHandler.GetTargetId(message);
                     var sourceId = CommandHandler.GetSourcesId(message);
                     //过滤重复的响应
-                    if (filter.TryGetValue(targetId, out DateTime time))
+                    if (filter.TryGetValue((targetId, sourceId), out DateTime time))
                     {
                         if (DateTime.Now - time < TimeSpan.FromSeconds(10))
                         {
@@ -41,7 +41,7 @@ namespace Swan.IPACS.Command.Controller.Impl
                         }
                     }
                     //记录最新发送的时间
-                    filter[sourceId] = DateTime.Now;
+                    filter[(targetId, sourceId)] = DateTime.Now;
                     //服务
 
                     var cmdService = serviceProvider.CreateScope().ServiceProvider.GetRequiredService<ICommandMessageService>();

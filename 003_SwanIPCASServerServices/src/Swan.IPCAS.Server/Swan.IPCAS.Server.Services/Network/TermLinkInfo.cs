@@ -54,6 +54,7 @@ namespace Swan.IPCAS.Server.Services.Network
         public void SetTCPClient(TcpClient tcpClient)
         {
             this.TcpClient = tcpClient;
+            this.ProtocolType = ProtocolType.Tcp;
             tcpClient.NoDelay = true;
         }
         public void StopTick()
