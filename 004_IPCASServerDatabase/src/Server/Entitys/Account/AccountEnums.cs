@@ -6,7 +6,9 @@ namespace Swan.IPCAS.Server.Database.Entitys.Account
     public enum UserType
     {
         Admin,
-        SuperAdmin
+        SuperAdmin,
+        // 普通用户（非管理员，可删除）
+        User
     }
 
     /// <summary>
