@@ -1,10 +1,13 @@
+using Google.Protobuf;
 using Grpc.Core;
+using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Furion.DatabaseAccessor;
 using Swan.IPCAS.Command;
 using Swan.IPCAS.Protobuf;
 using Swan.IPCAS.Server.Database.Entitys.Account;
+using Swan.IPCAS.Server.Database.Entitys.Terms;
 using Xunit;
 
 namespace Swan.IPCAS.Tests.Server;
@@ -81,5 +84,142 @@ public class UserTermGroupRpcTests(ServerFixture server)
         // 其余新增用户删去，为其他测试留出余量
         var mine = left.Where(u => u.Account.StartsWith(name)).ToList();
         Assert.True((await users.DeleteUsersAsync(new DeleteUsersRequest { AdminName = "admin", AdminPass = "admin", Users = { mine } }, auth)).IsSuccess);
+    }
+
+    [Fact]
+    public async Task Terms_VolumeUpdateIntercomAlarmImageFirmwareDeleteScan()
+    {
+        Metadata auth = await server.LoginAsync();
+        var terms = new TermRpc.TermRpcClient(server.Channel);
+        using var a = await OnlineAsync(new SimTerminal(server, 112));
+        using var b = await OnlineAsync(new SimTerminal(server, 113));
+        Term ta = TermOf(a), tb = TermOf(b);
+
+        // 音量：存库并立即下发
+        Assert.True((await terms.SetVolumeAsync(new TermInfo { Id = ta.Id, IdAddress = a.IdAddress, Volume = 30 }, auth)).IsSuccess);
+        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.VolConfig) && CommandHandler.GetData(f)[1] == 30));
+        Assert.Equal(30, TermOf(a).Volume);
+
+        // 更新：名称、音量、分组、EQ；分组与 EQ 命令入队，随下次心跳下发
+        var groups = new GroupRpc.GroupRpcClient(server.Channel);
+        string gname = "g" + Guid.NewGuid().ToString("N")[..8];
+        Assert.True((await groups.SaveGroupDataAsync(new GroupData { Name = gname, Channel = 7, UserId = 1 }, auth)).IsSuccess);
+        GroupData group = (await groups.GetGroupsAsync(new GetGroupsRequest(), auth)).Groups.Single(g => g.Name == gname);
+        TermInfo info = (await groups.GetAllGroupAndTermAsync(new GetRequest(), auth)).Terms.Single(t => t.Id == ta.Id);
+        info.Name = "renamed";
+        info.Volume = 40;
+        info.Group = group;
+        EQ eq = info.EQ.First(e => e.Name == 1);
+        eq.Value = 20;
+        eq.Current = true;
+        Assert.True((await terms.UpdateTermInfoAsync(info, auth)).IsSuccess);
+        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.VolConfig) && CommandHandler.GetData(f)[1] == 40));
+        a.Send(CommandType.HeartbeatPacketControl, 0);
+        var sent = await a.CollectAsync(1000);
+        Assert.Contains(sent, f => Is(f, CommandType.AreaGroupControl) && CommandHandler.Convert2bitBack(CommandHandler.GetData(f)[1..3]) == 30007);
+        Assert.Contains(sent, f => Is(f, CommandType.Config, ConfigType.EQ2) && CommandHandler.GetData(f)[2] == 20);
+        Term updated = TermOf(a);
+        Assert.Equal(("renamed", 40, group.Id), (updated.Name, updated.Volume, updated.GroupId));
+        Assert.Equal(20, updated.EQ.Single(e => e.Id == eq.Id).Value);
+        Assert.False((await terms.UpdateTermInfoAsync(new TermInfo { Id = -1 }, auth)).IsSuccess);
+
+        // 对讲：编码终端的目标列表（终端 b 与组）随心跳下发
+        var intercom = new SetIntercomInfoRequest { SourceId = ta.Id };
+        intercom.IntercomInfos.Add(new IntercomInfo { IsTerm = true, TargetId = tb.Id, Index = 0 });
+        intercom.IntercomInfos.Add(new IntercomInfo { IsTerm = false, TargetId = group.Id, Index = 1 });
+        Assert.True((await terms.SetIntercomAsync(intercom, auth)).IsSuccess);
+        a.Send(CommandType.HeartbeatPacketControl, 0);
+        byte[]? targets = await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.Intercom));
+        Assert.NotNull(targets);
+        byte[] data = CommandHandler.GetData(targets);
+        Assert.Equal(2, data[1]);
+        Assert.Equal((0, b.IdAddress, b.EndPoint.Port), (data[2], CommandHandler.Convert2bitBack(data[3..5]), CommandHandler.Convert2bitBack(data[9..11])));
+        Assert.Equal((1, group.Id, 30007), (data[11], CommandHandler.Convert2bitBack(data[12..14]), CommandHandler.Convert2bitBack(data[18..20])));
+
+        // 告警：b 上报，a 收到开始；停止告警下发到两者；告警日志一页
+        b.Send(CommandType.AlarmControl, AlarmBuilder.AlarmStart);
+        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.AlarmControl, AlarmBuilder.AlarmStart)));
+        Assert.True((await terms.StopAlarmAsync(new AlarmRequest(), auth)).IsSuccess);
+        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.AlarmControl, AlarmBuilder.AlarmStop)));
+        Assert.NotNull(await b.ReceiveAsync(f => Is(f, CommandType.AlarmControl, AlarmBuilder.AlarmStop)));
+        // 日志由告警处理异步写入
+        PagedListDto log = new();
+        for (int i = 0; i < 20 && !log.Items.Any(l => l.Unpack<AlarmLogDto>().TermId == tb.Id); i++)
+        {
+            await Task.Delay(100);
+            log = await terms.GetLogAsync(new GetLogRequest { PageIndex = 1, PageSize = 50 }, auth);
+        }
+        Assert.True(log.Success);
+        Assert.Contains(log.Items.Select(i => i.Unpack<AlarmLogDto>()), l => l.TermId == tb.Id);
+
+        // LED 图片：开始、3 包数据、结束
+        Assert.True((await terms.SetImageAsync(new SetImageRequest { Buffer = ByteString.CopyFrom(new byte[25000]), Width = 64, Height = 32, IdAddress = a.IdAddress }, auth)).IsSuccess);
+        var image = (await a.CollectAsync(1000)).Where(f => Is(f, CommandType.Config)).Select(f => CommandHandler.GetData(f)[0]).ToList();
+        Assert.Equal(new byte[] { ConfigType.ImageStart, ConfigType.ImageData, ConfigType.ImageData, ConfigType.ImageData, ConfigType.ImageEnd }, image);
+
+        // 固件升级：进度流，开始、3 包、结束
+        info = (await groups.GetAllGroupAndTermAsync(new GetRequest(), auth)).Terms.Single(t => t.Id == ta.Id);
+        var firmware = terms.UpdateSoftwave(new UpdateSoftwaveRequest { TermInfos = { info }, DataLen = 2500, Data = ByteString.CopyFrom(new byte[2500]) }, auth);
+        var progress = new List<UpdateSoftwaveReply>();
+        await foreach (var r in firmware.ResponseStream.ReadAllAsync()) progress.Add(r);
+        Assert.Equal(new[] { 1, 2, 3 }, progress.Where(p => !p.IsEnd).Select(p => p.Current));
+        Assert.True(progress.Last().IsEnd);
+        var packets = (await a.CollectAsync(1000)).Where(f => Is(f, CommandType.UpdateTerm)).Select(f => CommandHandler.GetData(f)[0]).ToList();
+        Assert.Equal(new byte[] { 1, 2, 2, 2, 3 }, packets);
+
+        // 删除 b：退出地址（逻辑删除），a 的对讲列表重发，b 的地址为 0
+        Assert.True((await terms.DelTermInfoAsync(new TermInfo { Id = tb.Id }, auth)).IsSuccess);
+        Assert.Equal(0, TermOf(b).IdAddress);
+        a.Send(CommandType.HeartbeatPacketControl, 0);
+        targets = await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.Intercom));
+        data = CommandHandler.GetData(targets!);
+        Assert.Equal((2, 0), (data[1], CommandHandler.Convert2bitBack(data[3..5])));
+
+        // 改地址：旧连接下发枚举命令，终端重新枚举得到新地址
+        info = (await groups.GetAllGroupAndTermAsync(new GetRequest(), auth)).Terms.Single(t => t.Id == ta.Id);
+        info.IdAddress = 60000 + a.IdAddress % 1000;
+        Assert.True((await terms.UpdateTermInfoAsync(info, auth)).IsSuccess);
+        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.SelfEnum)));
+        Assert.Equal(info.IdAddress, await a.EnumerateAsync());
+
+        // 扫描：多播地址指向模拟终端，进度流与枚举命令
+        using var scanned = new SimTerminal(server, 114);
+        var config = server.Host.Services.GetRequiredService<IConfiguration>();
+        config["MulticastAddress"] = "127.0.0.114";
+        config["CommandSendPort"] = scanned.EndPoint.Port.ToString();
+        try
+        {
+            using var cts = new CancellationTokenSource();
+            var scan = terms.ScanStream(new GetRequest(), auth, cancellationToken: cts.Token);
+            Assert.True(await scan.ResponseStream.MoveNext());
+            Assert.Equal((1, 6), (scan.ResponseStream.Current.Count, scan.ResponseStream.Current.Taltal));
+            Assert.NotNull(await scanned.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.SelfEnum) && CommandHandler.GetTargetId(f) == 0xFFFF));
+            cts.Cancel();
+        }
+        finally
+        {
+            config["MulticastAddress"] = "127.0.0.1";
+            config["CommandSendPort"] = "50912";
+        }
+    }
+
+    private static bool Is(byte[] f, byte type, byte? sub = null) => CommandHandler.IsHPBCP(f) && CommandHandler.GetCommandType(f) == type
+        && (sub == null || CommandHandler.GetData(f)[0] == sub);
+
+    private Term TermOf(SimTerminal t)
+    {
+        string sn = Convert.ToBase64String(t.SN);
+        return Scoped(s => s.GetRequiredService<IRepository<Term>>().Entities.AsNoTracking().Include(x => x.EQ).Single(x => x.SNCode == sn));
+    }
+
+    /// <summary>
+    /// 枚举并发心跳：终端进入连接池，积压的命令随心跳下发
+    /// </summary>
+    private static async Task<SimTerminal> OnlineAsync(SimTerminal t)
+    {
+        if (t.IdAddress == 0) await t.EnumerateAsync();
+        t.Send(CommandType.HeartbeatPacketControl, 0);
+        Assert.NotNull(await t.ReceiveAsync(f => Is(f, CommandType.HeartbeatPacketControl)));
+        return t;
     }
 }
