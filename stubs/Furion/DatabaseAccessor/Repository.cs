@@ -45,7 +45,8 @@ namespace Furion.DatabaseAccessor
         EntityEntry<TEntity> UpdateInclude(TEntity entity, params IEnumerable<string> propertyNames)
         {
             EntityEntry<TEntity> entry = Context.Entry(entity);
-            if (entry.State == EntityState.Detached) entry = Entities.Attach(entity);
+            // 同 Furion：只把该实体置为未改（不附加其导航对象）
+            if (entry.State == EntityState.Detached) entry.State = EntityState.Unchanged;
             foreach (string name in propertyNames) entry.Property(name).IsModified = true;
             return entry;
         }

@@ -203,6 +203,77 @@ public class UserTermGroupRpcTests(ServerFixture server)
         }
     }
 
+    [Fact]
+    public async Task Groups_SaveGetUpdateVolumeStatusListDelete()
+    {
+        Metadata auth = await server.LoginAsync();
+        var groups = new GroupRpc.GroupRpcClient(server.Channel);
+        using var a = await OnlineAsync(new SimTerminal(server, 120));
+        using var b = await OnlineAsync(new SimTerminal(server, 121));
+        Term ta = TermOf(a), tb = TermOf(b);
+        using var cts = new CancellationTokenSource(10000);
+        var status = groups.UpdateStatusStream(new GetRequest(), auth, cancellationToken: cts.Token);
+
+        // 保存：端口 = 通道 + 30000，终端移入并收到通道
+        string name = "g" + Guid.NewGuid().ToString("N")[..8];
+        var save = new GroupData { Name = name, Channel = 9, UserId = 1, TermInfos = { new TermInfo { Id = ta.Id }, new TermInfo { Id = tb.Id } } };
+        Assert.True((await groups.SaveGroupDataAsync(save, auth)).IsSuccess);
+        GroupData group = (await groups.GetGroupsAsync(new GetGroupsRequest(), auth)).Groups.Single(g => g.Name == name);
+        Assert.Equal(30009, group.Port);
+        Assert.Equal(new[] { ta.Id, tb.Id }, group.TermInfos.Select(t => t.Id).Order());
+        Assert.Equal(ta.EQ.Count, group.TermInfos.Single(t => t.Id == ta.Id).EQ.Count);
+        Assert.Equal(group.Id, TermOf(b).GroupId);
+        Assert.Equal(30009, await ChannelSentAsync(b));
+
+        // 修改（取单个分组的完整数据）：通道 10，只留 a；b 退出并收到通道 0
+        group = (await groups.GetGroupDataAsync(new GetGroupRequest { Id = group.Id }, auth)).Group;
+        group.Channel = 10;
+        group.TermInfos.Clear();
+        group.TermInfos.Add(new TermInfo { Id = ta.Id });
+        Assert.True((await groups.UpdateGroupDataAsync(group, auth)).IsSuccess);
+        GroupData one = (await groups.GetGroupDataAsync(new GetGroupRequest { Id = group.Id }, auth)).Group;
+        Assert.Equal((30010, ta.Id), (one.Port, one.TermInfos.Single().Id));
+        Assert.Null(TermOf(b).GroupId);
+        Assert.Equal(30010, await ChannelSentAsync(a));
+        Assert.Equal(30000, await ChannelSentAsync(b));
+
+        // 组音量：终端存库、立即下发，状态流收到更新
+        Assert.True((await groups.SetVolumeAsync(new GroupData { Id = group.Id, Volume = 33 }, auth)).IsSuccess);
+        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.VolConfig) && CommandHandler.GetData(f)[1] == 33));
+        Assert.Equal(33, TermOf(a).Volume);
+        while (await status.ResponseStream.MoveNext(cts.Token))
+        {
+            UpdateStatusReply r = status.ResponseStream.Current;
+            if (r.Type == ReplyType.VolumeUpdated && r.UpdateItem.Unpack<TermInfo>().Id == ta.Id) break;
+        }
+        Assert.False(cts.IsCancellationRequested);
+
+        // 组与终端：一次与流
+        GetGroupsAndTermsReply all = await groups.GetAllGroupAndTermAsync(new GetRequest(), auth);
+        Assert.Equal(ta.Id, all.Groups.Single(g => g.Id == group.Id).TermInfos.Single().Id);
+        Assert.Contains(all.Terms, t => t.Id == tb.Id);
+        var stream = groups.GetAllGroupAndTermStream(new GetRequest(), auth, cancellationToken: cts.Token);
+        Assert.True(await stream.ResponseStream.MoveNext(cts.Token));
+        Assert.Contains(stream.ResponseStream.Current.Groups, g => g.Id == group.Id);
+        cts.Cancel();
+
+        // 删除：终端退出并收到通道 0
+        Assert.True((await groups.DelGroupDataAsync(new GroupData { Id = group.Id }, auth)).IsSuccess);
+        Assert.Null((await groups.GetGroupDataAsync(new GetGroupRequest { Id = group.Id }, auth)).Group);
+        Assert.Null(TermOf(a).GroupId);
+        Assert.Equal(30000, await ChannelSentAsync(a));
+    }
+
+    /// <summary>
+    /// 心跳后收到的通道命令（端口 = 通道 + 30000）
+    /// </summary>
+    private static async Task<int?> ChannelSentAsync(SimTerminal t)
+    {
+        t.Send(CommandType.HeartbeatPacketControl, 0);
+        byte[]? f = await t.ReceiveAsync(f => Is(f, CommandType.AreaGroupControl));
+        return f == null ? null : CommandHandler.Convert2bitBack(CommandHandler.GetData(f)[1..3]);
+    }
+
     private static bool Is(byte[] f, byte type, byte? sub = null) => CommandHandler.IsHPBCP(f) && CommandHandler.GetCommandType(f) == type
         && (sub == null || CommandHandler.GetData(f)[0] == sub);
 

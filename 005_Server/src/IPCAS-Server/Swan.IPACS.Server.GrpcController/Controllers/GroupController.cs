@@ -100,7 +100,6 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
                 foreach (var tem in item.Terms)
                 {
                     var result= tem.AutoMap<TermInfo>();
-                    result.EQ.AddRange(_mapper.Map<List<EQ>>(tem.EQ));
                     termInfos.Add(result);
                 }
                 groupData.TermInfos.AddRange(termInfos);
