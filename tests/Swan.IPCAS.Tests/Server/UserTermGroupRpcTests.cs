@@ -61,6 +61,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
         Assert.Equal(2, termIds.Length);
         Assert.True((await users.TermConfigAsync(new TermConifgRequset { User = me, Terms = { termIds } }, auth)).IsSuccess);
         Assert.True((await users.TermConfigAsync(new TermConifgRequset { User = me, Terms = { termIds[0] } }, auth)).IsSuccess);
+        Assert.False((await users.TermConfigAsync(new TermConifgRequset { User = new UserProp { Id = -1 }, Terms = { termIds[0] } }, auth)).IsSuccess);
         UserProp listed = (await users.AllUserAsync(new GetRequest(), auth)).Users.Single(u => u.Id == me.Id);
         Assert.Equal(new[] { termIds[0] }, listed.Terms.Select(t => t.TermId));
 
@@ -217,6 +218,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
         // 保存：端口 = 通道 + 30000，终端移入并收到通道
         string name = "g" + Guid.NewGuid().ToString("N")[..8];
         var save = new GroupData { Name = name, Channel = 9, UserId = 1, TermInfos = { new TermInfo { Id = ta.Id }, new TermInfo { Id = tb.Id } } };
+        Assert.False((await groups.SaveGroupDataAsync(new GroupData { Name = name, Channel = 9 }, auth)).IsSuccess); // 无所属用户
         Assert.True((await groups.SaveGroupDataAsync(save, auth)).IsSuccess);
         GroupData group = (await groups.GetGroupsAsync(new GetGroupsRequest(), auth)).Groups.Single(g => g.Name == name);
         Assert.Equal(30009, group.Port);
