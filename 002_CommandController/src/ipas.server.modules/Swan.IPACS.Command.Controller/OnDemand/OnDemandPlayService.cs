@@ -137,7 +137,7 @@ public class OnDemandPlayService : IOnDemandService
                 return;
 
             taskInfo.TargetType = TargetType.All;
-            taskInfo.Terms.AddRange(terms.AutoMap<IQueryable<TermInfo>>());
+            taskInfo.Terms.AddRange(terms.AutoMap<List<TermInfo>>());
         }
 
         var priorityConfig = await baseConfigService.GetSysConfigByName(configName);

@@ -1,0 +1,355 @@
+using Grpc.Core;
+using Microsoft.Extensions.DependencyInjection;
+using Swan.IPCAS.Command;
+using Swan.IPCAS.Server.Database.Entitys.Medias;
+using Swan.IPCAS.Protobuf;
+using Swan.IPCAS.Server.Services.Medias;
+using Swan.IPCAS.Server.Services.Terms;
+using Xunit;
+
+namespace Swan.IPCAS.Tests.Server;
+
+/// <summary>
+/// 音频作业：点播、实时流、定时任务、触发任务；模拟终端计数控制帧与 HCAP 音频包
+/// </summary>
+[Collection("Server")]
+public class AudioJobsTests(ServerFixture server)
+{
+    private static bool IsHcap(byte[] b) => b.Length > 13 && b[0] == 'H' && b[1] == 'C';
+
+    private static bool IsPlayControl(byte[] b, byte sub) => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.PlayControl
+        && CommandHandler.GetData(b)[0] == sub;
+
+    private static string? MusicName(byte[] b) => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.OnDemand
+        && CommandHandler.GetData(b)[0] == OnDemandSubCmd.MusicName ? OnDemandBuilder.GB2312.GetString(CommandHandler.GetData(b)[1..]) : null;
+
+    /// <summary>
+    /// 枚举并发心跳：终端进入连接池
+    /// </summary>
+    private async Task<SimTerminal> OnlineAsync(int lastByte, int model = 1010)
+    {
+        var term = new SimTerminal(server, lastByte, model);
+        try
+        {
+            await term.EnumerateAsync();
+        }
+        catch (TimeoutException)
+        {
+            // 主机刚启动时第一次枚举偶尔没有回复
+            await term.EnumerateAsync();
+        }
+        term.Send(CommandType.HeartbeatPacketControl, 0);
+        Assert.NotNull(await term.ReceiveAsync(b => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.HeartbeatPacketControl));
+        return term;
+    }
+
+    /// <summary>
+    /// 复制 1 秒的 tone.mp3 为新媒体，经 IMediumService 入库
+    /// </summary>
+    private async Task<Media> AddMediaAsync(string name)
+    {
+        string path = Path.Combine(server.Folder.FullName, name + ".mp3");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "tone.mp3"), path, true);
+        using var scope = server.Host.Services.CreateScope();
+        var media = new Media { MediaName = name, FilePath = path, Type = "mp3", Artist = "", Size = "1", Time = "00:00:01", CreateTime = "", EditTime = "", MD5 = name, Tag = "" };
+        return (await scope.ServiceProvider.GetRequiredService<IMediumService>().InsertAsync(media))!;
+    }
+
+    private static byte[] OnDemandData(byte sub, byte type, int id, params byte[] param) => [sub, type, .. CommandHandler.Convert2bit(id), .. param];
+
+    private int TermDbId(int idAddress)
+    {
+        using var scope = server.Host.Services.CreateScope();
+        return scope.ServiceProvider.GetRequiredService<ITermService>().QueryCache(true).First(t => t.IdAddress == idAddress).Id;
+    }
+
+    /// <summary>
+    /// 经 GroupRpc.SaveGroupData 建一个含该终端的分组，返回频道
+    /// </summary>
+    private async Task<int> GroupAsync(SimTerminal term)
+    {
+        int channel = Random.Shared.Next(1000, 9999);
+        var group = new GroupData { Name = "g" + channel, Channel = channel, UserId = 1 };
+        group.TermInfos.Add(new TermInfo { Id = TermDbId(term.IdAddress) });
+        Assert.True((await new GroupRpc.GroupRpcClient(server.Channel).SaveGroupDataAsync(group, await server.LoginAsync())).IsSuccess);
+        return channel;
+    }
+
+    private static List<string> Names(List<byte[]> got) => got.Select(MusicName).OfType<string>().ToList();
+
+    /// <summary>
+    /// 终端点播到终端、分组、全部：目标收到播放命令与音频包，停止后不再有音频包
+    /// </summary>
+    [Theory]
+    [InlineData(OnDemandSubCmd.TermCode)]
+    [InlineData(OnDemandSubCmd.GroupCode)]
+    [InlineData(2)]
+    public async Task OnDemand_ToTarget_PlaysUntilStopped(byte targetType)
+    {
+        Media media = await AddMediaAsync("od-" + Guid.NewGuid().ToString("N")[..6]);
+        using var term = await OnlineAsync(60 + targetType);
+        int targetId = targetType == OnDemandSubCmd.GroupCode ? await GroupAsync(term) : term.IdAddress;
+        await term.CollectAsync(200);
+        term.Send(CommandType.OnDemand, OnDemandData(OnDemandSubCmd.OnDemand, targetType, targetId, CommandHandler.Convert2bit(media.IdCode)));
+        List<byte[]> got = await term.CollectAsync(1500);
+        Assert.Contains(got, b => IsPlayControl(b, 0x01));
+        Assert.Contains(got, b => IsPlayControl(b, 0x10));
+        Assert.True(got.Count(IsHcap) > 10, $"hcap {got.Count(IsHcap)}");
+        if (targetType == OnDemandSubCmd.TermCode) Assert.Contains(media.MediaName, Names(got));
+        term.Send(CommandType.OnDemand, OnDemandData(OnDemandSubCmd.Stop, targetType, targetId));
+        got = await term.CollectAsync(800);
+        Assert.Contains(got, b => IsPlayControl(b, 0x13));
+        got = await term.CollectAsync(800);
+        Assert.DoesNotContain(got, IsHcap);
+    }
+
+    private List<string> ExistMediaNames()
+    {
+        using var scope = server.Host.Services.CreateScope();
+        return scope.ServiceProvider.GetRequiredService<IMediumService>().GetExistMedia().Select(m => m.MediaName).ToList();
+    }
+
+    /// <summary>
+    /// 点播中的下一首、上一首、暂停、继续
+    /// </summary>
+    [Fact]
+    public async Task OnDemand_NextPrevPauseResume()
+    {
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        Media first = await AddMediaAsync("odc-" + tag + "-2");
+        await AddMediaAsync("odc-" + tag + "-1");
+        List<string> names = ExistMediaNames();
+        int index = names.IndexOf(first.MediaName);
+        using var term = await OnlineAsync(63);
+        await term.CollectAsync(200);
+        void Send(byte sub, params byte[] param) => term.Send(CommandType.OnDemand, OnDemandData(sub, OnDemandSubCmd.TermCode, term.IdAddress, param));
+        Send(OnDemandSubCmd.OnDemand, CommandHandler.Convert2bit(first.IdCode));
+        Assert.NotNull(await term.ReceiveAsync(b => MusicName(b) == first.MediaName, 1000));
+        Send(OnDemandSubCmd.Next);
+        Assert.NotNull(await term.ReceiveAsync(b => MusicName(b) == names[(index + 1) % names.Count], 2000));
+        Send(OnDemandSubCmd.Prev);
+        Assert.NotNull(await term.ReceiveAsync(b => MusicName(b) == first.MediaName, 2000));
+        Send(OnDemandSubCmd.Pause);
+        List<byte[]> got = await term.CollectAsync(500);
+        Assert.Contains(got, b => IsPlayControl(b, 0x11));
+        Assert.DoesNotContain(await term.CollectAsync(300), IsHcap);
+        Send(OnDemandSubCmd.Resume);
+        got = await term.CollectAsync(800);
+        Assert.Contains(got, b => IsPlayControl(b, 0x12));
+        Assert.Contains(got, IsHcap);
+        Send(OnDemandSubCmd.Stop);
+        await term.CollectAsync(300);
+    }
+
+    /// <summary>
+    /// 点播的播放模式（PlayTask.AutoNext）：一首放完之后放什么
+    /// </summary>
+    [Theory]
+    [InlineData(OnDemandSubCmd.Single, 0)]       // 不再播放
+    [InlineData(OnDemandSubCmd.SingleCycle, 1)]  // 同一首
+    [InlineData(OnDemandSubCmd.Cycle, 2)]        // 下一首
+    [InlineData(OnDemandSubCmd.InOrder, 2)]      // 下一首
+    [InlineData(OnDemandSubCmd.Random, 3)]       // 另一首
+    public async Task OnDemand_PlayMode_ChoosesWhatFollows(byte mode, int expect)
+    {
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        // 媒体按名称降序排列：-2 之后是 -1
+        Media first = await AddMediaAsync("odm-" + tag + "-2");
+        await AddMediaAsync("odm-" + tag + "-1");
+        List<string> names = ExistMediaNames();
+        int index = names.IndexOf(first.MediaName);
+        using var term = await OnlineAsync(64);
+        await term.CollectAsync(200);
+        void Send(byte sub, params byte[] param) => term.Send(CommandType.OnDemand, OnDemandData(sub, OnDemandSubCmd.TermCode, term.IdAddress, param));
+        Send(OnDemandSubCmd.OnDemand, CommandHandler.Convert2bit(first.IdCode));
+        await Task.Delay(200);
+        Send(mode);
+        List<byte[]> got = await term.CollectAsync(3000);
+        Send(OnDemandSubCmd.Stop);
+        // 每首开始时发 开始 命令；歌曲名 2 秒后再发给点播终端一次
+        int starts = got.Count(b => IsPlayControl(b, 0x10));
+        List<string> played = Names(got).Distinct().ToList();
+        Assert.Equal(first.MediaName, played[0]);
+        if (expect == 0) Assert.Equal((1, 1), (starts, played.Count));
+        else if (expect == 1) Assert.Equal((2, 1), (starts, played.Count));
+        else if (expect == 2) Assert.Equal(names[(index + 1) % names.Count], played[1]);
+        else Assert.Equal(2, played.Count);
+        await term.CollectAsync(300);
+    }
+
+    /// <summary>
+    /// 实时音频流：客户端的音频包以 HCAP 包到达目标终端，停止控制消息结束流
+    /// </summary>
+    [Fact]
+    public async Task RealTime_AudioStream_ReachesTerminal_UntilStop()
+    {
+        using var term = await OnlineAsync(65);
+        await term.CollectAsync(200);
+        var headers = await server.LoginAsync();
+        using var call = new RealTimeRpc.RealTimeRpcClient(server.Channel).AudioStream(headers);
+        int taskId = Random.Shared.Next(1000, 100000);
+        AudioPackageRequest Request(params AudioPackageRequest.Types.AudioPackage[] data)
+        {
+            var req = new AudioPackageRequest { TaskId = taskId, Priority = 5, TargetType = TargetType.Term, AudioFormat = AudioFormat.Mp3,
+                WaveFormat = new WaveFormatInfo { SampleRate = 22050, BitDepth = 16, Channel = 1 } };
+            req.TargetIds.Add(term.IdAddress);
+            req.Data.AddRange(data);
+            return req;
+        }
+        var control = (PlayControlCommand c) => new AudioPackageRequest.Types.AudioPackage { IsControlMessage = true, Command = c };
+        await call.RequestStream.WriteAsync(Request(control(PlayControlCommand.Play)));
+        // Play 发出开始命令后清空缓存的音频
+        await Task.Delay(200);
+        for (int key = 1; key <= 10; key++)
+        {
+            await call.RequestStream.WriteAsync(Request(new AudioPackageRequest.Types.AudioPackage { Key = key, Count = 100, Data = Google.Protobuf.ByteString.CopyFrom(new byte[100]) }));
+        }
+        List<byte[]> got = await term.CollectAsync(1000);
+        Assert.Contains(got, b => IsPlayControl(b, 0x01));
+        Assert.Contains(got, b => IsPlayControl(b, 0x10));
+        List<byte[]> audio = got.Where(IsHcap).ToList();
+        Assert.Equal(10, audio.Count);
+        Assert.All(audio, b => Assert.Equal((1, 5, 113), (b[2], b[3], b.Length)));
+
+        // 停止之后同一请求里的音频不再发出
+        await call.RequestStream.WriteAsync(Request(control(PlayControlCommand.StopPlay),
+            new AudioPackageRequest.Types.AudioPackage { Key = 99, Count = 100, Data = Google.Protobuf.ByteString.CopyFrom(new byte[100]) }));
+        got = await term.CollectAsync(1000);
+        Assert.Contains(got, b => IsPlayControl(b, 0x13));
+        Assert.DoesNotContain(got, IsHcap);
+        await call.RequestStream.CompleteAsync();
+    }
+
+    /// <summary>
+    /// 播放控制流：收集推回的状态，按条件等待
+    /// </summary>
+    private sealed class ControlStream : IDisposable
+    {
+        private readonly AsyncDuplexStreamingCall<RemoteTaskRequest, RemoteTaskReply> call;
+        private readonly List<RemoteTaskState> states = [];
+
+        public ControlStream(ServerFixture server, Metadata headers)
+        {
+            call = new RealTimeRpc.RealTimeRpcClient(server.Channel).PlayControlStream(headers);
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    while (await call.ResponseStream.MoveNext(CancellationToken.None))
+                        lock (states) states.AddRange(call.ResponseStream.Current.RemoteTaskStates);
+                }
+                catch (RpcException)
+                {
+                }
+            });
+        }
+
+        public Task Send(PlayControlCommand command, int taskId = 0, PlayRequestInfo? info = null, RemoteTaskInfo? task = null) =>
+            call.RequestStream.WriteAsync(new RemoteTaskRequest { Command = command, TaskId = taskId, PlayRequestInfo = info ?? new PlayRequestInfo(), RemoteTaskInfo = task });
+
+        public async Task<RemoteTaskState> WaitAsync(Func<RemoteTaskState, bool> match, int timeoutMs = 3000)
+        {
+            for (int waited = 0; waited < timeoutMs; waited += 20)
+            {
+                lock (states)
+                {
+                    RemoteTaskState? state = states.FirstOrDefault(match);
+                    if (state != null) return state;
+                }
+                await Task.Delay(20);
+            }
+            throw new TimeoutException("no such state");
+        }
+
+        public void Clear()
+        {
+            lock (states) states.Clear();
+        }
+
+        public void Dispose() => call.Dispose();
+    }
+
+    private static RemoteTaskInfo PlayInfo(SimTerminal term, int priority, params Media[] medias)
+    {
+        var info = new RemoteTaskInfo { TaskType = TaskType.Play, TargetType = TargetType.Term, Priority = priority };
+        info.Terms.Add(new TermInfo { IdAddress = term.IdAddress, DeviceType = term.Model });
+        info.MediaDatas.AddRange(medias.Select(m => new MediaData { Id = m.Id, MediaName = m.MediaName, FilePath = m.FilePath }));
+        return info;
+    }
+
+    private static PlayRequestInfo Mode(PlayMode mode) => new() { PlayMode = mode, WaveFormat = new WaveFormatInfo { SampleRate = 22050, BitDepth = 16, Channel = 1 } };
+
+    private static bool IsVolume(byte[] b) => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.Config
+        && CommandHandler.GetData(b)[0] == ConfigType.VolConfig;
+
+    /// <summary>
+    /// 播放控制流：新任务、暂停、继续、下一首、选曲、音量、播放模式、关闭，均反映在推回的状态与终端收到的帧中
+    /// </summary>
+    [Fact]
+    public async Task RealTime_PlayControlStream_ReflectsEachControl()
+    {
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        Media a = await AddMediaAsync("pc-" + tag + "-a"), b = await AddMediaAsync("pc-" + tag + "-b");
+        using var term = await OnlineAsync(66);
+        await term.CollectAsync(200);
+        using var stream = new ControlStream(server, await server.LoginAsync());
+        await stream.Send(PlayControlCommand.NewTask, 0, Mode(PlayMode.ListLoop), PlayInfo(term, 4, a, b));
+        RemoteTaskState notice = await stream.WaitAsync(s => s.RemoteTaskReplyType == RemoteTaskReplyType.Notice && s.RemoteTaskInfo?.Terms.Any(t => t.IdAddress == term.IdAddress) == true);
+        int id = notice.TaskId;
+        Assert.NotNull(await term.ReceiveAsync(x => MusicName(x) == a.MediaName, 1000));
+        Assert.NotNull(await term.ReceiveAsync(IsHcap, 1000));
+
+        stream.Clear();
+        await stream.Send(PlayControlCommand.Pause, id);
+        await stream.WaitAsync(s => s.TaskId == id && !s.IsPlaying);
+        Assert.NotNull(await term.ReceiveAsync(x => IsPlayControl(x, 0x11), 1000));
+        await stream.Send(PlayControlCommand.Resume, id);
+        Assert.NotNull(await term.ReceiveAsync(x => IsPlayControl(x, 0x12), 1000));
+        Assert.NotNull(await term.ReceiveAsync(IsHcap, 1000));
+
+        // 换曲在读取线程的下一轮（至多约 1.5 秒）生效
+        stream.Clear();
+        await stream.Send(PlayControlCommand.Next, id);
+        await stream.WaitAsync(s => s.TaskId == id && s.Index == 1);
+        Assert.NotNull(await term.ReceiveAsync(x => MusicName(x) == b.MediaName, 3000));
+        stream.Clear();
+        await stream.Send(PlayControlCommand.SelectMedia, id, new PlayRequestInfo { Index = 0 });
+        await stream.WaitAsync(s => s.TaskId == id && s.Index == 0);
+        Assert.NotNull(await term.ReceiveAsync(x => MusicName(x) == a.MediaName, 3000));
+
+        await stream.Send(PlayControlCommand.SetVolume, id, new PlayRequestInfo { Volume = 40 });
+        Assert.NotNull(await term.ReceiveAsync(IsVolume, 1000));
+        await stream.Send(PlayControlCommand.SetPlayMode, id, new PlayRequestInfo { PlayMode = PlayMode.Random });
+        await stream.WaitAsync(s => s.TaskId == id && s.PlayMode == PlayMode.Random);
+
+        stream.Clear();
+        await stream.Send(PlayControlCommand.Close, id);
+        await stream.WaitAsync(s => s.TaskId == id && s.RemoteTaskReplyType == RemoteTaskReplyType.Exception);
+        Assert.NotNull(await term.ReceiveAsync(x => IsPlayControl(x, 0x13), 1000));
+    }
+
+    /// <summary>
+    /// 试用版（无加密狗）：同时最多三个播放任务，第四个被拒绝并带提示
+    /// </summary>
+    [Fact]
+    public async Task RealTime_TrialVersion_RefusesFourthTask()
+    {
+        Media a = await AddMediaAsync("tr-" + Guid.NewGuid().ToString("N")[..6]);
+        using var term = await OnlineAsync(67);
+        using var stream = new ControlStream(server, await server.LoginAsync());
+        await stream.Send(PlayControlCommand.Close);
+        await Task.Delay(300);
+        // 优先级不同：同目标同优先级的新任务会关闭旧任务
+        for (int priority = 1; priority <= 3; priority++)
+        {
+            await stream.Send(PlayControlCommand.NewTask, 0, Mode(PlayMode.Loop), PlayInfo(term, priority, a));
+            await stream.WaitAsync(s => s.RemoteTaskReplyType == RemoteTaskReplyType.Notice && s.RemoteTaskInfo?.Priority == priority);
+        }
+        await stream.Send(PlayControlCommand.NewTask, 0, Mode(PlayMode.Loop), PlayInfo(term, 4, a));
+        RemoteTaskState refused = await stream.WaitAsync(s => s.IsError);
+        Assert.Contains("trial version", refused.Message);
+        await Assert.ThrowsAsync<TimeoutException>(() => stream.WaitAsync(s => s.RemoteTaskInfo?.Priority == 4, 300));
+        await stream.Send(PlayControlCommand.Close);
+        await term.CollectAsync(300);
+    }
+}
