@@ -352,4 +352,91 @@ public class AudioJobsTests(ServerFixture server)
         await stream.Send(PlayControlCommand.Close);
         await term.CollectAsync(300);
     }
+
+    private static bool IsConfig(byte[] b, byte sub) => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.Config
+        && CommandHandler.GetData(b)[0] == sub;
+
+    /// <summary>
+    /// 定时任务：经 RingRpc.SaveTask 保存、两分钟内到期的限时任务由 RunTimeTaskController 启动：
+    /// 预开电源、播放、到限时停止、关闭电源；冻结的任务不启动
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task TimedTask_RunsAtItsTime_UnlessFrozen(bool freeze)
+    {
+        Media media = await AddMediaAsync("tt-" + Guid.NewGuid().ToString("N")[..6]);
+        using var term = await OnlineAsync(freeze ? 69 : 68);
+        var headers = await server.LoginAsync();
+        var ring = new RingRpc.RingRpcClient(server.Channel);
+        var info = new TimeTaskInfo
+        {
+            Name = "tt-" + media.MediaName, Freeze = freeze, PowerOnTime = 1, PowerOffTime = 0, TimeLimit = true, StopTime = 2, UserId = 1,
+            StartDate = DateTime.Now.ToString("yyyy-MM-dd"), StopDate = DateTime.Now.ToString("yyyy-MM-dd"),
+            StartTime = DateTime.Now.AddSeconds(1).ToString("HH:mm:ss"), TargetType = TargetType.Term,
+        };
+        info.TaskTerms.Add(new TaskTerm { TermId = TermDbId(term.IdAddress) });
+        info.TaskMedias.Add(new TaskMedia { MediaId = media.Id, Index = 0 });
+        Assert.True((await ring.SaveTaskAsync(info, headers)).IsOK);
+
+        // 终端收到的帧留在套接字缓冲里，先轮询状态
+        TimeTaskStatus status = null!;
+        for (int i = 0; i < 20 && status?.IsRunning != true; i++)
+        {
+            await Task.Delay(200);
+            status = (await ring.GetAllTaskStatusAsync(new GetRequest(), headers)).Status.Single(t => t.TimeTask.Name == info.Name);
+        }
+        List<byte[]> got = await term.CollectAsync(3000);
+        if (freeze)
+        {
+            Assert.False(status.IsRunning);
+            Assert.DoesNotContain(got, b => IsHcap(b) || IsConfig(b, ConfigType.PowerOn));
+            return;
+        }
+        Assert.True(status.IsRunning);
+        Assert.Equal(RunStatus.Running, status.RunStatus);
+        int powerOn = got.FindIndex(b => IsConfig(b, ConfigType.PowerOn));
+        int firstAudio = got.FindIndex(IsHcap), stop = got.FindIndex(b => IsPlayControl(b, 0x13));
+        Assert.True(powerOn >= 0 && powerOn < firstAudio && firstAudio < stop, $"{powerOn} {firstAudio} {stop}");
+        Assert.DoesNotContain(got.Skip(stop + 1), IsHcap);
+        Assert.Contains(got.Skip(stop), b => IsConfig(b, ConfigType.PowerOff));
+    }
+
+    /// <summary>
+    /// 触发任务：MCS1090 通道的触发上报播放经 TriggerTaskRpc 指定给该通道的任务，释放时停止
+    /// </summary>
+    [Fact]
+    public async Task TriggerTask_StartsOnTrigger_StopsOnRelease()
+    {
+        Media media = await AddMediaAsync("tg-" + Guid.NewGuid().ToString("N")[..6]);
+        using var target = await OnlineAsync(70);
+        using var trigger = new SimTerminal(server, 71, 1090);
+        await trigger.EnumerateAsync();
+        // 已登记的 MCS1090 再次枚举时建立 16 个触发通道
+        await trigger.EnumerateAsync();
+        await Task.Delay(500);
+        var headers = await server.LoginAsync();
+        var rpc = new TriggerTaskRpc.TriggerTaskRpcClient(server.Channel);
+        var info = new TriggerTaskInfo { Name = "tg-" + media.MediaName, TargetType = TargetType.Term };
+        info.TaskTerms.Add(new TriggerTaskTerm { TermId = TermDbId(target.IdAddress) });
+        info.TaskMedias.Add(new TriggerTaskMedia { MediaId = media.Id, Index = 0 });
+        TriggerTaskInfo saved = await rpc.SaveTriggerTaskAsync(info, headers);
+        int triggerTermId = TermDbId(trigger.IdAddress);
+        TermTriggerInfo channel = (await rpc.GetTermTriggersAsync(new GetRequest(), headers)).Triggers.First(t => t.TermId == triggerTermId && t.ChannelId == 3);
+        Assert.True((await rpc.SetTermTriggerTaskAsync(new TermTriggerTaskRequest { TriggerId = channel.Id, TaskId = saved.Id }, headers)).IsSuccess);
+        await target.CollectAsync(200);
+
+        trigger.Send(CommandType.TriggerControl, 3, 1);
+        List<byte[]> got = await target.CollectAsync(1200);
+        int powerOn = got.FindIndex(b => IsConfig(b, ConfigType.PowerOn)), firstAudio = got.FindIndex(IsHcap);
+        Assert.True(powerOn >= 0 && powerOn < firstAudio, $"{powerOn} {firstAudio}");
+        Assert.Equal(1, (await rpc.GetTermTriggersAsync(new GetRequest(), headers)).Triggers.Single(t => t.Id == channel.Id).Triggered);
+
+        trigger.Send(CommandType.TriggerControl, 3, 0);
+        got = await target.CollectAsync(800);
+        int stop = got.FindIndex(b => IsPlayControl(b, 0x13));
+        Assert.True(stop >= 0);
+        Assert.Contains(got.Skip(stop), b => IsConfig(b, ConfigType.PowerOff));
+        Assert.DoesNotContain(await target.CollectAsync(800), IsHcap);
+    }
 }
