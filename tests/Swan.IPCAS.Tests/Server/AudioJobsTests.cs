@@ -3,7 +3,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Swan.IPCAS.Command;
 using Swan.IPCAS.Server.Database.Entitys.Medias;
 using Swan.IPCAS.Protobuf;
+using Swan.IPACS.Command.Controller.Tasks;
+using Swan.IPCAS.Server.Database.Entitys.Terms;
+using TimeTask = Swan.IPCAS.Server.Database.Entitys.TimeTasks.TimeTask;
 using Swan.IPCAS.Server.Services.Medias;
+using Swan.IPCAS.Server.Services.Network;
 using Swan.IPCAS.Server.Services.Terms;
 using Xunit;
 
@@ -438,5 +442,91 @@ public class AudioJobsTests(ServerFixture server)
         Assert.True(stop >= 0);
         Assert.Contains(got.Skip(stop), b => IsConfig(b, ConfigType.PowerOff));
         Assert.DoesNotContain(await target.CollectAsync(800), IsHcap);
+    }
+
+    /// <summary>
+    /// 实时播放任务（TaskType.Play）不论顺序还是随机，每首只放一次，放完即停（PlayTask.AutoNext 的播放记录）
+    /// </summary>
+    [Theory]
+    [InlineData(PlayMode.InOrder)]
+    [InlineData(PlayMode.Random)]
+    public async Task PlayTask_PlaysEachMediaOnce_ThenStops(PlayMode mode)
+    {
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        Media a = await AddMediaAsync("pl-" + tag + "-a"), b = await AddMediaAsync("pl-" + tag + "-b");
+        using var term = await OnlineAsync(73);
+        await term.CollectAsync(200);
+        using var stream = new ControlStream(server, await server.LoginAsync());
+        await stream.Send(PlayControlCommand.NewTask, 0, Mode(mode), PlayInfo(term, 4, a, b));
+        int id = (await stream.WaitAsync(s => s.RemoteTaskReplyType == RemoteTaskReplyType.Notice && s.RemoteTaskInfo?.Terms.Any(t => t.IdAddress == term.IdAddress) == true)).TaskId;
+        List<byte[]> got = await term.CollectAsync(4500);
+        List<byte[]> after = await term.CollectAsync(700);
+        await stream.Send(PlayControlCommand.Close, id);
+        Assert.Equal([a.MediaName, b.MediaName], Names(got));
+        Assert.Equal(2, got.Count(x => IsPlayControl(x, 0x10)));
+        Assert.DoesNotContain(after, IsHcap);
+        await term.CollectAsync(300);
+    }
+
+    /// <summary>
+    /// RunLatestTaskList 按日期、星期与时间挑选要启动的定时任务（两分钟窗口；限时任务在时段内）
+    /// </summary>
+    [Theory]
+    [InlineData(0, 0, 5, false, 0, false, true)]     // 单次，今天，5 秒后
+    [InlineData(0, -1, 5, false, 0, false, false)]   // 单次，昨天
+    [InlineData(0, 0, 180, false, 0, false, false)]  // 三分钟后：窗口外
+    [InlineData(0, 0, -60, false, 0, false, false)]  // 已过
+    [InlineData(0, 0, -10, true, 0, false, true)]    // 限时 60 秒，在时段内
+    [InlineData(1, -1, 5, false, 0, false, true)]    // 每周今天
+    [InlineData(2, -1, 5, false, 0, false, false)]   // 每周其他日子
+    [InlineData(1, 1, 5, false, 0, false, false)]    // 明天才生效
+    [InlineData(1, -2, 5, false, -1, false, false)]  // 停止日期已过
+    [InlineData(1, -2, 5, false, 1, false, true)]    // 停止日期未到
+    [InlineData(0, 0, 5, false, 0, true, false)]     // 冻结
+    public async Task RunLatestTaskList_PicksByDayAndTime(int week, int startDay, int startSeconds, bool limit, int stopDay, bool freeze, bool picked)
+    {
+        int today = 1 << (((int)DateTime.Now.DayOfWeek + 6) % 7);
+        var task = new TimeTask
+        {
+            Name = "rule", RepeadWeekDays = week == 0 ? 0 : week == 1 ? today : 127 & ~today, StartDate = DateTime.Today.AddDays(startDay),
+            StartTime = DateTime.Now.AddSeconds(startSeconds).ToString("HH:mm:ss"), TimeLimit = limit, StopTime = 60, Freeze = freeze,
+            NotContinue = stopDay != 0, StopDate = DateTime.Today.AddDays(stopDay), TargetType = Swan.IPCAS.Server.Database.TargetType.TargetTypeToTerm,
+            TaskMedias = [], TaskTerms = [], TaskGroups = [],
+        };
+        var runner = new TaskRunner(task);
+        TaskRunner.MemoryTaskRunner.Add(runner);
+        try
+        {
+            // 到期前 StartTaskAtTime 在调用线程上等待开始时间
+            Task run = Task.Run(() => TaskRunner.RunLatestTaskList(TimeSpan.FromMinutes(2)));
+            await Task.WhenAny(run, Task.Delay(300));
+            Assert.Equal(picked, runner.TaskStatus.IsRunning);
+        }
+        finally
+        {
+            runner.Stop();
+            TaskRunner.MemoryTaskRunner.Remove(runner);
+        }
+    }
+
+    /// <summary>
+    /// TermLinkInfo.Send：低于当前优先级的包被丢弃（约 1 秒无包后恢复），同级或更高可发，命令不受限
+    /// </summary>
+    [Theory]
+    [InlineData(5, 3, false, 0, false)]
+    [InlineData(5, 5, false, 0, true)]
+    [InlineData(3, 5, false, 0, true)]
+    [InlineData(5, 3, true, 0, true)]
+    [InlineData(5, 3, false, 1300, true)]
+    public async Task TermLinkInfo_Send_PriorityRule(int first, int second, bool isCommand, int waitMs, bool delivered)
+    {
+        using var sim = new SimTerminal(server, 72);
+        using var link = new TermLinkInfo(new Term { IPAddress = "127.0.0.72", Port = sim.EndPoint.Port });
+        link.SetUDPClient();
+        link.Send([1], first);
+        Assert.NotNull(await sim.ReceiveAsync(b => b[0] == 1, 1000));
+        await Task.Delay(waitMs);
+        link.Send([2], second, isCommand);
+        Assert.Equal(delivered, await sim.ReceiveAsync(b => b[0] == 2, 500) != null);
     }
 }
