@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Grpc.Core;
 using Grpc.Net.Client;
@@ -47,6 +48,12 @@ public sealed class ServerFixture : IAsyncLifetime
             ["Logging:LogLevel:Default"] = "Warning",
         }));
         await Host.StartAsync();
+        // 监听器在后台服务里绑定端口：等到 UDP 与 TCP 都在监听
+        IPGlobalProperties net = IPGlobalProperties.GetIPGlobalProperties();
+        for (int i = 0; i < 100 && !(net.GetActiveUdpListeners().Any(e => e.Port == CommandPort) && net.GetActiveTcpListeners().Any(e => e.Port == CommandPort)); i++)
+        {
+            await Task.Delay(100);
+        }
         Channel = GrpcChannel.ForAddress($"http://127.0.0.1:{GrpcPort}");
     }
 
