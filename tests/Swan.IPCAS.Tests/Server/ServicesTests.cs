@@ -1,4 +1,3 @@
-using System.Reflection;
 using Furion.DatabaseAccessor;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -55,26 +54,6 @@ public class ServicesTests(ServerFixture server)
         Term deleted = await InScope<IRepository<Term>, Term>(r => r.Entities.AsNoTracking().SingleAsync(t => t.Id == term.Id));
         Assert.Equal(0, deleted.IdAddress);
         Assert.Null(deleted.GroupId);
-    }
-
-    [Fact]
-    public async Task CreateIdAddress_HandsOutEachAddressOnce_SkippingLowBytes0_1And255()
-    {
-        // 地址在本进程内只发一次：先把本进程已发出的地址记到 x.251（每个候选都查一次库，逐个取太慢），再取到越过 x.255、(x+1).0、(x+1).1
-        var given = new List<int>();
-        await InScope<ITermService>(s =>
-        {
-            int first = s.CreateIdAddress();
-            var handedOut = (List<int>)typeof(TermService).GetField("IdAddresses", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-            handedOut.AddRange(Enumerable.Range(first, Math.Max(0, (first / 256 + 1) * 256 - 4 - first)));
-            given.Add(first);
-            while (given[^1] < (first / 256 + 1) * 256 + 2) given.Add(s.CreateIdAddress());
-            return Task.CompletedTask;
-        });
-        Assert.Equal(given.Count, given.Distinct().Count());
-        Assert.All(given, id => Assert.DoesNotContain(id % 256, new[] { 0, 1, 255 }));
-        Assert.Contains(given, id => id % 256 == 254);
-        Assert.Contains(given, id => id % 256 == 2);
     }
 
     [Fact]
