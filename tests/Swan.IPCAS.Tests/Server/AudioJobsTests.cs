@@ -21,31 +21,8 @@ public class AudioJobsTests(ServerFixture server)
 {
     private static bool IsHcap(byte[] b) => b.Length > 13 && b[0] == 'H' && b[1] == 'C';
 
-    private static bool IsPlayControl(byte[] b, byte sub) => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.PlayControl
-        && CommandHandler.GetData(b)[0] == sub;
-
     private static string? MusicName(byte[] b) => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.OnDemand
         && CommandHandler.GetData(b)[0] == OnDemandSubCmd.MusicName ? OnDemandBuilder.GB2312.GetString(CommandHandler.GetData(b)[1..]) : null;
-
-    /// <summary>
-    /// 枚举并发心跳：终端进入连接池
-    /// </summary>
-    private async Task<SimTerminal> OnlineAsync(int lastByte, int model = 1010)
-    {
-        var term = new SimTerminal(server, lastByte, model);
-        try
-        {
-            await term.EnumerateAsync();
-        }
-        catch (TimeoutException)
-        {
-            // 主机刚启动时第一次枚举偶尔没有回复
-            await term.EnumerateAsync();
-        }
-        term.Send(CommandType.HeartbeatPacketControl, 0);
-        Assert.NotNull(await term.ReceiveAsync(b => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.HeartbeatPacketControl));
-        return term;
-    }
 
     /// <summary>
     /// 复制 1 秒的 tone.mp3 为新媒体，经 IMediumService 入库
@@ -91,18 +68,18 @@ public class AudioJobsTests(ServerFixture server)
     public async Task OnDemand_ToTarget_PlaysUntilStopped(byte targetType)
     {
         Media media = await AddMediaAsync("od-" + Guid.NewGuid().ToString("N")[..6]);
-        using var term = await OnlineAsync(60 + targetType);
+        using var term = await new SimTerminal(server, 60 + targetType).LinkAsync();
         int targetId = targetType == OnDemandSubCmd.GroupCode ? await GroupAsync(term) : term.IdAddress;
         await term.CollectAsync(200);
         term.Send(CommandType.OnDemand, OnDemandData(OnDemandSubCmd.OnDemand, targetType, targetId, CommandHandler.Convert2bit(media.IdCode)));
         List<byte[]> got = await term.CollectAsync(1500);
-        Assert.Contains(got, b => IsPlayControl(b, 0x01));
-        Assert.Contains(got, b => IsPlayControl(b, 0x10));
+        Assert.Contains(got, b => SimTerminal.Is(CommandType.PlayControl, 0x01)(b));
+        Assert.Contains(got, b => SimTerminal.Is(CommandType.PlayControl, 0x10)(b));
         Assert.True(got.Count(IsHcap) > 10, $"hcap {got.Count(IsHcap)}");
         if (targetType == OnDemandSubCmd.TermCode) Assert.Contains(media.MediaName, Names(got));
         term.Send(CommandType.OnDemand, OnDemandData(OnDemandSubCmd.Stop, targetType, targetId));
         got = await term.CollectAsync(800);
-        Assert.Contains(got, b => IsPlayControl(b, 0x13));
+        Assert.Contains(got, b => SimTerminal.Is(CommandType.PlayControl, 0x13)(b));
         got = await term.CollectAsync(800);
         Assert.DoesNotContain(got, IsHcap);
     }
@@ -124,7 +101,7 @@ public class AudioJobsTests(ServerFixture server)
         await AddMediaAsync("odc-" + tag + "-1");
         List<string> names = ExistMediaNames();
         int index = names.IndexOf(first.MediaName);
-        using var term = await OnlineAsync(63);
+        using var term = await new SimTerminal(server, 63).LinkAsync();
         await term.CollectAsync(200);
         void Send(byte sub, params byte[] param) => term.Send(CommandType.OnDemand, OnDemandData(sub, OnDemandSubCmd.TermCode, term.IdAddress, param));
         Send(OnDemandSubCmd.OnDemand, CommandHandler.Convert2bit(first.IdCode));
@@ -135,11 +112,11 @@ public class AudioJobsTests(ServerFixture server)
         Assert.NotNull(await term.ReceiveAsync(b => MusicName(b) == first.MediaName, 2000));
         Send(OnDemandSubCmd.Pause);
         List<byte[]> got = await term.CollectAsync(500);
-        Assert.Contains(got, b => IsPlayControl(b, 0x11));
+        Assert.Contains(got, b => SimTerminal.Is(CommandType.PlayControl, 0x11)(b));
         Assert.DoesNotContain(await term.CollectAsync(300), IsHcap);
         Send(OnDemandSubCmd.Resume);
         got = await term.CollectAsync(800);
-        Assert.Contains(got, b => IsPlayControl(b, 0x12));
+        Assert.Contains(got, b => SimTerminal.Is(CommandType.PlayControl, 0x12)(b));
         Assert.Contains(got, IsHcap);
         Send(OnDemandSubCmd.Stop);
         await term.CollectAsync(300);
@@ -162,7 +139,7 @@ public class AudioJobsTests(ServerFixture server)
         await AddMediaAsync("odm-" + tag + "-1");
         List<string> names = ExistMediaNames();
         int index = names.IndexOf(first.MediaName);
-        using var term = await OnlineAsync(64);
+        using var term = await new SimTerminal(server, 64).LinkAsync();
         await term.CollectAsync(200);
         void Send(byte sub, params byte[] param) => term.Send(CommandType.OnDemand, OnDemandData(sub, OnDemandSubCmd.TermCode, term.IdAddress, param));
         Send(OnDemandSubCmd.OnDemand, CommandHandler.Convert2bit(first.IdCode));
@@ -171,7 +148,7 @@ public class AudioJobsTests(ServerFixture server)
         List<byte[]> got = await term.CollectAsync(3000);
         Send(OnDemandSubCmd.Stop);
         // 每首开始时发 开始 命令；歌曲名 2 秒后再发给点播终端一次
-        int starts = got.Count(b => IsPlayControl(b, 0x10));
+        int starts = got.Count(b => SimTerminal.Is(CommandType.PlayControl, 0x10)(b));
         List<string> played = Names(got).Distinct().ToList();
         Assert.Equal(first.MediaName, played[0]);
         if (expect == 0) Assert.Equal((1, 1), (starts, played.Count));
@@ -187,7 +164,7 @@ public class AudioJobsTests(ServerFixture server)
     [Fact]
     public async Task RealTime_AudioStream_ReachesTerminal_UntilStop()
     {
-        using var term = await OnlineAsync(65);
+        using var term = await new SimTerminal(server, 65).LinkAsync();
         await term.CollectAsync(200);
         var headers = await server.LoginAsync();
         using var call = new RealTimeRpc.RealTimeRpcClient(server.Channel).AudioStream(headers);
@@ -209,8 +186,8 @@ public class AudioJobsTests(ServerFixture server)
             await call.RequestStream.WriteAsync(Request(new AudioPackageRequest.Types.AudioPackage { Key = key, Count = 100, Data = Google.Protobuf.ByteString.CopyFrom(new byte[100]) }));
         }
         List<byte[]> got = await term.CollectAsync(1000);
-        Assert.Contains(got, b => IsPlayControl(b, 0x01));
-        Assert.Contains(got, b => IsPlayControl(b, 0x10));
+        Assert.Contains(got, b => SimTerminal.Is(CommandType.PlayControl, 0x01)(b));
+        Assert.Contains(got, b => SimTerminal.Is(CommandType.PlayControl, 0x10)(b));
         List<byte[]> audio = got.Where(IsHcap).ToList();
         Assert.Equal(10, audio.Count);
         Assert.All(audio, b => Assert.Equal((1, 5, 113), (b[2], b[3], b.Length)));
@@ -219,7 +196,7 @@ public class AudioJobsTests(ServerFixture server)
         await call.RequestStream.WriteAsync(Request(control(PlayControlCommand.StopPlay),
             new AudioPackageRequest.Types.AudioPackage { Key = 99, Count = 100, Data = Google.Protobuf.ByteString.CopyFrom(new byte[100]) }));
         got = await term.CollectAsync(1000);
-        Assert.Contains(got, b => IsPlayControl(b, 0x13));
+        Assert.Contains(got, b => SimTerminal.Is(CommandType.PlayControl, 0x13)(b));
         Assert.DoesNotContain(got, IsHcap);
         await call.RequestStream.CompleteAsync();
     }
@@ -294,7 +271,7 @@ public class AudioJobsTests(ServerFixture server)
     {
         string tag = Guid.NewGuid().ToString("N")[..6];
         Media a = await AddMediaAsync("pc-" + tag + "-a"), b = await AddMediaAsync("pc-" + tag + "-b");
-        using var term = await OnlineAsync(66);
+        using var term = await new SimTerminal(server, 66).LinkAsync();
         await term.CollectAsync(200);
         using var stream = new ControlStream(server, await server.LoginAsync());
         await stream.Send(PlayControlCommand.NewTask, 0, Mode(PlayMode.ListLoop), PlayInfo(term, 4, a, b));
@@ -306,9 +283,9 @@ public class AudioJobsTests(ServerFixture server)
         stream.Clear();
         await stream.Send(PlayControlCommand.Pause, id);
         await stream.WaitAsync(s => s.TaskId == id && !s.IsPlaying);
-        Assert.NotNull(await term.ReceiveAsync(x => IsPlayControl(x, 0x11), 1000));
+        Assert.NotNull(await term.ReceiveAsync(SimTerminal.Is(CommandType.PlayControl, 0x11), 1000));
         await stream.Send(PlayControlCommand.Resume, id);
-        Assert.NotNull(await term.ReceiveAsync(x => IsPlayControl(x, 0x12), 1000));
+        Assert.NotNull(await term.ReceiveAsync(SimTerminal.Is(CommandType.PlayControl, 0x12), 1000));
         Assert.NotNull(await term.ReceiveAsync(IsHcap, 1000));
 
         // 换曲在读取线程的下一轮（至多约 1.5 秒）生效
@@ -329,7 +306,7 @@ public class AudioJobsTests(ServerFixture server)
         stream.Clear();
         await stream.Send(PlayControlCommand.Close, id);
         await stream.WaitAsync(s => s.TaskId == id && s.RemoteTaskReplyType == RemoteTaskReplyType.Exception);
-        Assert.NotNull(await term.ReceiveAsync(x => IsPlayControl(x, 0x13), 1000));
+        Assert.NotNull(await term.ReceiveAsync(SimTerminal.Is(CommandType.PlayControl, 0x13), 1000));
     }
 
     /// <summary>
@@ -339,7 +316,7 @@ public class AudioJobsTests(ServerFixture server)
     public async Task RealTime_TrialVersion_RefusesFourthTask()
     {
         Media a = await AddMediaAsync("tr-" + Guid.NewGuid().ToString("N")[..6]);
-        using var term = await OnlineAsync(67);
+        using var term = await new SimTerminal(server, 67).LinkAsync();
         using var stream = new ControlStream(server, await server.LoginAsync());
         await stream.Send(PlayControlCommand.Close);
         await Task.Delay(300);
@@ -357,9 +334,6 @@ public class AudioJobsTests(ServerFixture server)
         await term.CollectAsync(300);
     }
 
-    private static bool IsConfig(byte[] b, byte sub) => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.Config
-        && CommandHandler.GetData(b)[0] == sub;
-
     /// <summary>
     /// 定时任务：经 RingRpc.SaveTask 保存、两分钟内到期的限时任务由 RunTimeTaskController 启动：
     /// 预开电源、播放、到限时停止、关闭电源；冻结的任务不启动
@@ -370,7 +344,7 @@ public class AudioJobsTests(ServerFixture server)
     public async Task TimedTask_RunsAtItsTime_UnlessFrozen(bool freeze)
     {
         Media media = await AddMediaAsync("tt-" + Guid.NewGuid().ToString("N")[..6]);
-        using var term = await OnlineAsync(freeze ? 69 : 68);
+        using var term = await new SimTerminal(server, freeze ? 69 : 68).LinkAsync();
         var headers = await server.LoginAsync();
         var ring = new RingRpc.RingRpcClient(server.Channel);
         var info = new TimeTaskInfo
@@ -394,16 +368,16 @@ public class AudioJobsTests(ServerFixture server)
         if (freeze)
         {
             Assert.False(status.IsRunning);
-            Assert.DoesNotContain(got, b => IsHcap(b) || IsConfig(b, ConfigType.PowerOn));
+            Assert.DoesNotContain(got, b => IsHcap(b) || SimTerminal.Is(CommandType.Config, ConfigType.PowerOn)(b));
             return;
         }
         Assert.True(status.IsRunning);
         Assert.Equal(RunStatus.Running, status.RunStatus);
-        int powerOn = got.FindIndex(b => IsConfig(b, ConfigType.PowerOn));
-        int firstAudio = got.FindIndex(IsHcap), stop = got.FindIndex(b => IsPlayControl(b, 0x13));
+        int powerOn = got.FindIndex(b => SimTerminal.Is(CommandType.Config, ConfigType.PowerOn)(b));
+        int firstAudio = got.FindIndex(IsHcap), stop = got.FindIndex(b => SimTerminal.Is(CommandType.PlayControl, 0x13)(b));
         Assert.True(powerOn >= 0 && powerOn < firstAudio && firstAudio < stop, $"{powerOn} {firstAudio} {stop}");
         Assert.DoesNotContain(got.Skip(stop + 1), IsHcap);
-        Assert.Contains(got.Skip(stop), b => IsConfig(b, ConfigType.PowerOff));
+        Assert.Contains(got.Skip(stop), b => SimTerminal.Is(CommandType.Config, ConfigType.PowerOff)(b));
     }
 
     /// <summary>
@@ -413,7 +387,7 @@ public class AudioJobsTests(ServerFixture server)
     public async Task TriggerTask_StartsOnTrigger_StopsOnRelease()
     {
         Media media = await AddMediaAsync("tg-" + Guid.NewGuid().ToString("N")[..6]);
-        using var target = await OnlineAsync(70);
+        using var target = await new SimTerminal(server, 70).LinkAsync();
         using var trigger = new SimTerminal(server, 71, 1090);
         await trigger.EnumerateAsync();
         // 已登记的 MCS1090 再次枚举时建立 16 个触发通道
@@ -432,15 +406,15 @@ public class AudioJobsTests(ServerFixture server)
 
         trigger.Send(CommandType.TriggerControl, 3, 1);
         List<byte[]> got = await target.CollectAsync(1200);
-        int powerOn = got.FindIndex(b => IsConfig(b, ConfigType.PowerOn)), firstAudio = got.FindIndex(IsHcap);
+        int powerOn = got.FindIndex(b => SimTerminal.Is(CommandType.Config, ConfigType.PowerOn)(b)), firstAudio = got.FindIndex(IsHcap);
         Assert.True(powerOn >= 0 && powerOn < firstAudio, $"{powerOn} {firstAudio}");
         Assert.Equal(1, (await rpc.GetTermTriggersAsync(new GetRequest(), headers)).Triggers.Single(t => t.Id == channel.Id).Triggered);
 
         trigger.Send(CommandType.TriggerControl, 3, 0);
         got = await target.CollectAsync(800);
-        int stop = got.FindIndex(b => IsPlayControl(b, 0x13));
+        int stop = got.FindIndex(b => SimTerminal.Is(CommandType.PlayControl, 0x13)(b));
         Assert.True(stop >= 0);
-        Assert.Contains(got.Skip(stop), b => IsConfig(b, ConfigType.PowerOff));
+        Assert.Contains(got.Skip(stop), b => SimTerminal.Is(CommandType.Config, ConfigType.PowerOff)(b));
         Assert.DoesNotContain(await target.CollectAsync(800), IsHcap);
     }
 
@@ -454,7 +428,7 @@ public class AudioJobsTests(ServerFixture server)
     {
         string tag = Guid.NewGuid().ToString("N")[..6];
         Media a = await AddMediaAsync("pl-" + tag + "-a"), b = await AddMediaAsync("pl-" + tag + "-b");
-        using var term = await OnlineAsync(73);
+        using var term = await new SimTerminal(server, 73).LinkAsync();
         await term.CollectAsync(200);
         using var stream = new ControlStream(server, await server.LoginAsync());
         await stream.Send(PlayControlCommand.NewTask, 0, Mode(mode), PlayInfo(term, 4, a, b));
@@ -463,7 +437,7 @@ public class AudioJobsTests(ServerFixture server)
         List<byte[]> after = await term.CollectAsync(700);
         await stream.Send(PlayControlCommand.Close, id);
         Assert.Equal([a.MediaName, b.MediaName], Names(got));
-        Assert.Equal(2, got.Count(x => IsPlayControl(x, 0x10)));
+        Assert.Equal(2, got.Count(SimTerminal.Is(CommandType.PlayControl, 0x10)));
         Assert.DoesNotContain(after, IsHcap);
         await term.CollectAsync(300);
     }

@@ -48,24 +48,6 @@ public class MediaRingConfRpcTests(ServerFixture server)
         return await call;
     }
 
-    private T Db<T>(Func<IServiceProvider, T> query)
-    {
-        using var scope = server.Host.Services.CreateScope();
-        return query(scope.ServiceProvider);
-    }
-
-    private async Task DbAsync(Func<IServiceProvider, Task> action)
-    {
-        using var scope = server.Host.Services.CreateScope();
-        await action(scope.ServiceProvider);
-    }
-
-    private static async Task<bool> WaitAsync(Func<bool> condition, int ms = 3000)
-    {
-        for (int i = 0; i < ms / 50 && !condition(); i++) await Task.Delay(50);
-        return condition();
-    }
-
     private static TaskRunner? Runner(int id) => TaskRunner.MemoryTaskRunner.ToList().Find(r => r.TimeTask.Id == id);
 
     [Fact]
@@ -110,19 +92,19 @@ public class MediaRingConfRpcTests(ServerFixture server)
         var ring = new RingRpc.RingRpcClient(server.Channel);
         Assert.True((await ring.SaveTaskAsync(task, auth)).IsOK);
         int taskId = (await ring.GetAllTaskAsync(new GetRequest(), auth)).Tasks.Single(t => t.Name == task.Name).Id;
-        Assert.True(await WaitAsync(() => Runner(taskId)?.Files.Count == 2));
+        Assert.True(await ServerFixture.Eventually(() => Runner(taskId)?.Files.Count == 2));
 
         var delete = new DeleteMediaRequest();
         delete.Medias.Add(a);
         Assert.True((await media.DeleteAsync(delete, auth)).IsSuccess);
         Assert.False(File.Exists(a.FilePath));
         Assert.DoesNotContain((await media.GetAllMediaAsync(new GetRequest(), auth)).Items, m => m.Id == a.Id);
-        Assert.False(Db(sp => sp.GetRequiredService<IRepository<MediaEntity>>().Any(m => m.Id == a.Id)));
+        Assert.False(server.Db(sp => sp.GetRequiredService<IRepository<MediaEntity>>().Any(m => m.Id == a.Id)));
         lib = (await media.GetAllMediaLibAsync(new GetRequest(), auth)).MediaLibs.Single(l => l.Id == lib.Id);
         Assert.Equal((b.Id, 0), (lib.MediaList.Single().MediaId, lib.MediaList.Single().Index));
         TimeTaskInfo saved = (await ring.GetAllTaskAsync(new GetRequest(), auth)).Tasks.Single(t => t.Id == taskId);
         Assert.Equal((b.Id, 0), (saved.TaskMedias.Single().MediaId, saved.TaskMedias.Single().Index));
-        Assert.True(await WaitAsync(() => Runner(taskId)?.Files.Count == 1));
+        Assert.True(await ServerFixture.Eventually(() => Runner(taskId)?.Files.Count == 1));
         Assert.True((await ring.UpdateTaskAsync(new TimeTaskInfo(saved) { Volume = 77 }, auth)).IsOK);
         saved = (await ring.GetAllTaskAsync(new GetRequest(), auth)).Tasks.Single(t => t.Id == taskId);
         Assert.Equal((77, b.Id), (saved.Volume, saved.TaskMedias.Single().MediaId));
@@ -133,7 +115,7 @@ public class MediaRingConfRpcTests(ServerFixture server)
 
         // 文本任务：get 与 delete；insert/update 需 Windows 的语音合成，这里回报错误而服务不崩溃
         string textName = "text-" + Guid.NewGuid();
-        await DbAsync(sp => sp.GetRequiredService<IRepository<TextTaskEntity>>().InsertNowAsync(new TextTaskEntity { Name = textName, Text = "hello", Voice = "", Path = "", TextMedia = new() { MediaId = c.Id } }));
+        await server.DbAsync(sp => sp.GetRequiredService<IRepository<TextTaskEntity>>().InsertNowAsync(new TextTaskEntity { Name = textName, Text = "hello", Voice = "", Path = "", TextMedia = new() { MediaId = c.Id } }));
         TextReply got = await media.TextControlAsync(new TextRequest { Request = "get" }, auth);
         Protobuf.TextTask text = Assert.Single(got.TextTasks, t => t.Name == textName);
         Assert.Equal(c.FilePath, text.TextMedia.Media.FilePath);
@@ -151,7 +133,7 @@ public class MediaRingConfRpcTests(ServerFixture server)
         Assert.True((await media.TextControlAsync(new TextRequest { Request = "delete", TextTask = text }, auth)).IsSuccess);
         Assert.DoesNotContain((await media.TextControlAsync(new TextRequest { Request = "get" }, auth)).TextTasks, t => t.Id == text.Id);
         Assert.False(File.Exists(c.FilePath));
-        Assert.False(Db(sp => sp.GetRequiredService<IRepository<MediaEntity>>().Any(m => m.Id == c.Id)));
+        Assert.False(server.Db(sp => sp.GetRequiredService<IRepository<MediaEntity>>().Any(m => m.Id == c.Id)));
     }
 
     [Fact]
@@ -165,18 +147,18 @@ public class MediaRingConfRpcTests(ServerFixture server)
         Assert.True((await ring.SaveTaskAsync(task, auth)).IsOK);
         TimeTaskInfo saved = (await ring.GetAllTaskAsync(new GetRequest(), auth)).Tasks.Single(t => t.Name == task.Name);
         Assert.Equal(("2099-01-01", "08:00:00", 30), (saved.StartDate, saved.StartTime, saved.Volume));
-        Assert.True(await WaitAsync(() => Runner(saved.Id) != null));
+        Assert.True(await ServerFixture.Eventually(() => Runner(saved.Id) != null));
         TimeTaskStatus status = (await ring.GetAllTaskStatusAsync(new GetRequest(), auth)).Status.Single(s => s.TimeTask.Id == saved.Id);
         Assert.Equal((false, RunStatus.Waiting), (status.IsRunning, status.RunStatus));
 
         Assert.True((await ring.UpdateTaskAsync(new TimeTaskInfo(saved) { StartTime = "09:30:00" }, auth)).IsOK);
         Assert.Equal("09:30:00", (await ring.GetAllTaskAsync(new GetRequest(), auth)).Tasks.Single(t => t.Id == saved.Id).StartTime);
-        Assert.True(await WaitAsync(() => Runner(saved.Id)?.TimeTask.StartTime == "09:30:00"));
+        Assert.True(await ServerFixture.Eventually(() => Runner(saved.Id)?.TimeTask.StartTime == "09:30:00"));
 
         Assert.True((await ring.DeleteTaskByIdAsync(new DeleteTaskByIdRequest { Id = saved.Id }, auth)).IsOK);
         Assert.Null(Runner(saved.Id));
         Assert.DoesNotContain((await ring.GetAllTaskAsync(new GetRequest(), auth)).Tasks, t => t.Id == saved.Id);
-        Assert.False(Db(sp => sp.GetRequiredService<IRepository<TimeTaskEntity>>().Any(t => t.Id == saved.Id)));
+        Assert.False(server.Db(sp => sp.GetRequiredService<IRepository<TimeTaskEntity>>().Any(t => t.Id == saved.Id)));
 
         // 节假日
         string holiday = "holiday-" + Guid.NewGuid();
@@ -206,7 +188,7 @@ public class MediaRingConfRpcTests(ServerFixture server)
         Assert.Equal(sampleRate.Value, (await SetConfigAsync(auth, "SampleRate", sampleRate.Value)).Value);
 
         int termId = 900000 + Random.Shared.Next(99999);
-        await DbAsync(sp => sp.GetRequiredService<IRepository<CommandMessage>>().InsertNowAsync(new CommandMessage { CommandId = 7, TermId = termId, IdAddress = 5, MessageType = MessageType.Volume, Message = "AAEC" }));
+        await server.DbAsync(sp => sp.GetRequiredService<IRepository<CommandMessage>>().InsertNowAsync(new CommandMessage { CommandId = 7, TermId = termId, IdAddress = 5, MessageType = MessageType.Volume, Message = "AAEC" }));
         var commands = new CommandRpc.CommandRpcClient(server.Channel);
         CommandInfo command = (await commands.GetAllCommandAsync(new GetRequest(), auth)).Commands.Single(c => c.TermId == termId);
         Assert.Equal((7, 5, "AAEC"), (command.CommandId, command.IdAddress, command.Message));
@@ -224,9 +206,9 @@ public class MediaRingConfRpcTests(ServerFixture server)
         using var term = new SimTerminal(server, 160, 1090);
         await term.EnumerateAsync();
         await term.EnumerateAsync();
-        int termId = Db(sp => sp.GetRequiredService<IRepository<Swan.IPCAS.Server.Database.Entitys.Terms.Term>>().First(t => t.IdAddress == term.IdAddress).Id);
+        int termId = server.Db(sp => sp.GetRequiredService<IRepository<Swan.IPCAS.Server.Database.Entitys.Terms.Term>>().First(t => t.IdAddress == term.IdAddress).Id);
         List<TermTriggerInfo> channels = [];
-        Assert.True(await WaitAsync(() =>
+        Assert.True(await ServerFixture.Eventually(() =>
         {
             channels = triggers.GetTermTriggers(new GetRequest(), auth).Triggers.Where(t => t.TermId == termId).ToList();
             return channels.Count == 16;

@@ -6,6 +6,7 @@ using Grpc.Net.Client;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Swan.IPCAS.Protobuf;
 using Swan.IPCAS.Server;
 using Xunit;
@@ -74,6 +75,33 @@ public sealed class ServerFixture : IAsyncLifetime
         LoginReply reply = await new UserRpc.UserRpcClient(Channel).LoginAsync(new LoginRequest { UserName = user, Password = password });
         Assert.True(reply.IsSuccess);
         return new Metadata { { "Authorization", "Bearer " + reply.Token } };
+    }
+
+    /// <summary>
+    /// 在主机的一个新作用域里读写（如同一次请求）
+    /// </summary>
+    public T Db<T>(Func<IServiceProvider, T> use)
+    {
+        using IServiceScope scope = Host.Services.CreateScope();
+        return use(scope.ServiceProvider);
+    }
+
+    public async Task DbAsync(Func<IServiceProvider, Task> use)
+    {
+        using IServiceScope scope = Host.Services.CreateScope();
+        await use(scope.ServiceProvider);
+    }
+
+    /// <summary>
+    /// 等到条件成立，最多 ms 毫秒
+    /// </summary>
+    public static async Task<bool> Eventually(Func<bool> check, int ms = 3000)
+    {
+        for (int waited = 0; waited < ms && !check(); waited += 50)
+        {
+            await Task.Delay(50);
+        }
+        return check();
     }
 
     private static int FreePort()

@@ -78,6 +78,23 @@ public sealed class SimTerminal : IDisposable
         return IdAddress;
     }
 
+    /// <summary>
+    /// 枚举（尚无编号时）并发心跳：终端进入连接池，积压的命令随心跳下发
+    /// </summary>
+    public async Task<SimTerminal> LinkAsync()
+    {
+        if (IdAddress == 0) await EnumerateAsync();
+        Send(CommandType.HeartbeatPacketControl, 0);
+        if (await ReceiveAsync(Is(CommandType.HeartbeatPacketControl)) == null) throw new TimeoutException("no heartbeat answer");
+        return this;
+    }
+
+    /// <summary>
+    /// 命令类型（及子命令）相符的 HPBCP 帧
+    /// </summary>
+    public static Func<byte[], bool> Is(byte commandType, byte? sub = null) => b => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == commandType
+        && (sub == null || CommandHandler.GetDataLen(b) > 0 && CommandHandler.GetData(b)[0] == sub);
+
     public static bool IsEnumResult(byte[] b) => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == CommandType.Config
         && CommandHandler.GetData(b)[0] == ConfigType.EnumResult;
 

@@ -31,66 +31,18 @@ public class TerminalJobsTests(ServerFixture server)
 {
     static TerminalJobsTests() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-    private T Db<T>(Func<IServiceProvider, T> read)
-    {
-        using var scope = server.Host.Services.CreateScope();
-        return read(scope.ServiceProvider);
-    }
-
     private IRepository<E> Repo<E>(IServiceProvider sp) where E : class, IPrivateEntity, new() => sp.GetRequiredService<IRepository<E>>();
 
-    private Term TermRow(int idAddress) => Db(sp => Repo<Term>(sp).Entities.AsNoTracking().First(t => t.IdAddress == idAddress));
-
-    private static async Task<bool> Eventually(Func<bool> check, int ms = 3000)
-    {
-        for (int waited = 0; waited < ms; waited += 50)
-        {
-            if (check()) return true;
-            await Task.Delay(50);
-        }
-        return check();
-    }
-
-    /// <summary>
-    /// 枚举；服务器刚启动时首帧可能丢失（UDP 监听在后台线程上绑定），超时重发一次
-    /// </summary>
-    private static async Task<int> Enumerate(SimTerminal term, byte volume = 50)
-    {
-        try
-        {
-            return await term.EnumerateAsync(volume);
-        }
-        catch (TimeoutException)
-        {
-            return await term.EnumerateAsync(volume);
-        }
-    }
+    private Term TermRow(int idAddress) => server.Db(sp => Repo<Term>(sp).Entities.AsNoTracking().First(t => t.IdAddress == idAddress));
 
     private static byte[] EnumData(byte[] sn, int model, byte volume, byte version) =>
         [ConfigType.SelfEnum, 1, 0, volume, .. sn, .. CommandHandler.Convert2bit(model), version, 0, 0, 0];
-
-    private static Func<byte[], bool> Is(byte cmd, byte sub) =>
-        b => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == cmd && CommandHandler.GetDataLen(b) > 0 && CommandHandler.GetData(b)[0] == sub;
-
-    private static Func<byte[], bool> IsCmd(byte cmd) => b => CommandHandler.IsHPBCP(b) && CommandHandler.GetCommandType(b) == cmd;
-
-    /// <summary>
-    /// 枚举并发心跳，使终端进入连接池
-    /// </summary>
-    private async Task<SimTerminal> Linked(int lastByte, int model = 1010)
-    {
-        var term = new SimTerminal(server, lastByte, model);
-        await Enumerate(term);
-        term.Send(CommandType.HeartbeatPacketControl, 0);
-        Assert.NotNull(await term.ReceiveAsync(IsCmd(CommandType.HeartbeatPacketControl)));
-        return term;
-    }
 
     [Fact]
     public async Task Enumeration_StoresNewTerm_UpdatesKnownOne_AndMcs1090GetsSixteenChannelsOnce()
     {
         using var term = new SimTerminal(server, 10);
-        int id = await Enumerate(term, 40);
+        int id = await term.EnumerateAsync(40);
         Term row = TermRow(id);
         Assert.Equal(Convert.ToBase64String(term.SN), row.SNCode);
         Assert.Equal(("127.0.0.10", term.EndPoint.Port, 40, "v1.0.0.0"), (row.IPAddress, row.Port, row.Volume, row.Version));
@@ -102,24 +54,24 @@ public class TerminalJobsTests(ServerFixture server)
         UdpReceiveResult reply = await moved.ReceiveAsync(new CancellationTokenSource(3000).Token);
         Assert.Equal(id, CommandHandler.Convert2bitBack(CommandHandler.GetData(reply.Buffer)[1..3]));
         Assert.Equal(term.SN, CommandHandler.GetData(reply.Buffer)[3..15]);
-        Assert.True(await Eventually(() => TermRow(id) is { Volume: 70, IPAddress: "127.0.0.11", DeviceType: 1020, Version: "v2.0.0.0" } r
+        Assert.True(await ServerFixture.Eventually(() => TermRow(id) is { Volume: 70, IPAddress: "127.0.0.11", DeviceType: 1020, Version: "v2.0.0.0" } r
             && r.Port == ((IPEndPoint)moved.Client.LocalEndPoint!).Port));
 
         // MCS1090：反复枚举（服务器周期性枚举）只得到 16 个触发通道
         using var mcs = new SimTerminal(server, 12, 1090);
-        int mcsId = await Enumerate(mcs);
-        await Enumerate(mcs);
-        await Enumerate(mcs);
+        int mcsId = await mcs.EnumerateAsync();
+        await mcs.EnumerateAsync();
+        await mcs.EnumerateAsync();
         int termId = TermRow(mcsId).Id;
         await Task.Delay(500);
-        List<int> channels = Db(sp => Repo<TermTrigger>(sp).Where(t => t.TermId == termId).Select(t => t.ChannelId).ToList());
+        List<int> channels = server.Db(sp => Repo<TermTrigger>(sp).Where(t => t.TermId == termId).Select(t => t.ChannelId).ToList());
         Assert.Equal(Enumerable.Range(0, 16), channels.Order());
     }
 
     [Fact]
     public async Task IdAllocation_SkipsUsedAndReservedAddresses_AndADeletedTermGetsANewId()
     {
-        List<int> ids = Db(sp =>
+        List<int> ids = server.Db(sp =>
         {
             var service = sp.GetRequiredService<ITermService>();
             var list = new List<int>();
@@ -130,13 +82,13 @@ public class TerminalJobsTests(ServerFixture server)
         Assert.All(ids, id => Assert.DoesNotContain(id % 256, new[] { 0, 1, 255 }));
         Assert.Contains(ids, id => id % 256 == 254);
         Assert.Contains(ids, id => id % 256 == 2 && id > 256);
-        Assert.False(Db(sp => Repo<Term>(sp).Any(t => ids.Contains(t.IdAddress))));
+        Assert.False(server.Db(sp => Repo<Term>(sp).Any(t => ids.Contains(t.IdAddress))));
 
         // 逻辑删除（编号置 0）的终端再枚举：分配新编号
         using var term = new SimTerminal(server, 13);
-        int first = await Enumerate(term);
-        await Db(sp => sp.GetRequiredService<ITermService>().Delete(TermRow(first).Id));
-        int second = await Enumerate(term);
+        int first = await term.EnumerateAsync();
+        await server.DbAsync(sp => sp.GetRequiredService<ITermService>().Delete(TermRow(first).Id));
+        int second = await term.EnumerateAsync();
         Assert.NotEqual(0, second);
         Assert.Equal(second, TermRow(second).IdAddress);
     }
@@ -145,10 +97,10 @@ public class TerminalJobsTests(ServerFixture server)
     public async Task Heartbeat_KeepsAddress_AnswersStatusBits_DeliversQueuedCommands_AndResetsAMismatchedId()
     {
         using var term = new SimTerminal(server, 14);
-        int id = await Enumerate(term);
+        int id = await term.EnumerateAsync();
         byte[] queued = ConfigBuilder.VolConfCmd(HeadType.HostToTerm, 33, 7, id);
         int termId = TermRow(id).Id;
-        await Db(sp => Repo<CommandMessage>(sp).InsertNowAsync(new CommandMessage
+        await server.DbAsync(sp => Repo<CommandMessage>(sp).InsertNowAsync(new CommandMessage
             { CommandId = 7, TermId = termId, IdAddress = id, MessageType = MessageType.Volume, Message = Convert.ToBase64String(queued) }));
         await SetConfig("ExamMode", "True");
         try
@@ -157,16 +109,16 @@ public class TerminalJobsTests(ServerFixture server)
             using var moved = new SimTerminal(server, 15);
             moved.Send(CommandHandler.BuildHPBCP(HeadType.TermToHost, 0, id, CommandType.HeartbeatPacketControl, [1]));
             List<byte[]> got = await moved.CollectAsync(1500);
-            byte[] beat = got.Where(IsCmd(CommandType.HeartbeatPacketControl)).Single();
+            byte[] beat = got.Where(SimTerminal.Is(CommandType.HeartbeatPacketControl)).Single();
             Assert.Equal(0b11, CommandHandler.GetData(beat)[0]);
             Assert.Contains(got, b => b.SequenceEqual(queued));
-            Assert.Equal(15 != id % 256, got.Any(Is(CommandType.Config, ConfigType.CheckResponse)));
+            Assert.Equal(15 != id % 256, got.Any(SimTerminal.Is(CommandType.Config, ConfigType.CheckResponse)));
             Assert.Equal(("127.0.0.15", moved.EndPoint.Port), (TermRow(id).IPAddress, TermRow(id).Port));
 
             DateTime before = DateTime.Now;
             moved.Send(CommandHandler.BuildHPBCP(HeadType.TermToHost, 0, id, CommandType.HeartbeatPacketControl, [0]));
-            Assert.NotNull(await moved.ReceiveAsync(IsCmd(CommandType.HeartbeatPacketControl)));
-            Assert.True(Db(sp => sp.GetRequiredService<ITermService>().Terms.First(t => t.IdAddress == id).OnlineTime) >= before);
+            Assert.NotNull(await moved.ReceiveAsync(SimTerminal.Is(CommandType.HeartbeatPacketControl)));
+            Assert.True(server.Db(sp => sp.GetRequiredService<ITermService>().Terms.First(t => t.IdAddress == id).OnlineTime) >= before);
         }
         finally
         {
@@ -174,7 +126,7 @@ public class TerminalJobsTests(ServerFixture server)
         }
     }
 
-    private Task SetConfig(string name, string value) => Db(async sp =>
+    private Task SetConfig(string name, string value) => server.DbAsync(async sp =>
     {
         var repo = Repo<SysConfig>(sp);
         SysConfig conf = repo.First(c => c.Name == name);
@@ -187,12 +139,12 @@ public class TerminalJobsTests(ServerFixture server)
     public async Task VersionAnswer_UpdatesTerm_AndDateRequestGetsTheDate()
     {
         using var term = new SimTerminal(server, 16);
-        int id = await Enumerate(term);
+        int id = await term.EnumerateAsync();
         term.Send(CommandType.Config, ConfigType.TermVersion, 3, 1, 4, 1, 0x04, 0x22, 7);
-        Assert.True(await Eventually(() => TermRow(id) is { Version: "v3.1.4.1", DeviceType: 1058, Fun: 7 }));
+        Assert.True(await ServerFixture.Eventually(() => TermRow(id) is { Version: "v3.1.4.1", DeviceType: 1058, Fun: 7 }));
 
         term.Send(CommandType.Config, ConfigType.DayConf);
-        byte[]? date = await term.ReceiveAsync(Is(CommandType.Config, ConfigType.YearConf));
+        byte[]? date = await term.ReceiveAsync(SimTerminal.Is(CommandType.Config, ConfigType.YearConf));
         Assert.NotNull(date);
         byte[] data = CommandHandler.GetData(date);
         DateTime now = DateTime.Now;
@@ -205,33 +157,33 @@ public class TerminalJobsTests(ServerFixture server)
     {
         using var a = new SimTerminal(server, 17);
         using var b = new SimTerminal(server, 18);
-        int ida = await Enumerate(a);
-        int idb = await Enumerate(b);
+        int ida = await a.EnumerateAsync();
+        int idb = await b.EnumerateAsync();
         int ta = TermRow(ida).Id, tb = TermRow(idb).Id;
         // 命令编号：a 的三条 1、2、3；b 的一条与 a 的编号相同（通用应答的去重不能把它滤掉）
         var rows = new[] { (ta, ida, 1, MessageType.Volume), (ta, ida, 2, MessageType.Channel), (ta, ida, 3, MessageType.EQ1), (tb, idb, ida, MessageType.EQ1) };
-        await Db(sp => Repo<CommandMessage>(sp).InsertNowAsync(rows.Select(r => new CommandMessage
+        await server.DbAsync(sp => Repo<CommandMessage>(sp).InsertNowAsync(rows.Select(r => new CommandMessage
             { TermId = r.Item1, IdAddress = r.Item2, CommandId = r.Item3, MessageType = r.Item4, Message = "AA==" })));
-        bool Pending(int idAddress, int cmd) => Db(sp => Repo<CommandMessage>(sp).Any(c => c.IdAddress == idAddress && c.CommandId == cmd));
+        bool Pending(int idAddress, int cmd) => server.Db(sp => Repo<CommandMessage>(sp).Any(c => c.IdAddress == idAddress && c.CommandId == cmd));
 
         a.Send(CommandHandler.BuildHPBCP(HeadType.TermToHost, 1, ida, CommandType.Config, [ConfigType.VolConfig, 33]));
         a.Send(CommandHandler.BuildHPBCP(HeadType.TermToHost, 2, ida, CommandType.AreaGroupControl, [0x10, 1, 0x31]));
         a.Send(CommandHandler.BuildHPBCP(HeadType.TermToHost, 3, ida, CommandType.responseControl, [0]));
-        Assert.True(await Eventually(() => !Pending(ida, 1) && !Pending(ida, 2) && !Pending(ida, 3)));
+        Assert.True(await ServerFixture.Eventually(() => !Pending(ida, 1) && !Pending(ida, 2) && !Pending(ida, 3)));
         b.Send(CommandHandler.BuildHPBCP(HeadType.TermToHost, ida, idb, CommandType.responseControl, [0]));
-        Assert.True(await Eventually(() => !Pending(idb, ida)));
+        Assert.True(await ServerFixture.Eventually(() => !Pending(idb, ida)));
     }
 
     private async Task<Group> NewGroup(string name, int channel)
     {
-        var group = new Group { Name = name, Channel = channel, Port = 30000 + channel, UserId = Db(sp => Repo<User>(sp).First(u => true).Id) };
-        await Db(sp => Repo<Group>(sp).InsertNowAsync(group));
+        var group = new Group { Name = name, Channel = channel, Port = 30000 + channel, UserId = server.Db(sp => Repo<User>(sp).First(u => true).Id) };
+        await server.DbAsync(sp => Repo<Group>(sp).InsertNowAsync(group));
         return group;
     }
 
     private int FreeChannel()
     {
-        List<int> used = Db(sp => Repo<Group>(sp).Entities.Select(g => g.Channel).ToList());
+        List<int> used = server.Db(sp => Repo<Group>(sp).Entities.Select(g => g.Channel).ToList());
         return Enumerable.Range(1000, 8999).First(c => !used.Contains(c));
     }
 
@@ -239,30 +191,30 @@ public class TerminalJobsTests(ServerFixture server)
     public async Task AreaJoin_MovesTermIntoTheChannelsGroup_AndOutAtChannelZero()
     {
         using var term = new SimTerminal(server, 19);
-        int id = await Enumerate(term);
+        int id = await term.EnumerateAsync();
         Group group = await NewGroup("t7-join", FreeChannel());
         term.Send(CommandType.AreaGroupControl, [0x12, .. CommandHandler.Convert2bit(group.Channel + 30000)]);
-        Assert.True(await Eventually(() => TermRow(id).GroupId == group.Id));
+        Assert.True(await ServerFixture.Eventually(() => TermRow(id).GroupId == group.Id));
         term.Send(CommandType.AreaGroupControl, [0x12, .. CommandHandler.Convert2bit(30000)]);
-        Assert.True(await Eventually(() => TermRow(id).GroupId == null));
+        Assert.True(await ServerFixture.Eventually(() => TermRow(id).GroupId == null));
     }
 
     [Fact]
     public async Task IdCodingAnswer_ReaddressesTheTerm()
     {
         using var term = new SimTerminal(server, 20);
-        int oldId = await Enumerate(term);
+        int oldId = await term.EnumerateAsync();
         int termId = TermRow(oldId).Id;
-        int newId = Db(sp => sp.GetRequiredService<ITermService>().CreateIdAddress());
+        int newId = server.Db(sp => sp.GetRequiredService<ITermService>().CreateIdAddress());
         term.Send(CommandHandler.BuildHPBCP(HeadType.TermToHost, 0, newId, CommandType.IDCoddingControl, CommandHandler.Convert2bit(oldId)));
-        Assert.True(await Eventually(() => Db(sp => Repo<Term>(sp).Entities.AsNoTracking().First(t => t.Id == termId).IdAddress) == newId));
+        Assert.True(await ServerFixture.Eventually(() => server.Db(sp => Repo<Term>(sp).Entities.AsNoTracking().First(t => t.Id == termId).IdAddress) == newId));
     }
 
     [Fact]
     public async Task Alarm_StartReachesOtherLinkedTerms_WritesOneLog_NotifiesClients_AndStopEnds()
     {
-        using var source = await Linked(21);
-        using var other = await Linked(22);
+        using var source = await new SimTerminal(server, 21).LinkAsync();
+        using var other = await new SimTerminal(server, 22).LinkAsync();
         int termId = TermRow(source.IdAddress).Id;
         using var stream = new GroupRpc.GroupRpcClient(server.Channel).UpdateStatusStream(new GetRequest(), await server.LoginAsync());
         var notified = Task.Run(async () =>
@@ -277,16 +229,16 @@ public class TerminalJobsTests(ServerFixture server)
         await Task.Delay(300);
 
         source.Send(CommandType.AlarmControl, AlarmBuilder.AlarmStart);
-        byte[]? start = await other.ReceiveAsync(Is(CommandType.AlarmControl, AlarmBuilder.AlarmStart));
+        byte[]? start = await other.ReceiveAsync(SimTerminal.Is(CommandType.AlarmControl, AlarmBuilder.AlarmStart));
         Assert.Equal(source.IdAddress, CommandHandler.GetSourcesId(start!));
         source.Send(CommandType.AlarmControl, AlarmBuilder.AlarmStart);
         Assert.True(await notified.WaitAsync(TimeSpan.FromSeconds(3)));
         await Task.Delay(300);
-        Assert.Equal(1, Db(sp => Repo<AlarmLog>(sp).Count(l => l.TermId == termId)));
+        Assert.Equal(1, server.Db(sp => Repo<AlarmLog>(sp).Count(l => l.TermId == termId)));
 
         source.Send(CommandType.AlarmControl, AlarmBuilder.AlarmStop);
-        Assert.NotNull(await other.ReceiveAsync(Is(CommandType.AlarmControl, AlarmBuilder.AlarmStop)));
-        Assert.False(Db(sp => sp.GetRequiredService<ITermService>().Terms.First(t => t.Id == termId).IsAlarm));
+        Assert.NotNull(await other.ReceiveAsync(SimTerminal.Is(CommandType.AlarmControl, AlarmBuilder.AlarmStop)));
+        Assert.False(server.Db(sp => sp.GetRequiredService<ITermService>().Terms.First(t => t.Id == termId).IsAlarm));
     }
 
     [Theory]
@@ -294,39 +246,39 @@ public class TerminalJobsTests(ServerFixture server)
     [InlineData(OnDemandSubCmd.GroupCode)]
     public async Task OnDemandVolume_SetsTermOrGroupVolume(byte targetType)
     {
-        using var term = await Linked(23 + targetType);
+        using var term = await new SimTerminal(server, 23 + targetType).LinkAsync();
         int id = term.IdAddress;
         Group group = await NewGroup("t7-vol", FreeChannel());
         term.Send(CommandType.AreaGroupControl, [0x12, .. CommandHandler.Convert2bit(group.Channel + 30000)]);
-        Assert.True(await Eventually(() => TermRow(id).GroupId == group.Id));
-        int max = int.Parse(Db(sp => Repo<SysConfig>(sp).First(c => c.Name == "MaxVolume").Value));
+        Assert.True(await ServerFixture.Eventually(() => TermRow(id).GroupId == group.Id));
+        int max = int.Parse(server.Db(sp => Repo<SysConfig>(sp).First(c => c.Name == "MaxVolume").Value));
 
         int target = targetType == OnDemandSubCmd.TermCode ? id : group.Id;
         term.Send(CommandType.OnDemand, [OnDemandSubCmd.SetVolume, targetType, .. CommandHandler.Convert2bit(target), 50]);
-        byte[]? set = await term.ReceiveAsync(Is(CommandType.Config, ConfigType.VolConfig));
+        byte[]? set = await term.ReceiveAsync(SimTerminal.Is(CommandType.Config, ConfigType.VolConfig));
         Assert.Equal(50 * max / 100, CommandHandler.GetData(set!)[1]);
-        Assert.True(await Eventually(() => TermRow(id).Volume == 50 * max / 100));
+        Assert.True(await ServerFixture.Eventually(() => TermRow(id).Volume == 50 * max / 100));
         if (targetType == OnDemandSubCmd.GroupCode)
-            Assert.Equal(50 * max / 100, Db(sp => Repo<Group>(sp).First(g => g.Id == group.Id).Volume));
+            Assert.Equal(50 * max / 100, server.Db(sp => Repo<Group>(sp).First(g => g.Id == group.Id).Volume));
     }
 
     [Fact]
     public async Task OnDemandQueries_CountGroupsAndTerms_AndName()
     {
-        using var term = await Linked(25);
+        using var term = await new SimTerminal(server, 25).LinkAsync();
         Group group = await NewGroup("t7-名称", FreeChannel());
-        int groups = Db(sp => Repo<Group>(sp).Count(g => true));
+        int groups = server.Db(sp => Repo<Group>(sp).Count(g => true));
 
         term.Send(CommandType.OnDemand, OnDemandSubCmd.GroupCount);
-        byte[]? count = await term.ReceiveAsync(Is(CommandType.OnDemand, OnDemandSubCmd.GroupCount));
+        byte[]? count = await term.ReceiveAsync(SimTerminal.Is(CommandType.OnDemand, OnDemandSubCmd.GroupCount));
         Assert.Equal(groups, CommandHandler.Convert2bitBack(CommandHandler.GetData(count!)[1..3]));
 
         term.Send(CommandType.OnDemand, OnDemandSubCmd.TermCount);
-        count = await term.ReceiveAsync(Is(CommandType.OnDemand, OnDemandSubCmd.TermCount));
+        count = await term.ReceiveAsync(SimTerminal.Is(CommandType.OnDemand, OnDemandSubCmd.TermCount));
         Assert.True(CommandHandler.Convert2bitBack(CommandHandler.GetData(count!)[1..3]) >= 1);
 
         term.Send(CommandType.OnDemand, [OnDemandSubCmd.TermName, OnDemandSubCmd.GroupCode, .. CommandHandler.Convert2bit(group.Channel)]);
-        byte[]? name = await term.ReceiveAsync(Is(CommandType.OnDemand, OnDemandSubCmd.TermName));
+        byte[]? name = await term.ReceiveAsync(SimTerminal.Is(CommandType.OnDemand, OnDemandSubCmd.TermName));
         Assert.Equal("t7-名称", Encoding.GetEncoding("GB2312").GetString(CommandHandler.GetData(name!)[3..]));
     }
 
@@ -342,16 +294,16 @@ public class TerminalJobsTests(ServerFixture server)
     [InlineData(OnDemandSubCmd.MusicListUTF8, 200, 2)]
     public async Task ListPages_ReturnTheRequestedSlice(byte sub, int pageIndex, int pageSize)
     {
-        using var term = await Linked(26);
+        using var term = await new SimTerminal(server, 26).LinkAsync();
         await NewMedialib(3);
         for (int i = 0; i < 4; i++) await NewGroup($"t7-page{i}", FreeChannel());
         bool music = sub != OnDemandSubCmd.GroupListPage;
         term.Send(CommandType.OnDemand, sub, (byte)pageIndex, (byte)pageSize);
-        byte[]? reply = await term.ReceiveAsync(Is(CommandType.OnDemand, sub));
+        byte[]? reply = await term.ReceiveAsync(SimTerminal.Is(CommandType.OnDemand, sub));
         // 期望列表在回复之后读取（服务会为 IdCode 为 0 的媒体编码）
         List<int> all = music
-            ? Db(sp => Repo<Media>(sp).Entities.OrderByDescending(m => m.MediaName).ToList()).Where(m => File.Exists(m.FilePath)).Select(m => m.IdCode).ToList()
-            : Db(sp => Repo<Group>(sp).Entities.ToList()).OrderBy(g => g.Name).ThenBy(g => g.Id).Select(g => g.Channel).ToList();
+            ? server.Db(sp => Repo<Media>(sp).Entities.OrderByDescending(m => m.MediaName).ToList()).Where(m => File.Exists(m.FilePath)).Select(m => m.IdCode).ToList()
+            : server.Db(sp => Repo<Group>(sp).Entities.ToList()).OrderBy(g => g.Name).ThenBy(g => g.Id).Select(g => g.Channel).ToList();
         int page = music && all.Count < pageIndex * pageSize ? all.Count / pageSize : pageIndex;
 
         byte[] data = CommandHandler.GetData(reply!);
@@ -367,7 +319,7 @@ public class TerminalJobsTests(ServerFixture server)
     private async Task<Medialib> NewMedialib(int count)
     {
         var lib = new Medialib { Name = "t7-库" + Guid.NewGuid().ToString()[..4], Describe = "", Path = "" };
-        await Db(sp => Repo<Medialib>(sp).InsertNowAsync(lib));
+        await server.DbAsync(sp => Repo<Medialib>(sp).InsertNowAsync(lib));
         for (int i = 0; i < count; i++)
         {
             string path = Path.Combine(server.Folder.FullName, $"t7-{Guid.NewGuid()}.mp3");
@@ -377,8 +329,8 @@ public class TerminalJobsTests(ServerFixture server)
                 MediaName = $"t7-乐曲{i}-{Guid.NewGuid().ToString()[..4]}", FilePath = path, Type = "mp3", Artist = "", Size = "1", Time = "0",
                 CreateTime = "", EditTime = "", MD5 = Guid.NewGuid().ToString(), Tag = "", IdCode = Random.Shared.Next(1000, 65000)
             };
-            await Db(sp => Repo<Media>(sp).InsertNowAsync(media));
-            await Db(sp => Repo<MediaLibMedia>(sp).InsertNowAsync(new MediaLibMedia { MediaLibId = lib.Id, MediaId = media.Id, Index = count - i }));
+            await server.DbAsync(sp => Repo<Media>(sp).InsertNowAsync(media));
+            await server.DbAsync(sp => Repo<MediaLibMedia>(sp).InsertNowAsync(new MediaLibMedia { MediaLibId = lib.Id, MediaId = media.Id, Index = count - i }));
         }
         return lib;
     }
@@ -386,30 +338,30 @@ public class TerminalJobsTests(ServerFixture server)
     [Fact]
     public async Task OnDemandMusic_CountAllFramesMenuPageAndLibraryPage()
     {
-        using var term = await Linked(27);
+        using var term = await new SimTerminal(server, 27).LinkAsync();
         Medialib lib = await NewMedialib(3);
-        List<Media> medias = Db(sp => Repo<Media>(sp).Entities.AsNoTracking().ToList()).Where(m => File.Exists(m.FilePath)).ToList();
-        List<string> libNames = Db(sp => Repo<MediaLibMedia>(sp).Where(l => l.MediaLibId == lib.Id).OrderBy(l => l.Index).Select(l => l.Media.MediaName).ToList());
+        List<Media> medias = server.Db(sp => Repo<Media>(sp).Entities.AsNoTracking().ToList()).Where(m => File.Exists(m.FilePath)).ToList();
+        List<string> libNames = server.Db(sp => Repo<MediaLibMedia>(sp).Where(l => l.MediaLibId == lib.Id).OrderBy(l => l.Index).Select(l => l.Media.MediaName).ToList());
 
         term.Send(CommandType.OnDemand, OnDemandSubCmd.MusicCount);
-        byte[]? count = await term.ReceiveAsync(Is(CommandType.OnDemand, OnDemandSubCmd.MusicCount));
+        byte[]? count = await term.ReceiveAsync(SimTerminal.Is(CommandType.OnDemand, OnDemandSubCmd.MusicCount));
         Assert.Equal(medias.Count, CommandHandler.Convert2bitBack(CommandHandler.GetData(count!)[1..3]));
 
         // 无参数：第0帧为总帧数，其后每帧一首（UTF-8 名称）
         term.Send(CommandType.OnDemand, OnDemandSubCmd.MusicListUTF8);
-        List<byte[]> frames = (await term.CollectAsync(1500)).Where(Is(CommandType.OnDemand, OnDemandSubCmd.MusicListUTF8)).Select(CommandHandler.GetData).ToList();
+        List<byte[]> frames = (await term.CollectAsync(1500)).Where(SimTerminal.Is(CommandType.OnDemand, OnDemandSubCmd.MusicListUTF8)).Select(CommandHandler.GetData).ToList();
         int total = CommandHandler.Convert2bitBack(frames[0][3..5]);
         Assert.Equal(total + 1, frames.Count);
         Assert.Superset(libNames.ToHashSet(), frames.Skip(1).Select(f => Encoding.UTF8.GetString(f[9..])).ToHashSet());
 
         var gb = Encoding.GetEncoding("GB2312");
-        int libCount = Db(sp => Repo<Medialib>(sp).Count(l => true));
+        int libCount = server.Db(sp => Repo<Medialib>(sp).Count(l => true));
         term.Send(CommandType.OnDemand, OnDemandSubCmd.MenuList, (byte)((libCount - 1) / 50), 50);
-        byte[]? menu = await term.ReceiveAsync(Is(CommandType.OnDemand, OnDemandSubCmd.MenuList));
+        byte[]? menu = await term.ReceiveAsync(SimTerminal.Is(CommandType.OnDemand, OnDemandSubCmd.MenuList));
         Assert.Contains(BitConverter.ToString(gb.GetBytes(lib.Name)), BitConverter.ToString(CommandHandler.GetData(menu!)));
 
         term.Send(CommandType.OnDemand, [OnDemandSubCmd.MusicListPage, .. CommandHandler.Convert4bit(lib.Id), 0, 2]);
-        byte[]? page = await term.ReceiveAsync(Is(CommandType.OnDemand, OnDemandSubCmd.MusicListPage));
+        byte[]? page = await term.ReceiveAsync(SimTerminal.Is(CommandType.OnDemand, OnDemandSubCmd.MusicListPage));
         byte[] data = CommandHandler.GetData(page!);
         Assert.Equal(2, data[2]);
         int len = CommandHandler.Convert2bitBack(data[3..5]);
@@ -422,7 +374,7 @@ public class TerminalJobsTests(ServerFixture server)
     public async Task Tcp_TermThatSendsItsIdIsLinked_AndAnsweredOverTheConnection()
     {
         using var term = new SimTerminal(server, 28);
-        int id = await Enumerate(term);
+        int id = await term.EnumerateAsync();
         using var tcp = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.29"), 0)) { NoDelay = true };
         await tcp.ConnectAsync(server.CommandEndPoint);
         NetworkStream stream = tcp.GetStream();
@@ -442,7 +394,7 @@ public class TerminalJobsTests(ServerFixture server)
         // ServerEnumWorker：每 5 秒向 MulticastAddress:CommandServerEnumPort 发带 gRPC 端口的枚举
         using var enumPort = new UdpClient(new IPEndPoint(IPAddress.Loopback, server.EnumPort));
         UdpReceiveResult got = await enumPort.ReceiveAsync(new CancellationTokenSource(7000).Token);
-        Assert.True(Is(CommandType.Config, ConfigType.SelfEnum)(got.Buffer));
+        Assert.True(SimTerminal.Is(CommandType.Config, ConfigType.SelfEnum)(got.Buffer));
         Assert.Equal(server.GrpcPort, CommandHandler.Convert2bitBack(CommandHandler.GetData(got.Buffer)[1..3]));
 
         // SystemInitialize：开机后 10 秒内每 0.5 秒向 MulticastAddress:CommandMulticastPort 发扫描枚举（端口 0）；重新启动它
@@ -450,7 +402,7 @@ public class TerminalJobsTests(ServerFixture server)
         IHostedService init = server.Host.Services.GetServices<IHostedService>().OfType<SystemInitialize>().Single();
         await init.StartAsync(CancellationToken.None);
         got = await multicast.ReceiveAsync(new CancellationTokenSource(3000).Token);
-        Assert.True(Is(CommandType.Config, ConfigType.SelfEnum)(got.Buffer));
+        Assert.True(SimTerminal.Is(CommandType.Config, ConfigType.SelfEnum)(got.Buffer));
         Assert.Equal(0, CommandHandler.Convert2bitBack(CommandHandler.GetData(got.Buffer)[1..3]));
     }
 }

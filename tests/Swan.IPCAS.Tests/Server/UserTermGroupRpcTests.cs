@@ -18,12 +18,6 @@ namespace Swan.IPCAS.Tests.Server;
 [Collection("Server")]
 public class UserTermGroupRpcTests(ServerFixture server)
 {
-    private T Scoped<T>(Func<IServiceProvider, T> read)
-    {
-        using var scope = server.Host.Services.CreateScope();
-        return read(scope.ServiceProvider);
-    }
-
     [Fact]
     public async Task Users_LoginCheckPasswordsAddListAssignDelete()
     {
@@ -56,7 +50,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
         using var t2 = new SimTerminal(server, 111);
         await t1.EnumerateAsync();
         await t2.EnumerateAsync();
-        int[] termIds = Scoped(s => s.GetRequiredService<IRepository<Swan.IPCAS.Server.Database.Entitys.Terms.Term>>().Entities
+        int[] termIds = server.Db(s => s.GetRequiredService<IRepository<Swan.IPCAS.Server.Database.Entitys.Terms.Term>>().Entities
             .Where(t => t.IdAddress == t1.IdAddress || t.IdAddress == t2.IdAddress).Select(t => t.Id).ToArray());
         Assert.Equal(2, termIds.Length);
         Assert.True((await users.TermConfigAsync(new TermConifgRequset { User = me, Terms = { termIds } }, auth)).IsSuccess);
@@ -66,7 +60,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
         Assert.Equal(new[] { termIds[0] }, listed.Terms.Select(t => t.TermId));
 
         // 试用（无加密狗）上限：用户数达 5 后不能再加
-        for (int i = 0; Scoped(s => s.GetRequiredService<IRepository<User>>().Entities.Count()) < 5; i++)
+        for (int i = 0; server.Db(s => s.GetRequiredService<IRepository<User>>().Entities.Count()) < 5; i++)
         {
             Assert.True((await users.AddUserAsync(new AddUserRequest { User = new UserProp { Account = name + i, Name = name + i, Password = "p", UserType = (int)UserType.User } }, auth)).IsSuccess);
         }
@@ -92,13 +86,13 @@ public class UserTermGroupRpcTests(ServerFixture server)
     {
         Metadata auth = await server.LoginAsync();
         var terms = new TermRpc.TermRpcClient(server.Channel);
-        using var a = await OnlineAsync(new SimTerminal(server, 112));
-        using var b = await OnlineAsync(new SimTerminal(server, 113));
+        using var a = await new SimTerminal(server, 112).LinkAsync();
+        using var b = await new SimTerminal(server, 113).LinkAsync();
         Term ta = TermOf(a), tb = TermOf(b);
 
         // 音量：存库并立即下发
         Assert.True((await terms.SetVolumeAsync(new TermInfo { Id = ta.Id, IdAddress = a.IdAddress, Volume = 30 }, auth)).IsSuccess);
-        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.VolConfig) && CommandHandler.GetData(f)[1] == 30));
+        Assert.NotNull(await a.ReceiveAsync(f => SimTerminal.Is(CommandType.Config, ConfigType.VolConfig)(f) && CommandHandler.GetData(f)[1] == 30));
         Assert.Equal(30, TermOf(a).Volume);
 
         // 更新：名称、音量、分组、EQ；分组与 EQ 命令入队，随下次心跳下发
@@ -114,11 +108,11 @@ public class UserTermGroupRpcTests(ServerFixture server)
         eq.Value = 20;
         eq.Current = true;
         Assert.True((await terms.UpdateTermInfoAsync(info, auth)).IsSuccess);
-        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.VolConfig) && CommandHandler.GetData(f)[1] == 40));
+        Assert.NotNull(await a.ReceiveAsync(f => SimTerminal.Is(CommandType.Config, ConfigType.VolConfig)(f) && CommandHandler.GetData(f)[1] == 40));
         a.Send(CommandType.HeartbeatPacketControl, 0);
         var sent = await a.CollectAsync(1000);
-        Assert.Contains(sent, f => Is(f, CommandType.AreaGroupControl) && CommandHandler.Convert2bitBack(CommandHandler.GetData(f)[1..3]) == 30007);
-        Assert.Contains(sent, f => Is(f, CommandType.Config, ConfigType.EQ2) && CommandHandler.GetData(f)[2] == 20);
+        Assert.Contains(sent, f => SimTerminal.Is(CommandType.AreaGroupControl)(f) && CommandHandler.Convert2bitBack(CommandHandler.GetData(f)[1..3]) == 30007);
+        Assert.Contains(sent, f => SimTerminal.Is(CommandType.Config, ConfigType.EQ2)(f) && CommandHandler.GetData(f)[2] == 20);
         Term updated = TermOf(a);
         Assert.Equal(("renamed", 40, group.Id), (updated.Name, updated.Volume, updated.GroupId));
         Assert.Equal(20, updated.EQ.Single(e => e.Id == eq.Id).Value);
@@ -130,7 +124,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
         intercom.IntercomInfos.Add(new IntercomInfo { IsTerm = false, TargetId = group.Id, Index = 1 });
         Assert.True((await terms.SetIntercomAsync(intercom, auth)).IsSuccess);
         a.Send(CommandType.HeartbeatPacketControl, 0);
-        byte[]? targets = await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.Intercom));
+        byte[]? targets = await a.ReceiveAsync(SimTerminal.Is(CommandType.Config, ConfigType.Intercom));
         Assert.NotNull(targets);
         byte[] data = CommandHandler.GetData(targets);
         Assert.Equal(2, data[1]);
@@ -139,10 +133,10 @@ public class UserTermGroupRpcTests(ServerFixture server)
 
         // 告警：b 上报，a 收到开始；停止告警下发到两者；告警日志一页
         b.Send(CommandType.AlarmControl, AlarmBuilder.AlarmStart);
-        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.AlarmControl, AlarmBuilder.AlarmStart)));
+        Assert.NotNull(await a.ReceiveAsync(SimTerminal.Is(CommandType.AlarmControl, AlarmBuilder.AlarmStart)));
         Assert.True((await terms.StopAlarmAsync(new AlarmRequest(), auth)).IsSuccess);
-        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.AlarmControl, AlarmBuilder.AlarmStop)));
-        Assert.NotNull(await b.ReceiveAsync(f => Is(f, CommandType.AlarmControl, AlarmBuilder.AlarmStop)));
+        Assert.NotNull(await a.ReceiveAsync(SimTerminal.Is(CommandType.AlarmControl, AlarmBuilder.AlarmStop)));
+        Assert.NotNull(await b.ReceiveAsync(SimTerminal.Is(CommandType.AlarmControl, AlarmBuilder.AlarmStop)));
         // 日志由告警处理异步写入
         PagedListDto log = new();
         for (int i = 0; i < 20 && !log.Items.Any(l => l.Unpack<AlarmLogDto>().TermId == tb.Id); i++)
@@ -155,7 +149,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
 
         // LED 图片：开始、3 包数据、结束
         Assert.True((await terms.SetImageAsync(new SetImageRequest { Buffer = ByteString.CopyFrom(new byte[25000]), Width = 64, Height = 32, IdAddress = a.IdAddress }, auth)).IsSuccess);
-        var image = (await a.CollectAsync(1000)).Where(f => Is(f, CommandType.Config)).Select(f => CommandHandler.GetData(f)[0]).ToList();
+        var image = (await a.CollectAsync(1000)).Where(SimTerminal.Is(CommandType.Config)).Select(f => CommandHandler.GetData(f)[0]).ToList();
         Assert.Equal(new byte[] { ConfigType.ImageStart, ConfigType.ImageData, ConfigType.ImageData, ConfigType.ImageData, ConfigType.ImageEnd }, image);
 
         // 固件升级：进度流，开始、3 包、结束
@@ -165,14 +159,14 @@ public class UserTermGroupRpcTests(ServerFixture server)
         await foreach (var r in firmware.ResponseStream.ReadAllAsync()) progress.Add(r);
         Assert.Equal(new[] { 1, 2, 3 }, progress.Where(p => !p.IsEnd).Select(p => p.Current));
         Assert.True(progress.Last().IsEnd);
-        var packets = (await a.CollectAsync(1000)).Where(f => Is(f, CommandType.UpdateTerm)).Select(f => CommandHandler.GetData(f)[0]).ToList();
+        var packets = (await a.CollectAsync(1000)).Where(SimTerminal.Is(CommandType.UpdateTerm)).Select(f => CommandHandler.GetData(f)[0]).ToList();
         Assert.Equal(new byte[] { 1, 2, 2, 2, 3 }, packets);
 
         // 删除 b：退出地址（逻辑删除），a 的对讲列表重发，b 的地址为 0
         Assert.True((await terms.DelTermInfoAsync(new TermInfo { Id = tb.Id }, auth)).IsSuccess);
         Assert.Equal(0, TermOf(b).IdAddress);
         a.Send(CommandType.HeartbeatPacketControl, 0);
-        targets = await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.Intercom));
+        targets = await a.ReceiveAsync(SimTerminal.Is(CommandType.Config, ConfigType.Intercom));
         data = CommandHandler.GetData(targets!);
         Assert.Equal((2, 0), (data[1], CommandHandler.Convert2bitBack(data[3..5])));
 
@@ -180,7 +174,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
         info = (await groups.GetAllGroupAndTermAsync(new GetRequest(), auth)).Terms.Single(t => t.Id == ta.Id);
         info.IdAddress = 60000 + a.IdAddress % 1000;
         Assert.True((await terms.UpdateTermInfoAsync(info, auth)).IsSuccess);
-        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.SelfEnum)));
+        Assert.NotNull(await a.ReceiveAsync(SimTerminal.Is(CommandType.Config, ConfigType.SelfEnum)));
         Assert.Equal(info.IdAddress, await a.EnumerateAsync());
 
         // 扫描：多播地址指向模拟终端，进度流与枚举命令
@@ -194,7 +188,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
             var scan = terms.ScanStream(new GetRequest(), auth, cancellationToken: cts.Token);
             Assert.True(await scan.ResponseStream.MoveNext());
             Assert.Equal((1, 6), (scan.ResponseStream.Current.Count, scan.ResponseStream.Current.Taltal));
-            Assert.NotNull(await scanned.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.SelfEnum) && CommandHandler.GetTargetId(f) == 0xFFFF));
+            Assert.NotNull(await scanned.ReceiveAsync(f => SimTerminal.Is(CommandType.Config, ConfigType.SelfEnum)(f) && CommandHandler.GetTargetId(f) == 0xFFFF));
             cts.Cancel();
         }
         finally
@@ -209,8 +203,8 @@ public class UserTermGroupRpcTests(ServerFixture server)
     {
         Metadata auth = await server.LoginAsync();
         var groups = new GroupRpc.GroupRpcClient(server.Channel);
-        using var a = await OnlineAsync(new SimTerminal(server, 120));
-        using var b = await OnlineAsync(new SimTerminal(server, 121));
+        using var a = await new SimTerminal(server, 120).LinkAsync();
+        using var b = await new SimTerminal(server, 121).LinkAsync();
         Term ta = TermOf(a), tb = TermOf(b);
         using var cts = new CancellationTokenSource(10000);
         var status = groups.UpdateStatusStream(new GetRequest(), auth, cancellationToken: cts.Token);
@@ -241,7 +235,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
 
         // 组音量：终端存库、立即下发，状态流收到更新
         Assert.True((await groups.SetVolumeAsync(new GroupData { Id = group.Id, Volume = 33 }, auth)).IsSuccess);
-        Assert.NotNull(await a.ReceiveAsync(f => Is(f, CommandType.Config, ConfigType.VolConfig) && CommandHandler.GetData(f)[1] == 33));
+        Assert.NotNull(await a.ReceiveAsync(f => SimTerminal.Is(CommandType.Config, ConfigType.VolConfig)(f) && CommandHandler.GetData(f)[1] == 33));
         Assert.Equal(33, TermOf(a).Volume);
         while (await status.ResponseStream.MoveNext(cts.Token))
         {
@@ -272,27 +266,13 @@ public class UserTermGroupRpcTests(ServerFixture server)
     private static async Task<int?> ChannelSentAsync(SimTerminal t)
     {
         t.Send(CommandType.HeartbeatPacketControl, 0);
-        byte[]? f = await t.ReceiveAsync(f => Is(f, CommandType.AreaGroupControl));
+        byte[]? f = await t.ReceiveAsync(SimTerminal.Is(CommandType.AreaGroupControl));
         return f == null ? null : CommandHandler.Convert2bitBack(CommandHandler.GetData(f)[1..3]);
     }
-
-    private static bool Is(byte[] f, byte type, byte? sub = null) => CommandHandler.IsHPBCP(f) && CommandHandler.GetCommandType(f) == type
-        && (sub == null || CommandHandler.GetData(f)[0] == sub);
 
     private Term TermOf(SimTerminal t)
     {
         string sn = Convert.ToBase64String(t.SN);
-        return Scoped(s => s.GetRequiredService<IRepository<Term>>().Entities.AsNoTracking().Include(x => x.EQ).Single(x => x.SNCode == sn));
-    }
-
-    /// <summary>
-    /// 枚举并发心跳：终端进入连接池，积压的命令随心跳下发
-    /// </summary>
-    private static async Task<SimTerminal> OnlineAsync(SimTerminal t)
-    {
-        if (t.IdAddress == 0) await t.EnumerateAsync();
-        t.Send(CommandType.HeartbeatPacketControl, 0);
-        Assert.NotNull(await t.ReceiveAsync(f => Is(f, CommandType.HeartbeatPacketControl)));
-        return t;
+        return server.Db(s => s.GetRequiredService<IRepository<Term>>().Entities.AsNoTracking().Include(x => x.EQ).Single(x => x.SNCode == sn));
     }
 }
