@@ -371,21 +371,30 @@ public class TerminalJobsTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Tcp_TermThatSendsItsIdIsLinked_AndAnsweredOverTheConnection()
+    public async Task Tcp_TermsThatSendTheirIdsAreLinked_AndAnsweredOverTheirOwnConnections()
     {
-        using var term = new SimTerminal(server, 28);
-        int id = await term.EnumerateAsync();
-        using var tcp = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.29"), 0)) { NoDelay = true };
-        await tcp.ConnectAsync(server.CommandEndPoint);
-        NetworkStream stream = tcp.GetStream();
-        byte[] hello = [0xF0, 0x0F, .. CommandHandler.Convert2bit(id), 0, 0];
-        await stream.WriteAsync(hello);
+        // 两个终端同时保持 TCP 连接，各自的心跳都从自己的连接得到应答
+        using var f = new SimTerminal(server, 28);
+        using var g = new SimTerminal(server, 24);
+        using var tcpF = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.29"), 0)) { NoDelay = true };
+        using var tcpG = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.30"), 0)) { NoDelay = true };
+        var links = new[] { (tcpF, await f.EnumerateAsync()), (tcpG, await g.EnumerateAsync()) };
+        foreach (var (tcp, id) in links)
+        {
+            await tcp.ConnectAsync(server.CommandEndPoint);
+            byte[] hello = [0xF0, 0x0F, .. CommandHandler.Convert2bit(id), 0, 0];
+            await tcp.GetStream().WriteAsync(hello);
+        }
         await Task.Delay(300);
-        await stream.WriteAsync(CommandHandler.BuildHPBCP(HeadType.TermToHost, 0, id, CommandType.HeartbeatPacketControl, [0]));
-        var buffer = new byte[1024];
-        using var cts = new CancellationTokenSource(3000);
-        int n = await stream.ReadAsync(buffer, cts.Token);
-        Assert.Contains(Enumerable.Range(0, n - 6), i => buffer[i] == 0xAA && buffer[i + 1] == 0x66 && buffer[i + 6] == CommandType.HeartbeatPacketControl);
+        foreach (var (tcp, id) in links)
+        {
+            NetworkStream stream = tcp.GetStream();
+            await stream.WriteAsync(CommandHandler.BuildHPBCP(HeadType.TermToHost, 0, id, CommandType.HeartbeatPacketControl, [0]));
+            var buffer = new byte[1024];
+            using var cts = new CancellationTokenSource(3000);
+            int n = await stream.ReadAsync(buffer, cts.Token);
+            Assert.Contains(Enumerable.Range(0, n - 6), i => buffer[i] == 0xAA && buffer[i + 1] == 0x66 && buffer[i + 6] == CommandType.HeartbeatPacketControl);
+        }
     }
 
     [Fact]
