@@ -257,6 +257,7 @@ public class UserTermGroupRpcTests(ServerFixture server)
         Assert.True((await groups.DelGroupDataAsync(new GroupData { Id = group.Id }, auth)).IsSuccess);
         Assert.Null((await groups.GetGroupDataAsync(new GetGroupRequest { Id = group.Id }, auth)).Group);
         Assert.Null(TermOf(a).GroupId);
+        Assert.Null((await groups.GetAllGroupAndTermAsync(new GetRequest(), auth)).Terms.Single(t => t.Id == ta.Id).Group);
         Assert.Equal(30000, await ChannelSentAsync(a));
     }
 

@@ -256,10 +256,10 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
                     term.GroupId = null;
                     term.Group = null!;
                 }
+                await _service.DeleteAsync(group);
                 await _termService.SaveChangesAsync(terms.ToArray());
                 await _cmdService.ChannelRange(terms, 0);
                 ConnectionPool.GetInstance().DeleteDb();
-                await _service.DeleteAsync(group);
                 foreach (var item in intercoms)
                 {
                     await _termService.RestIntercomBySourceId(item.EncodeTermId);
