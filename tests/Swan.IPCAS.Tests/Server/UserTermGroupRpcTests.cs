@@ -170,7 +170,8 @@ public class UserTermGroupRpcTests(ServerFixture server)
         data = CommandHandler.GetData(targets!);
         Assert.Equal((2, 0), (data[1], CommandHandler.Convert2bitBack(data[3..5])));
 
-        // 改地址：旧连接下发枚举命令，终端重新枚举得到新地址
+        // 改地址（分组保存重载终端缓存之后）：向终端自己的地址下发枚举命令，终端重新枚举得到新地址
+        Assert.True((await groups.SaveGroupDataAsync(new GroupData { Name = gname + "b", Channel = 8, UserId = 1 }, auth)).IsSuccess);
         info = (await groups.GetAllGroupAndTermAsync(new GetRequest(), auth)).Terms.Single(t => t.Id == ta.Id);
         info.IdAddress = 60000 + a.IdAddress % 1000;
         Assert.True((await terms.UpdateTermInfoAsync(info, auth)).IsSuccess);

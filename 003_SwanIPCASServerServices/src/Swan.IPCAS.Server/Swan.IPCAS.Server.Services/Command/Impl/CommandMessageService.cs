@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Net;
 using Furion.DatabaseAccessor;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -550,6 +551,6 @@ public class CommandMessageService : ICommandMessageService
     public void IdAddress(Term term)
     {
         var message = ConfigBuilder.EnumCmd(HeadType.HostToTerm, 0, 65535, 0);
-        connectionPool.SendCommand(message, TargetType.HostToTerm, idAddress: term.IdAddress);
+        connectionPool.SendCommand(message, new IPEndPoint(IPAddress.Parse(term.IPAddress), term.Port));
     }
 }
