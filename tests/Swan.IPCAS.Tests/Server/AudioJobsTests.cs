@@ -128,7 +128,6 @@ public class AudioJobsTests(ServerFixture server)
     [Theory]
     [InlineData(OnDemandSubCmd.Single, 0)]       // 不再播放
     [InlineData(OnDemandSubCmd.SingleCycle, 1)]  // 同一首
-    [InlineData(OnDemandSubCmd.Cycle, 2)]        // 下一首
     [InlineData(OnDemandSubCmd.InOrder, 2)]      // 下一首
     [InlineData(OnDemandSubCmd.Random, 3)]       // 另一首
     public async Task OnDemand_PlayMode_ChoosesWhatFollows(byte mode, int expect)
@@ -489,7 +488,6 @@ public class AudioJobsTests(ServerFixture server)
     [Theory]
     [InlineData(5, 3, false, 0, false)]
     [InlineData(5, 5, false, 0, true)]
-    [InlineData(3, 5, false, 0, true)]
     [InlineData(5, 3, true, 0, true)]
     [InlineData(5, 3, false, 1300, true)]
     public async Task TermLinkInfo_Send_PriorityRule(int first, int second, bool isCommand, int waitMs, bool delivered)

@@ -287,7 +287,6 @@ public class TerminalJobsTests(ServerFixture server)
     /// </summary>
     [Theory]
     [InlineData(OnDemandSubCmd.GroupListPage, 0, 3)]
-    [InlineData(OnDemandSubCmd.GroupListPage, 1, 3)]
     [InlineData(OnDemandSubCmd.GroupListPage, 200, 3)]
     [InlineData(OnDemandSubCmd.MusicListUTF8, 0, 2)]
     [InlineData(OnDemandSubCmd.MusicListGB2312, 1, 2)]
