@@ -76,7 +76,7 @@ namespace Swan.IPCAS.Command.Controller.Worker
                             memoryCache.Set("tcp" + iPEndPoint?.Address.ToString(), client);
                             var remoteAddress = client?.Client?.RemoteEndPoint?.ToString();
                             _logger.LogDebug("客户端【" + remoteAddress + "】连接成功,开始接收信息。");
-                            _ = Task.Run(() => Recive(client, stoppingToken));
+                            _ = Task.Factory.StartNew(() => Recive(client, stoppingToken), TaskCreationOptions.LongRunning);
                         }
                     }
                     catch (Exception)
