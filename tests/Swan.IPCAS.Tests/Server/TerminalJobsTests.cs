@@ -4,11 +4,13 @@ using System.Text;
 using Furion.DatabaseAccessor;
 using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Swan.IPCAS.Command;
 using Swan.IPCAS.Command.Controller.Worker;
 using Swan.IPCAS.Protobuf;
+using Swan.IPCAS.Server.Core.Utils;
 using Swan.IPCAS.Server.Database.Entitys.ActionTasks;
 using Swan.IPCAS.Server.Database.Entitys.Command;
 using Swan.IPCAS.Server.Database.Entitys.Conf;
@@ -412,5 +414,18 @@ public class TerminalJobsTests(ServerFixture server)
         got = await multicast.ReceiveAsync(new CancellationTokenSource(3000).Token);
         Assert.True(SimTerminal.Is(CommandType.Config, ConfigType.SelfEnum)(got.Buffer));
         Assert.Equal(0, CommandHandler.Convert2bitBack(CommandHandler.GetData(got.Buffer)[1..3]));
+    }
+
+    [Fact]
+    public async Task SystemInitialize_WithoutMulticastPort_ScansOnTheDefaultPort()
+    {
+        // 未设置 CommandMulticastPort：开机扫描发往默认端口 10002（地址仍为回环）
+        using var multicast = new UdpClient(new IPEndPoint(IPAddress.Loopback, 10002));
+        IConfiguration config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["MulticastAddress"] = "127.0.0.1" }).Build();
+        var init = ActivatorUtilities.CreateInstance<SystemInitialize>(server.Host.Services, new ConfigurantionHandler(config));
+        await init.StartAsync(CancellationToken.None);
+        UdpReceiveResult got = await multicast.ReceiveAsync(new CancellationTokenSource(3000).Token);
+        await init.StopAsync(CancellationToken.None);
+        Assert.True(SimTerminal.Is(CommandType.Config, ConfigType.SelfEnum)(got.Buffer));
     }
 }

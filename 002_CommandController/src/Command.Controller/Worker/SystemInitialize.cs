@@ -30,7 +30,7 @@ namespace Swan.IPCAS.Command.Controller.Worker
             configuration = config;
             this.serviceProvider = serviceProvider.CreateScope().ServiceProvider;
             socketService = this.serviceProvider.GetService<ISocketService>();
-            port = Convert.ToInt32(configuration.CommandMulticastPort);
+            port = configuration.CommandMulticastPort == null ? null : Convert.ToInt32(configuration.CommandMulticastPort);
             iPAddress = configuration.MulticastAddress;
             iPEndPoint = new IPEndPoint(IPAddress.Parse(iPAddress ?? "224.1.1.1"), port ?? 10002);
             _logger = logger;
