@@ -36,7 +36,7 @@ namespace Swan.IPCAS.Command.Controller.Worker
                 }
                 catch
                 {
-                    await Task.Delay(1000);
+                    await Task.Delay(1000, stoppingToken);
                 }
             }
             while (!stoppingToken.IsCancellationRequested)
@@ -45,8 +45,9 @@ namespace Swan.IPCAS.Command.Controller.Worker
                 {
                     TaskRunner.RunLatestTaskList(TimeSpan.FromMinutes(2));
                 }
-                catch
+                catch (Exception e)
                 {
+                    logger.LogError(e, "执行定时任务出错");
                 }
                 await Task.Delay(1000, stoppingToken);
             }

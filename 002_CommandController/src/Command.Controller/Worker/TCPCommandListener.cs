@@ -57,6 +57,7 @@ namespace Swan.IPCAS.Command.Controller.Worker
             await Task.Run(() =>
             {
                 listener.Start();
+                using var registration = stoppingToken.Register(() => listener.Stop()); //停止时中断阻塞的 Accept
                 while (!stoppingToken.IsCancellationRequested)
                 {
                     uint dummy = 0;
@@ -79,8 +80,10 @@ namespace Swan.IPCAS.Command.Controller.Worker
                             _ = Task.Factory.StartNew(() => Recive(client, stoppingToken), TaskCreationOptions.LongRunning);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        if (!stoppingToken.IsCancellationRequested)
+                            _logger.LogError(e.Message);
                     }
                 }
                 listener.Stop();
@@ -94,7 +97,8 @@ namespace Swan.IPCAS.Command.Controller.Worker
                 throw new ArgumentNullException();
             IPEndPoint ipEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
             ConnectionPool connectionPool = ConnectionPool.GetInstance();
-            ITermService termService = serviceProvider.CreateScope().ServiceProvider.GetRequiredService<ITermService>();
+            using IServiceScope scope = serviceProvider.CreateScope();
+            ITermService termService = scope.ServiceProvider.GetRequiredService<ITermService>();
             int idAddress = 0;
             while (!ct.IsCancellationRequested)
             {
