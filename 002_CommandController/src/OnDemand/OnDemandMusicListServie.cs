@@ -158,7 +158,7 @@ namespace Swan.IPACS.Command.Controller.OnDemand
 
 			if (medias.Count < pageIndex * pageSize)
 			{
-				pageIndex = medias.Count / pageSize;
+				pageIndex = (medias.Count - 1) / pageSize;
 			}
 
 			var mediaPage = medias.Skip(pageIndex * pageSize)
@@ -225,7 +225,7 @@ namespace Swan.IPACS.Command.Controller.OnDemand
 
 			if (medialibs.Count < pageIndex * pageSize)
 			{
-				pageIndex = medialibs.Count / pageSize;
+				pageIndex = (medialibs.Count - 1) / pageSize;
 			}
 			var medialibsPage = medialibs.Skip(pageIndex * pageSize)
 							.Take(pageSize);
@@ -281,7 +281,7 @@ namespace Swan.IPACS.Command.Controller.OnDemand
 			if (medialib == null) return;
 			if (medialib.MediaList.Count() < pageIndex * pageSize)
 			{
-				pageIndex = medialib.MediaList.Count() / pageSize;
+				pageIndex = (medialib.MediaList.Count() - 1) / pageSize;
 			}
 
 			var mediaPage = medialib.MediaList.Skip(pageIndex * pageSize)

@@ -285,7 +285,7 @@ public class TerminalJobsTests(ServerFixture server)
     }
 
     /// <summary>
-    /// 分区分页(0x42)不夹取页码；音乐分页(0x30/0x31)越界时取 总数/页大小 页
+    /// 分区分页(0x42)不夹取页码；音乐分页(0x30/0x31)越界时取最后一页（页码从0起）
     /// </summary>
     [Theory]
     [InlineData(OnDemandSubCmd.GroupListPage, 0, 3)]
@@ -305,7 +305,7 @@ public class TerminalJobsTests(ServerFixture server)
         List<int> all = music
             ? server.Db(sp => Repo<Media>(sp).Entities.OrderByDescending(m => m.MediaName).ToList()).Where(m => File.Exists(m.FilePath)).Select(m => m.IdCode).ToList()
             : server.Db(sp => Repo<Group>(sp).Entities.ToList()).OrderBy(g => g.Name).ThenBy(g => g.Id).Select(g => g.Channel).ToList();
-        int page = music && all.Count < pageIndex * pageSize ? all.Count / pageSize : pageIndex;
+        int page = music && all.Count < pageIndex * pageSize ? (all.Count - 1) / pageSize : pageIndex;
 
         byte[] data = CommandHandler.GetData(reply!);
         Assert.Equal(page, data[1]);

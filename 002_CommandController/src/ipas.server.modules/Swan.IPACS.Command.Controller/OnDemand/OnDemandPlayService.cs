@@ -24,6 +24,7 @@ public class OnDemandPlayService : IOnDemandService
     private readonly ILogger<OnDemandPlayService> logger;
 
     private static List<OnDemandPlayer> players;
+    private static readonly object playersLock = new();
     public OnDemandPlayService(ILogger<OnDemandPlayService> logger)
     {
         this.logger = logger;
@@ -84,14 +85,15 @@ public class OnDemandPlayService : IOnDemandService
 
         try
         {
-            OnDemandPlayer? playing = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == targetId);
+            OnDemandPlayer? playing;
+            lock (playersLock) playing = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == targetId);
             if (playing != null)
             {
                 if (DateTime.Now - playing.StartTime < TimeSpan.FromSeconds(2))
                     return;
 
                 playing.Stop();
-                players?.Remove(playing);
+                lock (playersLock) players?.Remove(playing);
             }
         }
         catch
@@ -189,7 +191,7 @@ public class OnDemandPlayService : IOnDemandService
             var pool = ConnectionPool.GetInstance();
             pool.SendCommand(e, TargetType.Term, sourceId);
         };
-        players?.Add(player);
+        lock (playersLock) players?.Add(player);
         player.CommandHandler("StartPlay");
     }
 
@@ -213,7 +215,8 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Prev");
@@ -240,7 +243,8 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Next");
@@ -266,7 +270,8 @@ public class OnDemandPlayService : IOnDemandService
         {
         }
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Pause");
@@ -293,7 +298,8 @@ public class OnDemandPlayService : IOnDemandService
             return;
         }
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Resume");
@@ -319,11 +325,12 @@ public class OnDemandPlayService : IOnDemandService
         {
         }
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.Stop();
-            players?.Remove(i);
+            lock (playersLock) players?.Remove(i);
         }
     }
 
@@ -341,7 +348,8 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler(nameof(Single));
@@ -363,7 +371,8 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("SingleCycle");
@@ -384,7 +393,8 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Cycle");
@@ -405,7 +415,8 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("InOrder");
@@ -426,7 +437,8 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i;
+        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Ramdon");

@@ -175,7 +175,7 @@ public class OnDemandTermListService : IOnDemandService
         }
         if (fds.Count < pageIndex * pageSize)
         {
-            pageIndex = (fds.Count / pageSize) + 1;
+            pageIndex = (fds.Count - 1) / pageSize;
         }
         var data = BuildPageListMessageData(fds, pageIndex, pageSize, OnDemandSubCmd.GetGroupAndTermListPage);
         var msg = OnDemandBuilder.CreateMessage(id, data);
@@ -443,6 +443,7 @@ public class OnDemandTermListService : IOnDemandService
         logger.LogDebug("获取分区列表");
         var id = CommandHandler.GetSourcesId(requestMessage);
         var data = CommandHandler.GetData(requestMessage);
+        if (data.Length < 3) return;
         var i1 = data[1];
         var i2 = data[2];
 
@@ -473,6 +474,7 @@ public class OnDemandTermListService : IOnDemandService
         logger.LogDebug("获取终端列表");
         var id = CommandHandler.GetSourcesId(requestMessage);
         var data = CommandHandler.GetData(requestMessage);
+        if (data.Length < 3) return;
         var i1 = data[1];
         var i2 = data[2];
 
@@ -512,6 +514,7 @@ public class OnDemandTermListService : IOnDemandService
         logger.LogDebug("获取对讲终端列表");
         var id = CommandHandler.GetSourcesId(requestMessage);
         var data = CommandHandler.GetData(requestMessage);
+        if (data.Length < 3) return;
         var i1 = data[1];
         var i2 = data[2];
         var ms = GetSpeakTermPageListMsgs(id, i1, i2);
