@@ -24,7 +24,6 @@ public class OnDemandPlayService : IOnDemandService
     private readonly ILogger<OnDemandPlayService> logger;
 
     private static List<OnDemandPlayer> players;
-    private static readonly object playersLock = new();
     public OnDemandPlayService(ILogger<OnDemandPlayService> logger)
     {
         this.logger = logger;
@@ -85,15 +84,14 @@ public class OnDemandPlayService : IOnDemandService
 
         try
         {
-            OnDemandPlayer? playing;
-            lock (playersLock) playing = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == targetId);
+            OnDemandPlayer? playing = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == targetId);
             if (playing != null)
             {
                 if (DateTime.Now - playing.StartTime < TimeSpan.FromSeconds(2))
                     return;
 
                 playing.Stop();
-                lock (playersLock) players?.Remove(playing);
+                players?.Remove(playing);
             }
         }
         catch
@@ -191,7 +189,7 @@ public class OnDemandPlayService : IOnDemandService
             var pool = ConnectionPool.GetInstance();
             pool.SendCommand(e, TargetType.Term, sourceId);
         };
-        lock (playersLock) players?.Add(player);
+        players?.Add(player);
         player.CommandHandler("StartPlay");
     }
 
@@ -215,8 +213,7 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Prev");
@@ -243,8 +240,7 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Next");
@@ -270,8 +266,7 @@ public class OnDemandPlayService : IOnDemandService
         {
         }
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Pause");
@@ -298,8 +293,7 @@ public class OnDemandPlayService : IOnDemandService
             return;
         }
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Resume");
@@ -325,12 +319,11 @@ public class OnDemandPlayService : IOnDemandService
         {
         }
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.Stop();
-            lock (playersLock) players?.Remove(i);
+            players?.Remove(i);
         }
     }
 
@@ -348,8 +341,7 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler(nameof(Single));
@@ -371,8 +363,7 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("SingleCycle");
@@ -393,8 +384,7 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Cycle");
@@ -415,8 +405,7 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("InOrder");
@@ -437,8 +426,7 @@ public class OnDemandPlayService : IOnDemandService
 
         int termType = g[1];
         int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i;
-        lock (playersLock) i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (i != null)
         {
             i.CommandHandler("Ramdon");
