@@ -501,4 +501,33 @@ public class AudioJobsTests(ServerFixture server)
         link.Send([2], second, isCommand);
         Assert.Equal(delivered, await sim.ReceiveAsync(b => b[0] == 2, 500) != null);
     }
+
+    /// <summary>
+    /// 实时 MP3 流两帧一组：组内隔 14ms，组间隔 delay（8kHz 为 130ms），10 包跨过 4 个组间隔
+    /// </summary>
+    [Fact]
+    public async Task RealTime_Mp3Stream_PacedInFramePairs()
+    {
+        using var term = await new SimTerminal(server, 66).LinkAsync();
+        await term.CollectAsync(200);
+        using var call = new RealTimeRpc.RealTimeRpcClient(server.Channel).AudioStream(await server.LoginAsync());
+        var req = new AudioPackageRequest { TaskId = Random.Shared.Next(100000, 200000), Priority = 5, TargetType = TargetType.Term, AudioFormat = AudioFormat.Mp3,
+            WaveFormat = new WaveFormatInfo { SampleRate = 8000, BitDepth = 16, Channel = 1 } };
+        req.TargetIds.Add(term.IdAddress);
+        for (int key = 1; key <= 10; key++)
+        {
+            req.Data.Add(new AudioPackageRequest.Types.AudioPackage { Key = key, Count = 100, Data = Google.Protobuf.ByteString.CopyFrom(new byte[100]) });
+        }
+        await call.RequestStream.WriteAsync(req);
+        var watch = new System.Diagnostics.Stopwatch();
+        var times = new List<long>();
+        await term.ReceiveAsync(b =>
+        {
+            if (IsHcap(b)) { watch.Start(); times.Add(watch.ElapsedMilliseconds); }
+            return times.Count == 10;
+        }, 3000);
+        await call.RequestStream.CompleteAsync();
+        Assert.Equal(10, times.Count);
+        Assert.True(times[^1] >= 400, $"10 packets in {times[^1]} ms");
+    }
 }

@@ -8,6 +8,7 @@ using Swan.IPCAS.Protobuf;
 using Swan.IPCAS.Server.Services.Network;
 using Swan.IPCAS.Server.Services.Terms;
 
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 
 using AudioFormat = Swan.IPCAS.Protobuf.AudioFormat;
@@ -17,7 +18,7 @@ namespace Swan.IPCAS.Server.Services
     public class SendAudioHandler
     {
         public CancellationTokenSource Cts;
-        public readonly Queue<AudioBuffer> AudioBuffers;
+        public readonly ConcurrentQueue<AudioBuffer> AudioBuffers;
         public readonly TargetType TargetType;
         public readonly List<int> TargetIds;
         public readonly int Id;
@@ -35,7 +36,7 @@ namespace Swan.IPCAS.Server.Services
             logger = App.GetService<ILogger<SendAudioHandler>>();
             termServer = App.GetService<ITermService>();
             Cts = cts;
-            AudioBuffers = new Queue<AudioBuffer>();
+            AudioBuffers = new ConcurrentQueue<AudioBuffer>();
             TargetType = audioPackage.TargetType;
             TargetIds = audioPackage.TargetIds.ToList();
             Priority = audioPackage.Priority;
@@ -74,11 +75,11 @@ namespace Swan.IPCAS.Server.Services
             List<int> keys = new();
             _ = Task.Run(async () =>
               {
+                  int insert = 0;
                   while (Cts.IsCancellationRequested == false)
                   {
                       if (AudioBuffers.Count > 0 && AudioBuffers.TryDequeue(out var audioBuffer))
                       {
-                          int insert = 0;
                           if (audioBuffer is null) { continue; }
                           if (keys.Contains(audioBuffer.Key)) { continue; }
                           if (keys.Count >= 100) keys.Clear();
