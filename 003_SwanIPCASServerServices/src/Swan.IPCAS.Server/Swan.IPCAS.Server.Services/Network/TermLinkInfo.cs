@@ -18,8 +18,9 @@ namespace Swan.IPCAS.Server.Services.Network
 
         private int tick = 0;
         public int CurrentPriority = 0;
+        private readonly object tickLock = new object();
 
-        private Queue<CommandInfo> commandQueue = new Queue<CommandInfo>();
+        private ConcurrentQueue<CommandInfo> commandQueue = new ConcurrentQueue<CommandInfo>();
 
         CancellationTokenSource cts;
 
@@ -71,11 +72,14 @@ namespace Swan.IPCAS.Server.Services.Network
                 while (!cts.IsCancellationRequested)
                 {
                     await Task.Delay(20);
-                    if (tick > 0)
-                        tick--;
-                    if (tick == 0)
+                    lock (tickLock)
                     {
-                        CurrentPriority = 0;
+                        if (tick > 0)
+                            tick--;
+                        if (tick == 0)
+                        {
+                            CurrentPriority = 0;
+                        }
                     }
                 }
             });
@@ -126,32 +130,35 @@ namespace Swan.IPCAS.Server.Services.Network
             }
             else
             {
-                if (priority >= this.CurrentPriority)
+                lock (tickLock)
                 {
-                    this.tick = 50;
-                    this.CurrentPriority = priority;
-                    Send(message);
+                    if (priority >= this.CurrentPriority)
+                    {
+                        this.tick = 50;
+                        this.CurrentPriority = priority;
+                        Send(message);
+                    }
                 }
             }
         }
 
-        private void Send(byte[] message)
+        private async void Send(byte[] message)
         {
             try
             {
                 if (ProtocolType == ProtocolType.Tcp && TcpClient != null && TcpClient.Connected)
                 {
-                    TcpClient.GetStream().WriteAsync(message);
+                    await TcpClient.GetStream().WriteAsync(message);
                     return;
                 }
                 else if (UdpClient != null)
                 {
-                    UdpClient.SendAsync(message, message.Length, Term.IPAddress, Term.Port);
+                    await UdpClient.SendAsync(message, message.Length, Term.IPAddress, Term.Port);
                     return;
                 }
                 else if (TcpClient != null && TcpClient.Connected)
                 {
-                    TcpClient.GetStream().WriteAsync(message);
+                    await TcpClient.GetStream().WriteAsync(message);
                     return;
                 }
             }
