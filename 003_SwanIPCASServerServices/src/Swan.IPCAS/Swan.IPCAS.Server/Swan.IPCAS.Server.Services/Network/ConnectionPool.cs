@@ -68,7 +68,7 @@ namespace Swan.IPCAS.Server.Services.Network
         /// <returns></returns>
         public TermLinkInfo? GetTermLinkInfoById(int id)
         {
-            return linkInfos.FirstOrDefault(i => i.Term.IdAddress == id);
+            lock (linkInfos) return linkInfos.FirstOrDefault(i => i.Term.IdAddress == id);
         }
 
         /// <summary>
@@ -80,8 +80,7 @@ namespace Swan.IPCAS.Server.Services.Network
         {
             try
             {
-                var result = linkInfos.FirstOrDefault(i => i.TcpClient?.Client?.RemoteEndPoint?.ToString() == iPEndPoint.ToString());
-                return result;
+                lock (linkInfos) return linkInfos.FirstOrDefault(i => i.TcpClient?.Client?.RemoteEndPoint?.ToString() == iPEndPoint.ToString());
             }
             catch(Exception e)
             {
@@ -96,11 +95,14 @@ namespace Swan.IPCAS.Server.Services.Network
         /// <param name="idAddress"></param>
         public void Remove(int idAddress)
         {
-            var link = linkInfos.FirstOrDefault(i => i.Term.IdAddress == idAddress);
-            if (link != null)
+            lock (linkInfos)
             {
-                link.Dispose();
-                linkInfos.Remove(link);
+                var link = linkInfos.FirstOrDefault(i => i.Term.IdAddress == idAddress);
+                if (link != null)
+                {
+                    link.Dispose();
+                    linkInfos.Remove(link);
+                }
             }
         }
 
@@ -110,12 +112,15 @@ namespace Swan.IPCAS.Server.Services.Network
         /// <param name="term"></param>
         public void Add(Term term)
         {
-            var link = linkInfos.FirstOrDefault(i => i.Term.IdAddress == term.IdAddress);
-            if (link != null) return;
+            lock (linkInfos)
+            {
+                var link = linkInfos.FirstOrDefault(i => i.Term.IdAddress == term.IdAddress);
+                if (link != null) return;
 
-            var linkinfo = new TermLinkInfo(term);
-            linkinfo.SetUDPClient();
-            linkInfos.Add(linkinfo);
+                var linkinfo = new TermLinkInfo(term);
+                linkinfo.SetUDPClient();
+                linkInfos.Add(linkinfo);
+            }
         }
 
         /// <summary>
@@ -124,9 +129,12 @@ namespace Swan.IPCAS.Server.Services.Network
         /// <param name="term"></param>
         public void Update(Term term)
         {
-            var link = linkInfos.FirstOrDefault(i => i.Term.IdAddress == term.IdAddress);
+            lock (linkInfos)
+            {
+                var link = linkInfos.FirstOrDefault(i => i.Term.IdAddress == term.IdAddress);
 
-            link?.UpdateTerm(term);
+                link?.UpdateTerm(term);
+            }
         }
 
         /// <summary>
@@ -190,7 +198,7 @@ namespace Swan.IPCAS.Server.Services.Network
             //广播
             if (idAddressesOrGroupIds == null)
             {
-                return linkInfos;
+                lock (linkInfos) return linkInfos.ToList();
             }
             //具体终端
             else
@@ -200,17 +208,17 @@ namespace Swan.IPCAS.Server.Services.Network
                 {
                     if (target == TargetType.Targets)
                     {
-                        terms.AddRange(linkInfos.Where(l => idAddressesOrGroupIds.Contains(l.Term.IdAddress)));
+                        lock (linkInfos) terms.AddRange(linkInfos.Where(l => idAddressesOrGroupIds.Contains(l.Term.IdAddress)));
 
                     }
                     else if (target == TargetType.Groups)
                     {
                         var groupLinks = linkInfos.Where(l => l.Term.Group != null && idAddressesOrGroupIds.Contains(l.Term.Group.Id));
-                        terms.AddRange(groupLinks);
+                        lock (linkInfos) terms.AddRange(groupLinks);
                     }
                     else
                     {
-                        return linkInfos;
+                        lock (linkInfos) return linkInfos.ToList();
                     }
                     return terms;
                 }
@@ -238,7 +246,9 @@ namespace Swan.IPCAS.Server.Services.Network
                 {
                     if (!item.TcpClient.Connected)
                     {
-                        linkInfos.Remove(item);
+                        lock (linkInfos) linkInfos.Remove(item);
+                        item.Dispose();
+                        continue;
                     }
                 }
                 item.Send(message, priority);
@@ -265,14 +275,22 @@ namespace Swan.IPCAS.Server.Services.Network
 
         public async void SendCommand(byte[] message, IPEndPoint iPEndPoint)
         {
-            await udpClient.SendAsync(message, iPEndPoint);
+            try
+            {
+                await udpClient.SendAsync(message, iPEndPoint);
+            }
+            catch (Exception e)
+            {
+                logger.LogError(e.Message);
+            }
         }
 
         public async void SetVolume(int volume, int priority, TargetType targetType, List<int> idAddressesOrChannels)
         {
             var terms = GetLinks(targetType, idAddressesOrChannels);
             var data = ConfigBuilder.VolConfCmd(HeadType.HostToTerm, volume);
-            ITermService termService = scopeFactory.CreateScope().ServiceProvider.GetService<ITermService>();
+            using var scope = scopeFactory.CreateScope();
+            ITermService termService = scope.ServiceProvider.GetService<ITermService>();
             foreach (var item in terms)
             {
                 if (priority < item.CurrentPriority) continue;
@@ -296,7 +314,7 @@ namespace Swan.IPCAS.Server.Services.Network
         {
             var term_service = App.GetService<IRepository<Term>>();
 
-            foreach (var link in linkInfos)
+            foreach (var link in GetLinks(TargetType.All, null))
             {
                 var newTerm = term_service.Include(t=>t.Group)
                     .Include(T=>T.EQ)
@@ -314,7 +332,7 @@ namespace Swan.IPCAS.Server.Services.Network
         /// <param name="client"></param>
         public void Add(TcpClient client)
         {
-            linkInfos.Add(new TermLinkInfo(client));
+            lock (linkInfos) linkInfos.Add(new TermLinkInfo(client));
             logger.LogDebug("测试终端连接成功。");
         }
 
