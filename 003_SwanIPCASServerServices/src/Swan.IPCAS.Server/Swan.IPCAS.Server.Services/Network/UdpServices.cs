@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System;
 using Swan.IPCAS.Server.Core.Utils;
 
@@ -19,7 +20,7 @@ namespace Swan.IPCAS.Server.Services.Network
         /// <summary>
         /// 记录多播Client，以保证有多张网卡时，可以针对多个多播网卡进行发送。防止自动选择导致网络不可达。
         /// </summary>
-        private Dictionary<string, UdpClient> MulticashClients = new Dictionary<string, UdpClient>();
+        private ConcurrentDictionary<string, UdpClient> MulticashClients = new ConcurrentDictionary<string, UdpClient>();
         CancellationTokenSource? cts;
 
         List<int> ports=new List<int>();
@@ -115,7 +116,7 @@ namespace Swan.IPCAS.Server.Services.Network
                             ports.Remove(port);
                         }
                         client.Close();
-                        MulticashClients.Remove(pair.Key);
+                        MulticashClients.TryRemove(pair.Key, out _);
                     }
                 }
 
@@ -144,7 +145,6 @@ namespace Swan.IPCAS.Server.Services.Network
                         client = new UdpClient(ip);
                         // 网卡信息保存起来
                         MulticashClients[ipAddress] = client;
-                        break;
                     }
                     catch
                     {
