@@ -8,6 +8,7 @@ using Swan.IPCAS.Server.Database.Entitys.Terms;
 using Swan.IPCAS.Server.Services.Command;
 using Swan.IPCAS.Server.Services.Config;
 using Swan.IPCAS.Server.Services.Medias;
+using Swan.IPCAS.Server.Services.Medias.Impl;
 using Swan.IPCAS.Server.Services.Terms;
 using Swan.IPCAS.Server.Services.Terms.Impl;
 using Xunit;
@@ -115,4 +116,16 @@ public class ServicesTests(ServerFixture server)
             await InScope<IBaseConfService>(s => s.SaveSysConfigsAsync(new SysConfig { Id = old.Id, Name = old.Name, Value = old.Value }));
         }
     }
+
+    [Fact]
+    public async Task MediumInsertList_GivesEachMediaItsOwnIdCode()
+    {
+        Media NewMedia() => new() { MediaName = "m.mp3", FilePath = Path.Combine(server.Folder.FullName, Guid.NewGuid() + ".mp3"), Type = "mp3", Artist = "", Size = "1", Time = "0", CreateTime = "", EditTime = "", MD5 = Guid.NewGuid().ToString("N"), Tag = "" };
+        List<Media> list = [NewMedia(), NewMedia(), NewMedia()];
+        await InScope<IMediumService>(s => ((MediumService)s).InsertAsync(list));
+
+        List<int> codes = await InScope<IRepository<Media>, List<int>>(r => r.Entities.Select(m => m.IdCode).ToListAsync());
+        Assert.Equal(codes.Count, codes.Distinct().Count());
+    }
+
 }

@@ -63,7 +63,7 @@ public class MediumService : IMediumService
             if (item.IdCode == 0)
             {
                 item.IdCode = Code();
-                medialibRepository.SaveNowAsync();
+                medialibRepository.Context.SaveChanges();
             }
             if (!File.Exists(item.FilePath))
             {
@@ -259,8 +259,9 @@ public class MediumService : IMediumService
         foreach (var item in media) 
             {
                 item.IdCode = Code();
+                // 逐个保存，下一个的Code()才能查到前一个的节目代码
+                await mediaRepository.InsertNowAsync(item);
             }
-        await mediaRepository.InsertNowAsync(media);
         memoryCache.Remove("ExistMedias");
     }
 
