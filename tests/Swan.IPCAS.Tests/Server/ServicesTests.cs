@@ -3,10 +3,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Swan.IPCAS.Server.Database.Entitys.Command;
 using Swan.IPCAS.Server.Database.Entitys.Conf;
+using Swan.IPCAS.Server.Database.Entitys.GroupArea;
 using Swan.IPCAS.Server.Database.Entitys.Medias;
 using Swan.IPCAS.Server.Database.Entitys.Terms;
 using Swan.IPCAS.Server.Services.Command;
 using Swan.IPCAS.Server.Services.Config;
+using Swan.IPCAS.Server.Services.GroupArea;
 using Swan.IPCAS.Server.Services.Medias;
 using Swan.IPCAS.Server.Services.Medias.Impl;
 using Swan.IPCAS.Server.Services.Terms;
@@ -128,4 +130,20 @@ public class ServicesTests(ServerFixture server)
         Assert.Equal(codes.Count, codes.Distinct().Count());
     }
 
+    [Fact]
+    public async Task FailedUpdates_OfRowsDeletedMeanwhile_ReachTheCaller()
+    {
+        Term term = await NewTermAsync();
+        List<TermEQ> eqs = await InScope<IRepository<TermEQ>, List<TermEQ>>(r => r.Entities.AsNoTracking().Where(e => e.TermId == term.Id).ToListAsync());
+        // 另一客户端已删除该终端与分组，此处的保存失败须交给调用者
+        await InScope<IRepository<Term>>(r => r.DeleteNowAsync(r.Entities.Single(t => t.Id == term.Id)));
+        await Assert.ThrowsAnyAsync<DbUpdateException>(() => InScope<ITermEQService>(s => s.Update(eqs)));
+        Assert.False(await InScope<ITermService, bool>(s => s.UpDateIdAddress(term.IdAddress, term.IdAddress + 1)));
+        await InScope<ITermService, List<Term>>(s => Task.FromResult(s.QueryCache(true)));
+
+        Group group = (await InScope<IGroupService, Group?>(s => s.InsertAsync(new Group { Name = "gone-" + Guid.NewGuid(), Channel = 12, Port = 30012, UserId = 1 })))!;
+        await InScope<IGroupService>(s => s.DeleteAsync(group));
+        group.Volume = 50;
+        await Assert.ThrowsAnyAsync<DbUpdateException>(() => InScope<IGroupService>(s => s.UpdateAsync(group)));
+    }
 }

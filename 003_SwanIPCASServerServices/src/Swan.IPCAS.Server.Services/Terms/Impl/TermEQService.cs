@@ -60,6 +60,7 @@ namespace Swan.IPCAS.Server.Services.Terms.Impl
             }
             catch
             {
+                throw;
             }
         }
     }

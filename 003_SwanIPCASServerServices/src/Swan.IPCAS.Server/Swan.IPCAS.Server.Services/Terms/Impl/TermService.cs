@@ -236,7 +236,7 @@ public class TermService : ITermService
         term.IdAddress = newID;
         var nt = await UpdateIncludeAsync(term, new string[] { nameof(term.IdAddress) });
         if (nt is not null) CallClient(ReplyType.TermUpdated, nt);
-        return true;
+        return nt is not null;
     }
 
     /// <summary>

@@ -140,7 +140,7 @@ public class GroupService : IGroupService
 		catch (Exception e)
 		{
 			logger.LogError(e.Message);
-
+			throw;
 		}
 	}
 
