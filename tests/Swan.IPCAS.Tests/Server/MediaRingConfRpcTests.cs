@@ -236,4 +236,14 @@ public class MediaRingConfRpcTests(ServerFixture server)
         Assert.DoesNotContain((await triggers.GetTriggerTasksAsync(new GetRequest(), auth)).Tasks, t => t.Id == saved.Id);
         Assert.Null((await triggers.GetTermTriggersAsync(new GetRequest(), auth)).Triggers.Single(t => t.Id == channel.Id).TaskId);
     }
+
+    [Fact]
+    public async Task Media_SaveListOfALibDeletedMeanwhile_ReportsFailure()
+    {
+        var (auth, _) = await LoginAsync();
+        // 列表已被另一客户端删除：保存失败须如实回复
+        var media = new MediaRpc.MediaRpcClient(server.Channel);
+        var gone = new MediaLibInfo { Id = int.MaxValue, MediaList = { new MediaLibMediaDto { MediaLibId = int.MaxValue, MediaId = int.MaxValue } } };
+        Assert.False((await media.SaveMediaListAsync(gone, auth)).IsSuccess);
+    }
 }

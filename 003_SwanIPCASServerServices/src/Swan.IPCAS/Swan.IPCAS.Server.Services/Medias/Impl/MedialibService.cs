@@ -188,6 +188,7 @@ namespace Swan.IPCAS.Server.Services.Medias.Impl
             }
             catch (Exception)
             {
+                throw;
             }
         }
         /// <summary>
