@@ -9,18 +9,24 @@ using Swan.IPCAS.Server.Database.Entitys.Conf;
 
 namespace Swan.IPCAS.Server.Services.Config.Impl;
 
-public class BaseConfService : IBaseConfService
+public class BaseConfService : IBaseConfService, IDisposable
 {
 	private readonly ILogger<BaseConfService> logger;
 	private readonly IMemoryCache memoryCache;
 	private IServiceProvider serviceProvider;
+	private readonly IServiceScope scope;
 
 	public BaseConfService(ILogger<BaseConfService> logger, IMemoryCache memoryCache, IServiceScopeFactory serviceScopeFactory)
 	{
 		this.logger = logger;
 		this.memoryCache = memoryCache;
-		serviceProvider = serviceScopeFactory.CreateScope().ServiceProvider;
+		scope = serviceScopeFactory.CreateScope();
+		serviceProvider = scope.ServiceProvider;
 	}
+	/// <summary>
+	/// 随所属作用域释放自建的作用域
+	/// </summary>
+	public void Dispose() => scope.Dispose();
 	/// <summary>
 	/// 获取所有系统配置项
 	/// </summary>
