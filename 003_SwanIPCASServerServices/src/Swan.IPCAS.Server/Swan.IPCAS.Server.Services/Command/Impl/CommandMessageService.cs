@@ -468,6 +468,7 @@ public class CommandMessageService : ICommandMessageService
         catch (Exception e)
         {
             logger.LogError(e.Message);
+            throw;
         }
     }
 

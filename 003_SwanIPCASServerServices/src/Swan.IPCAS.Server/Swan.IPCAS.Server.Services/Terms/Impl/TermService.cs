@@ -333,7 +333,7 @@ public class TermService : ITermService
                 await intercomService.InsertNowAsync(intercom);
             var nt = UpdateCache(sourceId);
             if (nt is not null) CallClient(ReplyType.IntercomUpdated, nt);
-            await SetIntercomCommand(nt, intercom);
+            await SetIntercomCommand(nt, intercom ?? new List<Intercom>());
 
             return true;
         }

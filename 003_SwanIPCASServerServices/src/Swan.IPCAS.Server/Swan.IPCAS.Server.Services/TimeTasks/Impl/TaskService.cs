@@ -50,6 +50,7 @@ namespace Swan.IPCAS.Server.Services.TimeTasks.Impl
                 await timeTaskService.UpdateNowAsync(timeTask);
                 return true;
             }catch (Exception e){ 
+                logger.LogError(e.Message);
                 return false;
             }
         }
@@ -100,6 +101,7 @@ namespace Swan.IPCAS.Server.Services.TimeTasks.Impl
             }
             catch (Exception e)
             {
+                logger.LogError(e.Message);
                 return false;
             }
 
