@@ -40,7 +40,7 @@ namespace Swan.IPACS.Command.Controller.Impl
         /// <summary>
         /// 请求讲话的标志
         /// </summary>
-        public static int RequestToSpeak = 0b0;
+        public static int RequestToSpeak = 0b100;
 
         /// <summary>
         /// 终端请求申请的标志
@@ -94,7 +94,8 @@ namespace Swan.IPACS.Command.Controller.Impl
             {
                 var idAddress = CommandHandler.GetSourcesId(message);
                 //找到发出心跳包的终端
-                var termService = scopeFactory.CreateScope().ServiceProvider.GetRequiredService<ITermService>();
+                using var scope = scopeFactory.CreateScope();
+                var termService = scope.ServiceProvider.GetRequiredService<ITermService>();
                 var term = termService.QueryCache(false).FirstOrDefault(t => t.IdAddress == idAddress);
                 if (term == null)
                 {
@@ -134,7 +135,7 @@ namespace Swan.IPACS.Command.Controller.Impl
 
 
                 //考试模式
-                var confService = scopeFactory.CreateScope().ServiceProvider.GetRequiredService<IBaseConfService>();
+                var confService = scope.ServiceProvider.GetRequiredService<IBaseConfService>();
                 var examMode = await confService.GetSysConfigByName("ExamMode");
                 var status = 0;
                 if (examMode!=null)
@@ -147,16 +148,19 @@ namespace Swan.IPACS.Command.Controller.Impl
                 //修改请求广播标识 确保是在收到第一个心跳包的时候，剩下的心跳包不再发音乐
                 if (IsRequestToBroadcast(message))
                 {
-                    var configService = scopeFactory.CreateScope().ServiceProvider.GetRequiredService<IBaseConfService>();
+                    var configService = scope.ServiceProvider.GetRequiredService<IBaseConfService>();
                     var conf = await configService.GetSysConfigByName("PlayLinkSuccessVoice");
-                    if (!playingTerm.Contains(idAddress)  && conf != null && bool.Parse(conf.Value))
+                    lock (playingTerm)
                     {
-                        playingTerm.Add(idAddress);
-                        Task.Run(async () =>
+                        if (!playingTerm.Contains(idAddress)  && conf != null && bool.Parse(conf.Value))
                         {
-                            await Task.Delay(6000); // 延时 6 秒
-                            PlayStartupVol(term);
-                        });
+                            playingTerm.Add(idAddress);
+                            Task.Run(async () =>
+                            {
+                                await Task.Delay(6000); // 延时 6 秒
+                                PlayStartupVol(term);
+                            });
+                        }
                     }
                     status |= RequestToBroadcast;
 
@@ -291,7 +295,10 @@ namespace Swan.IPACS.Command.Controller.Impl
                 var playTask = new PlayTask(request);
                 playTask.PlayStopAction += () =>
                 {
-                    playingTerm.Remove(term.IdAddress);
+                    lock (playingTerm)
+                    {
+                        playingTerm.Remove(term.IdAddress);
+                    }
                 };
                 playTask.MainThread();
             }
@@ -337,7 +344,7 @@ namespace Swan.IPACS.Command.Controller.Impl
         {
             var bytes = CommandHandler.GetData(message);
             int tempByte1 = bytes[0] & RequestToApply;
-            return tempByte1 == RequestToSpeak;
+            return tempByte1 == RequestToApply;
         }
 
 
