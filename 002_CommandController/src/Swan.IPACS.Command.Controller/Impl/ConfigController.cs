@@ -38,16 +38,14 @@ namespace Swan.IPACS.Command.Controller.Impl
 
         private readonly IMapper mapper;
 
-        private IServiceProvider serviceProvider;
+        private readonly IServiceScopeFactory scopeFactory;
 
-        private readonly ITermService termService;
         private Dictionary<string, DateTime> filter;
 
         public ConfigController(ILogger<ConfigController> logger, IServiceScopeFactory scopeFactory, IMapper mapper) : base()
         {
             filter = new Dictionary<string, DateTime>();
-            this.serviceProvider = scopeFactory.CreateScope().ServiceProvider;
-            termService = serviceProvider.GetRequiredService<ITermService>();
+            this.scopeFactory = scopeFactory;
             _logger = logger;
             this.mapper = mapper;
         }
@@ -138,12 +136,15 @@ namespace Swan.IPACS.Command.Controller.Impl
             {
                 _logger.LogError(ex.Message);
             }
+            //每条消息一个作用域，并发的处理不共用数据库上下文
+            using var scope = scopeFactory.CreateScope();
+            var termService = scope.ServiceProvider.GetRequiredService<ITermService>();
             try
             {
                 var base64SNCode = GetSNCodeBase64String(message);
                 var model = GetModel(message);
                 var version = GetVersion(message);
-                var term = this.termService.Terms.FirstOrDefault(t => t.SNCode == base64SNCode);
+                var term = termService.Terms.FirstOrDefault(t => t.SNCode == base64SNCode);
                 if (term == null)
                 {
                     term = new Term();
@@ -160,7 +161,7 @@ namespace Swan.IPACS.Command.Controller.Impl
                     term.Volume = vol;
                     term.Port = iPEndPoint.Port;
                     term.Version = version;
-                    term = await this.termService.InSertAsync(term);
+                    term = await termService.InSertAsync(term);
                     _logger.LogDebug($"检测到新的终端{base64SNCode},地址{iPEndPoint.Address}");
                 }
                 else
@@ -228,7 +229,7 @@ namespace Swan.IPACS.Command.Controller.Impl
                             term.IPAddress = iPEndPoint.Address.ToString();
                             term.OnlineTime = DateTime.Now;
                             term.IdAddress = termService.CreateIdAddress();
-                            var newT = await this.termService.UpdateIncludeAsync(term, nameof(term.Port),nameof(term.IPAddress), nameof(term.OnlineTime), nameof(term.IdAddress));
+                            var newT = await termService.UpdateIncludeAsync(term, nameof(term.Port),nameof(term.IPAddress), nameof(term.OnlineTime), nameof(term.IdAddress));
                             if (newT != null) termService.CallClient(ReplyType.AddTerm, newT);
                         }
                     }
@@ -250,20 +251,27 @@ namespace Swan.IPACS.Command.Controller.Impl
 
         private async void CreateTrigers(Term term)
         {
-            var triggerRepo = App.GetRequiredService<IRepository<TermTrigger>>();
-            if (triggerRepo.Any(t => t.TermId == term.Id))//已有通道，不再重复添加
-                return;
-            for(var i = 0; i < 16; i++)
+            try
             {
-                await triggerRepo.InsertAsync(new TermTrigger()
+                var triggerRepo = App.GetRequiredService<IRepository<TermTrigger>>();
+                if (triggerRepo.Any(t => t.TermId == term.Id))//已有通道，不再重复添加
+                    return;
+                for(var i = 0; i < 16; i++)
                 {
-                    TermId = term.Id,
-                    ChannelId = i,
-                    Triggered = 0,
-                    Name = $"{i}"
-                });
+                    await triggerRepo.InsertAsync(new TermTrigger()
+                    {
+                        TermId = term.Id,
+                        ChannelId = i,
+                        Triggered = 0,
+                        Name = $"{i}"
+                    });
+                }
+                await triggerRepo.SaveNowAsync();
             }
-            await triggerRepo.SaveNowAsync();
+            catch (Exception ex)
+            {
+                _logger.LogError(ex.Message);
+            }
         }
 
         private byte GetRote(byte[] message)
@@ -375,7 +383,8 @@ namespace Swan.IPACS.Command.Controller.Impl
         /// <param name="message"></param>
         private async void VolumeConfResponseHandler(IPEndPoint iPEndPoint, byte[] message)
         {
-            var cmdService = serviceProvider.GetRequiredService<ICommandMessageService>();
+            using var scope = scopeFactory.CreateScope();
+            var cmdService = scope.ServiceProvider.GetRequiredService<ICommandMessageService>();
             if (GetSubCMD(message) != ConfigType.VolConfig)
                 return;
             await cmdService.CommandSuccessDel(CommandHandler.GetTargetId(message), CommandHandler.GetSourcesId(message));
@@ -566,9 +575,10 @@ namespace Swan.IPACS.Command.Controller.Impl
         /// </summary>
         /// <param name="iPEndPoint"></param>
         /// <param name="message"></param>
-        private void TermVersionResponseHandler(IPEndPoint iPEndPoint, byte[] message)
+        private async void TermVersionResponseHandler(IPEndPoint iPEndPoint, byte[] message)
         {
-            var termService = serviceProvider.GetRequiredService<ITermService>();
+            using var scope = scopeFactory.CreateScope();
+            var termService = scope.ServiceProvider.GetRequiredService<ITermService>();
             if (GetSubCMD(message) != ConfigType.TermVersion)
                 return;
             try
@@ -586,8 +596,8 @@ namespace Swan.IPACS.Command.Controller.Impl
                 term.Version = version;
                 term.DeviceType = device;
                 term.Fun = (byte)function;
-                var nTerm = termService.UpdateIncludeAsync(term, nameof(term.Version), nameof(term.DeviceType), nameof(term.Fun));
-                termService.CallClient(ReplyType.EditTerm, term);
+                var nTerm = await termService.UpdateIncludeAsync(term, nameof(term.Version), nameof(term.DeviceType), nameof(term.Fun));
+                termService.CallClient(ReplyType.EditTerm, nTerm);
             }
             catch (Exception ex)
             {
