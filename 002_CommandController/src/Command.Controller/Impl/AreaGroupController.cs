@@ -33,29 +33,36 @@ namespace Swan.IPACS.Command.Controller.Impl
 
             if (!IsAreaGroupCmd(message)) return;
 
-            if (IsGetTermAreaResponse(e.message))
+            try
             {
-                if (HeadType.IsTermToHost(CommandHandler.GetHeadType(message)))
+                if (IsGetTermAreaResponse(e.message))
                 {
-                    ICommandMessageService cmdService = scopeFactory.CreateScope().ServiceProvider.GetRequiredService<ICommandMessageService>();
-                    await cmdService.CommandSuccessDel(CommandHandler.GetTargetId(message), CommandHandler.GetSourcesId(message));
+                    if (HeadType.IsTermToHost(CommandHandler.GetHeadType(message)))
+                    {
+                        ICommandMessageService cmdService = scopeFactory.CreateScope().ServiceProvider.GetRequiredService<ICommandMessageService>();
+                        await cmdService.CommandSuccessDel(CommandHandler.GetTargetId(message), CommandHandler.GetSourcesId(message));
 
+                    }
+                    if (HeadType.IsHostToPc(CommandHandler.GetHeadType(message)))
+                    {
+
+                    }
+
+
+                    byte[] sourceId = CommandHandler.GetSources(e.message);
+                    byte[] data = CommandHandler.GetData(e.message);
+                    byte groupId = data[1];
+
+                    byte subCmd = GetSubCmd(message);
+                    int id = GetAreaId(message);
+                    string name = GetAreaName(message);
+
+                    _logger.LogDebug($"收到分区分组响应来自{sourceId},ip{senderEndPoint.Address},{DateTime.Now}");
                 }
-                if (HeadType.IsHostToPc(CommandHandler.GetHeadType(message)))
-                {
-
-                }
-
-
-                byte[] sourceId = CommandHandler.GetSources(e.message);
-                byte[] data = CommandHandler.GetData(e.message);
-                byte groupId = data[1];
-
-                byte subCmd = GetSubCmd(message);
-                int id = GetAreaId(message);
-                string name = GetAreaName(message);
-
-                _logger.LogDebug($"收到分区分组响应来自{sourceId},ip{senderEndPoint.Address},{DateTime.Now}");
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex.Message);
             }
 
             TermJoinGroup(e.message);

@@ -26,14 +26,21 @@ namespace Swan.IPACS.Command.Controller.Impl
             _logger.LogDebug(this.GetType().Name + "ID编址协议");
             if (HeadType.IsTermToHost(CommandHandler.GetHeadType(message)))
             {
-                var newID = CommandHandler.GetSourcesId(message);
-                var data = CommandHandler.GetData(message);
-                var oldId = data[0] * 256 + data[1];
+                try
+                {
+                    var newID = CommandHandler.GetSourcesId(message);
+                    var data = CommandHandler.GetData(message);
+                    var oldId = data[0] * 256 + data[1];
 
-                //更新数据库id
-                var termService = scopeFactory.CreateScope().ServiceProvider.GetRequiredService<ITermService>();
-                var isOk = await termService.UpDateIdAddress(oldId, newID);
-                
+                    //更新数据库id
+                    using var scope = scopeFactory.CreateScope();
+                    var termService = scope.ServiceProvider.GetRequiredService<ITermService>();
+                    var isOk = await termService.UpDateIdAddress(oldId, newID);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex.Message);
+                }
             }
             if (HeadType.IsTermToPc(CommandHandler.GetHeadType(message)))
             {

@@ -90,22 +90,31 @@ namespace Swan.IPACS.Command.Controller.Impl
             var showVolume = data[4];
 
 
-            var maxVolConf = await configService.GetSysConfigByName("MaxVolume");
-            var maxVol = int.Parse(maxVolConf.Value);
-            var volume = (showVolume * maxVol) / 100;
+            try
+            {
+                var maxVolConf = await configService.GetSysConfigByName("MaxVolume");
+                var maxVol = int.Parse(maxVolConf.Value);
+                var volume = (showVolume * maxVol) / 100;
 
 
-            if (termType == 0)
-                await SetTermVolume(termId, volume);
-            else
-                await SetGroupVolume(termId, volume);
+                if (termType == 0)
+                    await SetTermVolume(termId, volume);
+                else
+                    await SetGroupVolume(termId, volume);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex.Message);
+            }
 
         }
         //设置单终端音量
         private async Task SetTermVolume(int idAddress, int vol)
         {
-            var termService = serviceScopeFactory.CreateScope().ServiceProvider.GetRequiredService<ITermService>();
-            var cmdService = serviceScopeFactory.CreateScope().ServiceProvider.GetRequiredService<ICommandMessageService>();
+            using var termScope = serviceScopeFactory.CreateScope();
+            using var cmdScope = serviceScopeFactory.CreateScope();
+            var termService = termScope.ServiceProvider.GetRequiredService<ITermService>();
+            var cmdService = cmdScope.ServiceProvider.GetRequiredService<ICommandMessageService>();
             var term = termService.Terms.FirstOrDefault(t => t.IdAddress == idAddress);
             if (term == null)
                 return;
@@ -119,9 +128,12 @@ namespace Swan.IPACS.Command.Controller.Impl
         //设置组终端音量
         private async Task SetGroupVolume(int groupId, int vol)
         {
-            var groupService = serviceScopeFactory.CreateScope().ServiceProvider.GetRequiredService<IGroupService>();
-            var termService = serviceScopeFactory.CreateScope().ServiceProvider.GetRequiredService<ITermService>();
-            var cmdService = serviceScopeFactory.CreateScope().ServiceProvider.GetRequiredService<ICommandMessageService>();
+            using var groupScope = serviceScopeFactory.CreateScope();
+            using var termScope = serviceScopeFactory.CreateScope();
+            using var cmdScope = serviceScopeFactory.CreateScope();
+            var groupService = groupScope.ServiceProvider.GetRequiredService<IGroupService>();
+            var termService = termScope.ServiceProvider.GetRequiredService<ITermService>();
+            var cmdService = cmdScope.ServiceProvider.GetRequiredService<ICommandMessageService>();
             var group = groupService.GetById(groupId);
             if (group == null)
                 return;
