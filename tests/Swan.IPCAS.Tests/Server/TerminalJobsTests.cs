@@ -413,4 +413,39 @@ public class TerminalJobsTests(ServerFixture server)
         Assert.True(SimTerminal.Is(CommandType.Config, ConfigType.SelfEnum)(got.Buffer));
         Assert.Equal(0, CommandHandler.Convert2bitBack(CommandHandler.GetData(got.Buffer)[1..3]));
     }
+
+    [Fact]
+    public async Task Heartbeat_StatusBitsGiveAppliedSpeakOrIdle()
+    {
+        using var term = await new SimTerminal(server, 31).LinkAsync();
+        foreach (var (bits, status) in new[] { (0b10, SpeakStatus.Applied), (0b100, SpeakStatus.Speak), (0, SpeakStatus.Idle) })
+        {
+            term.Send(CommandType.HeartbeatPacketControl, (byte)bits);
+            Assert.NotNull(await term.ReceiveAsync(SimTerminal.Is(CommandType.HeartbeatPacketControl)));
+            Assert.Equal(status, server.Db(sp => sp.GetRequiredService<ITermService>().Terms.First(t => t.IdAddress == term.IdAddress).SpeakStatus));
+        }
+    }
+
+    [Fact]
+    public async Task FailingHandlers_DoNotStopTheServer()
+    {
+        // 短的 ID 编址与分区应答、最大音量设置为空时的按需音量：处理出错只记日志，服务器照常应答
+        using var term = await new SimTerminal(server, 32).LinkAsync();
+        term.Send(CommandType.IDCoddingControl, 1);
+        term.Send(CommandType.AreaGroupControl, 0x10);
+        string max = server.Db(sp => Repo<SysConfig>(sp).First(c => c.Name == "MaxVolume").Value);
+        await SetConfig("MaxVolume", "");
+        try
+        {
+            term.Send(CommandType.OnDemand, [OnDemandSubCmd.SetVolume, OnDemandSubCmd.TermCode, .. CommandHandler.Convert2bit(term.IdAddress), 50]);
+            await Task.Delay(500);
+        }
+        finally
+        {
+            await SetConfig("MaxVolume", max);
+        }
+        term.Send(CommandType.HeartbeatPacketControl, 0);
+        Assert.NotNull(await term.ReceiveAsync(SimTerminal.Is(CommandType.HeartbeatPacketControl)));
+    }
+
 }
