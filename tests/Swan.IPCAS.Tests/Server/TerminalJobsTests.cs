@@ -448,4 +448,36 @@ public class TerminalJobsTests(ServerFixture server)
         Assert.NotNull(await term.ReceiveAsync(SimTerminal.Is(CommandType.HeartbeatPacketControl)));
     }
 
+    [Fact]
+    public async Task TcpEnumerations_FromTwoTermsAtOnce_AreAllStored()
+    {
+        // TCP 终端共用一组控制器，各连接在自己的线程上处理：同时到达的新终端枚举都入库并得到编号（回复经 UDP 发往连接的地址）
+        using var first = new SimTerminal(server, 35);
+        await first.EnumerateAsync();
+        var links = new List<(TcpClient Tcp, UdpClient Udp)>();
+        for (int k = 0; k < 2; k++)
+        {
+            var tcp = new TcpClient(new IPEndPoint(IPAddress.Parse($"127.0.0.{33 + k}"), 0)) { NoDelay = true };
+            await tcp.ConnectAsync(server.CommandEndPoint);
+            links.Add((tcp, new UdpClient((IPEndPoint)tcp.Client.LocalEndPoint!)));
+        }
+        int[] answered = await Task.WhenAll(links.Select(l => Task.Run(async () =>
+        {
+            int n = 0;
+            for (int i = 0; i < 10; i++)
+            {
+                await l.Tcp.GetStream().WriteAsync(CommandHandler.BuildHPBCP(HeadType.TermToHost, 0, 0, CommandType.Config, EnumData(Guid.NewGuid().ToByteArray()[..12], 1010, 50, 1)));
+                using var cts = new CancellationTokenSource(5000);
+                try
+                {
+                    while (!SimTerminal.IsEnumResult((await l.Udp.ReceiveAsync(cts.Token)).Buffer)) { }
+                    n++;
+                }
+                catch (OperationCanceledException) { }
+            }
+            return n;
+        })));
+        links.ForEach(l => { l.Tcp.Dispose(); l.Udp.Dispose(); });
+        Assert.Equal(new[] { 10, 10 }, answered);
+    }
 }
