@@ -428,4 +428,71 @@ public class TerminalJobsTests(ServerFixture server)
         await init.StopAsync(CancellationToken.None);
         Assert.True(SimTerminal.Is(CommandType.Config, ConfigType.SelfEnum)(got.Buffer));
     }
+
+    [Fact]
+    public async Task Heartbeat_StatusBitsGiveAppliedSpeakOrIdle()
+    {
+        using var term = await new SimTerminal(server, 31).LinkAsync();
+        foreach (var (bits, status) in new[] { (0b10, SpeakStatus.Applied), (0b100, SpeakStatus.Speak), (0, SpeakStatus.Idle) })
+        {
+            term.Send(CommandType.HeartbeatPacketControl, (byte)bits);
+            Assert.NotNull(await term.ReceiveAsync(SimTerminal.Is(CommandType.HeartbeatPacketControl)));
+            Assert.Equal(status, server.Db(sp => sp.GetRequiredService<ITermService>().Terms.First(t => t.IdAddress == term.IdAddress).SpeakStatus));
+        }
+    }
+
+    [Fact]
+    public async Task FailingHandlers_DoNotStopTheServer()
+    {
+        // 短的 ID 编址与分区应答、最大音量设置为空时的按需音量：处理出错只记日志，服务器照常应答
+        using var term = await new SimTerminal(server, 32).LinkAsync();
+        term.Send(CommandType.IDCoddingControl, 1);
+        term.Send(CommandType.AreaGroupControl, 0x10);
+        string max = server.Db(sp => Repo<SysConfig>(sp).First(c => c.Name == "MaxVolume").Value);
+        await SetConfig("MaxVolume", "");
+        try
+        {
+            term.Send(CommandType.OnDemand, [OnDemandSubCmd.SetVolume, OnDemandSubCmd.TermCode, .. CommandHandler.Convert2bit(term.IdAddress), 50]);
+            await Task.Delay(500);
+        }
+        finally
+        {
+            await SetConfig("MaxVolume", max);
+        }
+        term.Send(CommandType.HeartbeatPacketControl, 0);
+        Assert.NotNull(await term.ReceiveAsync(SimTerminal.Is(CommandType.HeartbeatPacketControl)));
+    }
+
+    [Fact]
+    public async Task TcpEnumerations_FromTwoTermsAtOnce_AreAllStored()
+    {
+        // TCP 终端共用一组控制器，各连接在自己的线程上处理：同时到达的新终端枚举都入库并得到编号（回复经 UDP 发往连接的地址）
+        using var first = new SimTerminal(server, 35);
+        await first.EnumerateAsync();
+        var links = new List<(TcpClient Tcp, UdpClient Udp)>();
+        for (int k = 0; k < 2; k++)
+        {
+            var tcp = new TcpClient(new IPEndPoint(IPAddress.Parse($"127.0.0.{33 + k}"), 0)) { NoDelay = true };
+            await tcp.ConnectAsync(server.CommandEndPoint);
+            links.Add((tcp, new UdpClient((IPEndPoint)tcp.Client.LocalEndPoint!)));
+        }
+        int[] answered = await Task.WhenAll(links.Select(l => Task.Run(async () =>
+        {
+            int n = 0;
+            for (int i = 0; i < 10; i++)
+            {
+                await l.Tcp.GetStream().WriteAsync(CommandHandler.BuildHPBCP(HeadType.TermToHost, 0, 0, CommandType.Config, EnumData(Guid.NewGuid().ToByteArray()[..12], 1010, 50, 1)));
+                using var cts = new CancellationTokenSource(5000);
+                try
+                {
+                    while (!SimTerminal.IsEnumResult((await l.Udp.ReceiveAsync(cts.Token)).Buffer)) { }
+                    n++;
+                }
+                catch (OperationCanceledException) { }
+            }
+            return n;
+        })));
+        links.ForEach(l => { l.Tcp.Dispose(); l.Udp.Dispose(); });
+        Assert.Equal(new[] { 10, 10 }, answered);
+    }
 }
