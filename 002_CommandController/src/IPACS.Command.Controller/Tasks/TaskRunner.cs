@@ -49,6 +49,10 @@ namespace Swan.IPACS.Command.Controller.Tasks
         /// 任务是否正在运行
         /// </summary>
         private bool IsRunning;
+        /// <summary>
+        /// 最近一次启动的时间（限时任务在同一时段内只启动一次）
+        /// </summary>
+        private DateTime lastStartTime;
 
         private string MulticastAddress = "224.1.1.1";
         private int MulitcastPort = 50912;
@@ -94,6 +98,7 @@ namespace Swan.IPACS.Command.Controller.Tasks
             cts?.Cancel();
             // 更新属性
             IsRunning = false;
+            lastStartTime = DateTime.MinValue;
 
             TimeTask = timeTask;
             // 获取任务队列
@@ -103,7 +108,7 @@ namespace Swan.IPACS.Command.Controller.Tasks
         /// <summary>
         /// 获取定时任务优先级
         /// </summary>
-        private async void GetPriority()
+        private async Task GetPriority()
         {
             var configService = App.GetRequiredService<IBaseConfService>();
 
@@ -121,7 +126,7 @@ namespace Swan.IPACS.Command.Controller.Tasks
             }
             else
             {
-                SysConfig config = await configService.GetSysConfigByName("PriorityTimedPlaybackToSelectedTerm");
+                SysConfig config = await configService.GetSysConfigByName("PriorityTimedPlaybackToGroup");
                 priority = int.Parse(config.Value);
             }
         }
@@ -158,6 +163,7 @@ namespace Swan.IPACS.Command.Controller.Tasks
             }
 
             IsRunning = true;
+            lastStartTime = DateTime.Now;
 
             // 初始化播放目标
             IPEndPoints = new List<IPEndPoint>();
@@ -180,7 +186,7 @@ namespace Swan.IPACS.Command.Controller.Tasks
                 IPEndPoints.Add(new IPEndPoint(IPAddress.Parse(MulticastAddress), MulitcastPort));
             }
 
-            GetPriority();
+            await GetPriority();
 
             // 创建任务取消标准
             cts = new CancellationTokenSource();
@@ -195,7 +201,13 @@ namespace Swan.IPACS.Command.Controller.Tasks
             logger.LogDebug("定时任务" + TimeTask.Name + "开始倒计时");
             while ((startTime - openPowerTime - DateTime.Now).TotalSeconds > 0 && !cts.IsCancellationRequested)
             {
-                Task.Delay(100).Wait();
+                await Task.Delay(100);
+            }
+            // 倒计时中被停止、删除或更新
+            if (cts.IsCancellationRequested)
+            {
+                IsRunning = false;
+                return;
             }
 
             // 发送预开电源信号
@@ -221,13 +233,20 @@ namespace Swan.IPACS.Command.Controller.Tasks
 
             while ((startTime - DateTime.Now).TotalSeconds > 0 && !cts.IsCancellationRequested)
             {
-                Task.Delay(100).Wait();
+                await Task.Delay(100);
+            }
+            if (cts.IsCancellationRequested)
+            {
+                IsRunning = false;
+                ConnectionPool.GetInstance().SendCommand(ConfigBuilder.PowerOffCmd(0xffff, 0), request.RemoteTaskInfo.TargetType, targetids, 0, false);
+                return;
             }
 
             var medias = TimeTask.TaskMedias.Select(m => m.Media).ToList();
 
             if (medias is not { Count: > 0 })
             {
+                IsRunning = false;
                 return;
             }
 
@@ -235,12 +254,14 @@ namespace Swan.IPACS.Command.Controller.Tasks
 
             if (playTaskController == null || request == null)
             {
+                IsRunning = false;
                 return;
             }
 
             playTask = playTaskController.NewTimeTask(request, TimeTask);
             if (playTask == null)
             {
+                IsRunning = false;
                 return;
             }
 
@@ -554,10 +575,10 @@ namespace Swan.IPACS.Command.Controller.Tasks
                     // 获取定时任务开始与结束时间
                     DateTime stime = Convert.ToDateTime(taskRunner.TimeTask.StartTime);
                     DateTime etime = stime + TimeSpan.FromSeconds(taskRunner.TimeTask.StopTime);
-                    // 判断是否限时，限时则判断执行时间是否在当前时间之后
+                    // 判断是否限时，限时则判断当前时间是否在时段内，且本时段内尚未启动
                     if (taskRunner.TimeTask.TimeLimit && taskRunner.TimeTask.OnlyControlPower == false)
                     {
-                        if (stime < DateTime.Now && DateTime.Now < etime)
+                        if (stime < DateTime.Now && DateTime.Now < etime && taskRunner.lastStartTime < stime)
                         {
                             taskRunner.StartTaskAtTime();
                         }
