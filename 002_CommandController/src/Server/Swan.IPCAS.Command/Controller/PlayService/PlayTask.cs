@@ -12,6 +12,7 @@ using Swan.IPCAS.Server.Database.Entitys.TimeTasks;
 using Swan.IPCAS.Server.Services.AutoMapper;
 using Swan.IPCAS.Server.Services.Network;
 using Swan.IPCAS.Server.Services.Terms;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using static Swan.IPCAS.Command.CommandHandler;
 using AudioFormat = Swan.IPCAS.Protobuf.AudioFormat;
@@ -47,7 +48,7 @@ public class PlayTask : IDisposable
 
 
     private IWavePlayer player;
-    private Queue<byte[]> messageQueue;
+    private ConcurrentQueue<byte[]> messageQueue;
     bool IsClose = false;
     PlayControlCommand PlayControlCommand;
     private CancellationTokenSource cts;
@@ -69,7 +70,7 @@ public class PlayTask : IDisposable
     public PlayTask(RemoteTaskRequest request, TimeTask timeTask = null, int? sourceId = null)
     {
         this.playHistroy = new Stack<MediaData>();
-        this.messageQueue = new Queue<byte[]>();
+        this.messageQueue = new ConcurrentQueue<byte[]>();
         logger = Furion.App.GetService<ILogger<PlayTask>>();
         TimeTask = timeTask;
         if (sourceId != null) this.onDemandSourceId = sourceId.Value;
@@ -187,7 +188,7 @@ public class PlayTask : IDisposable
         #region 根据播放模式选择要播放的歌曲
         if (RemoteTaskInfo.TaskType == TaskType.Play)
         {
-            if (playHistroy.Count == medias.Count)
+            if (playHistroy.Count >= medias.Count)
             {
                 if (TimeTask?.TimeLimit ?? false)
                     playHistroy.Clear();
@@ -202,6 +203,7 @@ public class PlayTask : IDisposable
                 {
                     index = random.Next(medias.Count);
                 }
+                CurrentIndex = index;
                 PlayingFile = medias[index];
             }
             else
@@ -394,7 +396,7 @@ public class PlayTask : IDisposable
         int readDelay = ReadDelay;
         this.PlaybackState = PlaybackState.Playing;
         this.StartSend();
-        var buffer = new byte[count * 2];
+        var buffer = new byte[count + 40 * 768];
         int readLen = count + 40 * 768;
         while (!this.cts.IsCancellationRequested && PlaybackState != PlaybackState.Stopped)
         {
@@ -410,9 +412,11 @@ public class PlayTask : IDisposable
                     }
                     await Task.Delay(readDelay);
                 }
-                catch
+                catch (Exception e)
                 {
-                    continue;
+                    //读取出错则结束当前歌曲
+                    logger.LogError(e.Message);
+                    this.PlaybackState = PlaybackState.Stopped;
                 }
             }
             else if (PlaybackState == PlaybackState.Paused)
@@ -491,7 +495,7 @@ public class PlayTask : IDisposable
                 {
                     lock (messageQueue)
                     {
-                        messageQueue.Dequeue();
+                        messageQueue.TryDequeue(out _);
                     }
                 }
                 catch (Exception e)
@@ -672,8 +676,15 @@ public class PlayTask : IDisposable
             PlayingFile = medias[CurrentIndex];
         }
         PlayControlCommand = playControlCommand;
-        IsCommand = true;
-        Stop();
+        if (this.cts == null || this.cts.IsCancellationRequested)
+        {
+            this.MainThread();
+        }
+        else
+        {
+            IsCommand = true;
+            Stop();
+        }
     }
 
     internal void Next(PlayControlCommand playControlCommand)
@@ -688,7 +699,6 @@ public class PlayTask : IDisposable
             }
             PlayingFile = medias[CurrentIndex];
         }
-        this.IsCommand = true;
         PlayControlCommand = playControlCommand;
         if (this.cts == null || this.cts.IsCancellationRequested)
         {
@@ -696,6 +706,7 @@ public class PlayTask : IDisposable
         }
         else
         {
+            this.IsCommand = true;
             Stop();
 
         }
@@ -724,13 +735,13 @@ public class PlayTask : IDisposable
         PlayingFile = medias[index];
         CurrentIndex = index;
         this.PlayControlCommand = playControlCommand;
-        this.IsCommand = true;
         if (this.cts == null || this.cts.IsCancellationRequested)
         {
             this.MainThread();
         }
         else
         {
+            this.IsCommand = true;
             this.Stop();
         }
     }
