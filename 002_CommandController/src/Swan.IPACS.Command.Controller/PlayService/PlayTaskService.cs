@@ -305,11 +305,19 @@ namespace Swan.IPACS.Command.Controller.PlayService
                 if (task.Priority != priority)
                     continue;
                 task.Cts?.Cancel();
-                streamWriter?.WriteAsync(new PlayingReply()
+                // 逐个等待写完：流同一时间只允许一个写操作
+                try
                 {
-                    Type = PlayReplyType.Close,
-                    TaskId = task.Id
-                });
+                    streamWriter?.WriteAsync(new PlayingReply()
+                    {
+                        Type = PlayReplyType.Close,
+                        TaskId = task.Id
+                    }).GetAwaiter().GetResult();
+                }
+                catch (Exception e)
+                {
+                    logger.LogError(e.Message);
+                }
             }
 
         }
