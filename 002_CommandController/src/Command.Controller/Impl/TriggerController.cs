@@ -35,31 +35,38 @@ namespace Swan.IPCAS.Command.Controller.Impl
 
         public async void CommandReciveHandler(IPEndPoint senderEndPoint, CommandReciveEventArgs e)
         {
-            byte[] message = e.message;
-            if (CommandHandler.GetCommandType(message) != CommandType.TriggerControl || !HeadType.IsTermToHost(CommandHandler.GetHeadType(message))) return;
-            byte[] data = CommandHandler.GetData(message);
-            if (data.Length < 2 || data[0] > 15) return;
-            using var scope = scopeFactory.CreateScope();
-            var triggerRepo = scope.ServiceProvider.GetRequiredService<IRepository<TermTrigger>>();
-            int idAddress = CommandHandler.GetSourcesId(message);
-            TermTrigger? trigger = triggerRepo.Include(t => t.Term).FirstOrDefault(t => t.Term.IdAddress == idAddress && t.ChannelId == data[0]);
-            if (trigger == null) return;
-            // 记录通道状态
-            trigger.Triggered = data[1];
-            await triggerRepo.SaveNowAsync();
-            _logger.LogDebug($"终端{idAddress}触发通道{data[0]}{(data[1] == 0 ? "关闭" : "打开")}");
-            if (Runnings.TryRemove(trigger.Id, out var running)) running.Cancel();
-            if (data[1] == 0 || trigger.TaskId == null) return;
-            TriggerTask? task = scope.ServiceProvider.GetRequiredService<IRepository<TriggerTask>>().Entities.AsNoTracking()
-                .Include(t => t.TaskMedias).ThenInclude(m => m.Media)
-                .Include(t => t.TaskGroups).ThenInclude(g => g.Group)
-                .Include(t => t.TaskTerms).ThenInclude(t => t.Term)
-                .FirstOrDefault(t => t.Id == trigger.TaskId);
-            if (task == null || task.Freeze) return;
-            var cts = new CancellationTokenSource();
-            Runnings[trigger.Id] = cts;
-            var request = await CreateRequest(scope.ServiceProvider, task);
-            _ = Run(task, request, cts.Token);
+            try
+            {
+                byte[] message = e.message;
+                if (CommandHandler.GetCommandType(message) != CommandType.TriggerControl || !HeadType.IsTermToHost(CommandHandler.GetHeadType(message))) return;
+                byte[] data = CommandHandler.GetData(message);
+                if (data.Length < 2 || data[0] > 15) return;
+                using var scope = scopeFactory.CreateScope();
+                var triggerRepo = scope.ServiceProvider.GetRequiredService<IRepository<TermTrigger>>();
+                int idAddress = CommandHandler.GetSourcesId(message);
+                TermTrigger? trigger = triggerRepo.Include(t => t.Term).FirstOrDefault(t => t.Term.IdAddress == idAddress && t.ChannelId == data[0]);
+                if (trigger == null) return;
+                // 记录通道状态
+                trigger.Triggered = data[1];
+                await triggerRepo.SaveNowAsync();
+                _logger.LogDebug($"终端{idAddress}触发通道{data[0]}{(data[1] == 0 ? "关闭" : "打开")}");
+                if (Runnings.TryRemove(trigger.Id, out var running)) running.Cancel();
+                if (data[1] == 0 || trigger.TaskId == null) return;
+                TriggerTask? task = scope.ServiceProvider.GetRequiredService<IRepository<TriggerTask>>().Entities.AsNoTracking()
+                    .Include(t => t.TaskMedias).ThenInclude(m => m.Media)
+                    .Include(t => t.TaskGroups).ThenInclude(g => g.Group)
+                    .Include(t => t.TaskTerms).ThenInclude(t => t.Term)
+                    .FirstOrDefault(t => t.Id == trigger.TaskId);
+                if (task == null || task.Freeze) return;
+                var cts = new CancellationTokenSource();
+                Runnings[trigger.Id] = cts;
+                var request = await CreateRequest(scope.ServiceProvider, task);
+                _ = Run(task, request, cts.Token);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "处理触发消息失败");
+            }
         }
 
         /// <summary>
@@ -71,12 +78,14 @@ namespace Swan.IPCAS.Command.Controller.Impl
             List<int> targetIds = targetType == TargetType.Group ? task.TaskGroups.Select(g => g.GroupId).ToList()
                 : task.TaskTerms.Select(t => t.Term.IdAddress).ToList();
             PlayTask? playTask = null;
+            bool powerOn = false;
             try
             {
                 await Task.Delay(task.DelayTime, token);
                 ConnectionPool.GetInstance().SendCommand(ConfigBuilder.PowerOnCmd(0xffff, 0), targetType, targetIds, 0, false);
-                //是否仅控制功放
-                if (task.OnlyControlPower) return;
+                powerOn = true;
+                //是否仅控制功放：电源开到触发关闭
+                if (task.OnlyControlPower) await Task.Delay(Timeout.Infinite, token);
                 await Task.Delay(task.PowerOnTime, token);
                 if (request.RemoteTaskInfo.MediaDatas.Count == 0) return;
                 playTask = PlayTaskService.GetInstance()?.NewPlayTask(request);
@@ -91,8 +100,8 @@ namespace Swan.IPCAS.Command.Controller.Impl
             catch (OperationCanceledException)
             {
             }
-            if (playTask == null) return;
-            playTask.Close();
+            if (!powerOn) return;
+            playTask?.Close();
             _logger.LogDebug("触发任务" + task.Name + "停止");
             await Task.Delay(task.PowerOffTime);
             ConnectionPool.GetInstance().SendCommand(ConfigBuilder.PowerOffCmd(0xffff, 0), targetType, targetIds, 0, false);
