@@ -470,7 +470,7 @@ public class AudioJobsTests(ServerFixture server)
         TaskRunner.MemoryTaskRunner.Add(runner);
         try
         {
-            // 到期前 StartTaskAtTime 在调用线程上等待开始时间
+            // StartTaskAtTime 在后台等待开始时间
             Task run = Task.Run(() => TaskRunner.RunLatestTaskList(TimeSpan.FromMinutes(2)));
             await Task.WhenAny(run, Task.Delay(300));
             Assert.Equal(picked, runner.TaskStatus.IsRunning);
@@ -500,5 +500,131 @@ public class AudioJobsTests(ServerFixture server)
         await Task.Delay(waitMs);
         link.Send([2], second, isCommand);
         Assert.Equal(delivered, await sim.ReceiveAsync(b => b[0] == 2, 500) != null);
+    }
+
+    private static readonly Func<byte[], bool> PowerOn = SimTerminal.Is(CommandType.Config, ConfigType.PowerOn), PowerOff = SimTerminal.Is(CommandType.Config, ConfigType.PowerOff);
+
+    /// <summary>
+    /// 经 RingRpc.SaveTask 保存指定终端的定时任务（预开电源 1 秒，限时 20 秒），返回 Id
+    /// </summary>
+    private async Task<int> SaveTimedAsync(SimTerminal term, int startSeconds, bool limit, Media? media)
+    {
+        var ring = new RingRpc.RingRpcClient(server.Channel);
+        var info = new TimeTaskInfo
+        {
+            Name = "tt-" + Guid.NewGuid().ToString("N")[..6], PowerOnTime = 1, TimeLimit = limit, StopTime = 20, UserId = 1, TargetType = TargetType.Term,
+            StartDate = DateTime.Now.ToString("yyyy-MM-dd"), StopDate = DateTime.Now.ToString("yyyy-MM-dd"), StartTime = DateTime.Now.AddSeconds(startSeconds).ToString("HH:mm:ss"),
+        };
+        info.TaskTerms.Add(new TaskTerm { TermId = TermDbId(term.IdAddress) });
+        if (media != null) info.TaskMedias.Add(new TaskMedia { MediaId = media.Id, Index = 0 });
+        Assert.True((await ring.SaveTaskAsync(info, await server.LoginAsync())).IsOK);
+        return (await ring.GetAllTaskAsync(new GetRequest(), await server.LoginAsync())).Tasks.Single(t => t.Name == info.Name).Id;
+    }
+
+    private async Task DeleteTimedAsync(int id) => await new RingRpc.RingRpcClient(server.Channel).DeleteTaskByIdAsync(new DeleteTaskByIdRequest { Id = id }, await server.LoginAsync());
+
+    /// <summary>
+    /// 一个定时任务的倒计时不挡住较早开始的任务；倒计时中删除的任务不开电源、不播放
+    /// </summary>
+    [Fact]
+    public async Task TimedTask_Countdown_DoesNotHoldOthers_AndEndsWhenDeleted()
+    {
+        Media media = await AddMediaAsync("tc-" + Guid.NewGuid().ToString("N")[..6]);
+        using var late = await new SimTerminal(server, 74).LinkAsync();
+        using var early = await new SimTerminal(server, 75).LinkAsync();
+        int lateId = await SaveTimedAsync(late, 10, false, media), earlyId = await SaveTimedAsync(early, 4, false, media);
+        Assert.NotNull(await early.ReceiveAsync(IsHcap, 7000));
+        await DeleteTimedAsync(lateId);
+        Assert.DoesNotContain(await late.CollectAsync(6000), b => PowerOn(b) || IsHcap(b));
+        await DeleteTimedAsync(earlyId);
+    }
+
+    /// <summary>
+    /// 无媒体的限时任务：开一次电源即结束，不再显示运行，同一时段内不再启动
+    /// </summary>
+    [Fact]
+    public async Task TimedTask_LimitedWithoutMedia_EndsOnceInItsWindow()
+    {
+        using var term = await new SimTerminal(server, 76).LinkAsync();
+        int id = await SaveTimedAsync(term, 0, true, null);
+        Assert.Single(await term.CollectAsync(4000), b => PowerOn(b));
+        var status = await new RingRpc.RingRpcClient(server.Channel).GetAllTaskStatusAsync(new GetRequest(), await server.LoginAsync());
+        Assert.False(status.Status.Single(t => t.TimeTask.Id == id).IsRunning);
+        await DeleteTimedAsync(id);
+    }
+
+    /// <summary>
+    /// 随机播放的实时任务以 8 kHz 单声道 PCM（每秒数据少于读取余量）播放：发出音频包，状态的序号随曲目变化
+    /// </summary>
+    [Fact]
+    public async Task PlayTask_RandomLowRatePcm_SendsAudio_IndexFollows()
+    {
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        Media a = await AddMediaAsync("lr-" + tag + "-a"), b = await AddMediaAsync("lr-" + tag + "-b");
+        // 3 秒：首次读取多于 8 kHz 下一秒数据的两倍
+        byte[] tone = File.ReadAllBytes(a.FilePath);
+        File.WriteAllBytes(a.FilePath, [.. tone, .. tone, .. tone]);
+        using var term = await new SimTerminal(server, 77).LinkAsync();
+        using var stream = new ControlStream(server, await server.LoginAsync());
+        var pcm = new PlayRequestInfo { PlayMode = PlayMode.Random, UsePCM = true, WaveFormat = new WaveFormatInfo { SampleRate = 8000, BitDepth = 16, Channel = 1 } };
+        await stream.Send(PlayControlCommand.NewTask, 0, pcm, PlayInfo(term, 4, a, b));
+        Assert.NotNull(await term.ReceiveAsync(x => IsHcap(x) && x[2] == 0, 2000));
+        await stream.WaitAsync(s => s.Index == 1 && s.IsPlaying, 8000);
+        await stream.Send(PlayControlCommand.Close);
+        await term.CollectAsync(300);
+    }
+
+    /// <summary>
+    /// 放完的实时任务：上一首重新播放；选曲只播放一次
+    /// </summary>
+    [Fact]
+    public async Task PlayTask_PrevAndSelect_AfterFinished()
+    {
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        Media a = await AddMediaAsync("pf-" + tag + "-a"), b = await AddMediaAsync("pf-" + tag + "-b");
+        using var term = await new SimTerminal(server, 78).LinkAsync();
+        using var stream = new ControlStream(server, await server.LoginAsync());
+        await stream.Send(PlayControlCommand.NewTask, 0, Mode(PlayMode.InOrder), PlayInfo(term, 4, a, b));
+        int id = (await stream.WaitAsync(s => s.Index == 1 && !s.IsPlaying, 8000)).TaskId;
+        await term.CollectAsync(300);
+        await stream.Send(PlayControlCommand.Prev, id);
+        Assert.NotNull(await term.ReceiveAsync(x => MusicName(x) == b.MediaName, 3000));
+        // 一首 1 秒的歌曲约 2.5 秒放完
+        await term.CollectAsync(3500);
+        await stream.Send(PlayControlCommand.SelectMedia, id, new PlayRequestInfo { Index = 0 });
+        Assert.Single(await term.CollectAsync(4000), x => SimTerminal.Is(CommandType.PlayControl, 0x10)(x));
+        await stream.Send(PlayControlCommand.Close, id);
+        await term.CollectAsync(300);
+    }
+
+    /// <summary>
+    /// 触发任务在预开电源期间释放、或仅控制功放的任务释放：已开的电源随即关闭
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task TriggerTask_ReleasedAfterPowerOn_PowersOff(bool onlyPower)
+    {
+        Media media = await AddMediaAsync("tp-" + Guid.NewGuid().ToString("N")[..6]);
+        using var target = await new SimTerminal(server, 79).LinkAsync();
+        using var trigger = new SimTerminal(server, 80, 1090);
+        await trigger.EnumerateAsync();
+        await trigger.EnumerateAsync();
+        await Task.Delay(500);
+        var headers = await server.LoginAsync();
+        var rpc = new TriggerTaskRpc.TriggerTaskRpcClient(server.Channel);
+        var info = new TriggerTaskInfo { Name = "tp-" + media.MediaName, TargetType = TargetType.Term, PowerOnTime = 3000, OnlyControlPower = onlyPower };
+        info.TaskTerms.Add(new TriggerTaskTerm { TermId = TermDbId(target.IdAddress) });
+        info.TaskMedias.Add(new TriggerTaskMedia { MediaId = media.Id, Index = 0 });
+        TriggerTaskInfo saved = await rpc.SaveTriggerTaskAsync(info, headers);
+        int triggerTermId = TermDbId(trigger.IdAddress);
+        TermTriggerInfo channel = (await rpc.GetTermTriggersAsync(new GetRequest(), headers)).Triggers.First(t => t.TermId == triggerTermId && t.ChannelId == 5);
+        Assert.True((await rpc.SetTermTriggerTaskAsync(new TermTriggerTaskRequest { TriggerId = channel.Id, TaskId = saved.Id }, headers)).IsSuccess);
+        trigger.Send(CommandType.TriggerControl, 5, 1);
+        Assert.NotNull(await target.ReceiveAsync(PowerOn, 2000));
+        trigger.Send(CommandType.TriggerControl, 5, 0);
+        List<byte[]> got = await target.CollectAsync(1500);
+        Assert.Contains(got, b => PowerOff(b));
+        Assert.DoesNotContain(got, IsHcap);
     }
 }
