@@ -464,7 +464,9 @@ public class AudioJobsTests(ServerFixture server)
             Name = "rule", RepeadWeekDays = week == 0 ? 0 : week == 1 ? today : 127 & ~today, StartDate = DateTime.Today.AddDays(startDay),
             StartTime = DateTime.Now.AddSeconds(startSeconds).ToString("HH:mm:ss"), TimeLimit = limit, StopTime = 60, Freeze = freeze,
             NotContinue = stopDay != 0, StopDate = DateTime.Today.AddDays(stopDay), TargetType = Swan.IPCAS.Server.Database.TargetType.TargetTypeToTerm,
-            TaskMedias = [], TaskTerms = [], TaskGroups = [],
+            TaskTerms = [], TaskGroups = [],
+            // 有媒体：启动的限时任务播放到 Stop 为止
+            TaskMedias = [new() { Media = new Media { MediaName = "rule", FilePath = Path.Combine(AppContext.BaseDirectory, "Data", "tone.mp3"), Type = "mp3", Artist = "", Size = "1", Time = "00:00:01", CreateTime = "", EditTime = "", MD5 = "rule", Tag = "" } }],
         };
         var runner = new TaskRunner(task);
         TaskRunner.MemoryTaskRunner.Add(runner);

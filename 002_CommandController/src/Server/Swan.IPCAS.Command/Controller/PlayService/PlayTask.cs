@@ -143,6 +143,8 @@ public class PlayTask : IDisposable
         }
         else
         {
+            //打不开的文件稍候再换下一首，免得循环播放时无限递归
+            await Task.Delay(ReadDelay);
             if (PlayMode != PlayMode.Loop)
                 this.PlaybackStoped();
             else
