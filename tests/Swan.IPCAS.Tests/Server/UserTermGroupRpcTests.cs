@@ -277,4 +277,26 @@ public class UserTermGroupRpcTests(ServerFixture server)
         string sn = Convert.ToBase64String(t.SN);
         return server.Db(s => s.GetRequiredService<IRepository<Term>>().Entities.AsNoTracking().Include(x => x.EQ).Single(x => x.SNCode == sn));
     }
+
+    [Fact]
+    public async Task Users_PasswordsStoredHashedNotListed()
+    {
+        Metadata auth = await server.LoginAsync();
+        var users = new UserRpc.UserRpcClient(server.Channel);
+        string name = "h" + Guid.NewGuid().ToString("N")[..8];
+        Assert.True((await users.AddUserAsync(new AddUserRequest { User = new UserProp { Account = name, Name = name, Password = "p1", UserType = (int)UserType.User } }, auth)).IsSuccess);
+        string Stored(string account) => server.Db(s => s.GetRequiredService<IRepository<User>>().Entities.AsNoTracking().Single(u => u.Account == account).Password);
+
+        // 库中不是可逆的 Base64；初始 admin 的 Base64 密码登录后改存散列
+        Assert.NotEqual(Convert.ToBase64String("p1"u8.ToArray()), Stored(name));
+        Assert.NotEqual("YWRtaW4=", Stored("admin"));
+        UserProp me = (await users.LoginAsync(new LoginRequest { UserName = name, Password = "p1" })).User;
+        Assert.True((await users.EditPassAsync(new EditPassRequest { User = me, OldPass = "p1", NewPass = "p2" }, auth)).IsSuccess);
+        Assert.NotEqual(Convert.ToBase64String("p2"u8.ToArray()), Stored(name));
+
+        // 用户列表不带密码
+        var all = (await users.AllUserAsync(new GetRequest(), auth)).Users;
+        Assert.All(all, u => Assert.Equal("", u.Password));
+        Assert.True((await users.DeleteUsersAsync(new DeleteUsersRequest { AdminName = "admin", AdminPass = "admin", Users = { all.Where(u => u.Account == name) } }, auth)).IsSuccess);
+    }
 }

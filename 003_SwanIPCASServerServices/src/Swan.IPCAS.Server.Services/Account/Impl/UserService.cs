@@ -1,5 +1,6 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Text;
 using Furion.DatabaseAccessor;
 using Microsoft.EntityFrameworkCore;
@@ -11,7 +12,7 @@ using Swan.IPCAS.Server.Database.Entitys.Account;
 namespace Swan.IPCAS.Server.Services.Account.Impl;
 
 /// <summary>
-/// 用户服务（密码以Base64保存）
+/// 用户服务（密码以加盐PBKDF2散列保存）
 /// </summary>
 public class UserService : IUserService
 {
@@ -44,13 +45,48 @@ public class UserService : IUserService
     private static string ToBase64(string? text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text ?? ""));
 
     /// <summary>
+    /// 散列后的密码前缀（Base64中没有'$'，不会与旧密码混淆）
+    /// </summary>
+    private const string HashPrefix = "PBKDF2$";
+    private const int HashIterations = 100000;
+
+    /// <summary>
+    /// 密码散列：PBKDF2$迭代次数$盐$散列
+    /// </summary>
+    public static string HashPassword(string? password)
+    {
+        byte[] salt = RandomNumberGenerator.GetBytes(16);
+        byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password ?? "", salt, HashIterations, HashAlgorithmName.SHA256, 32);
+        return $"{HashPrefix}{HashIterations}${Convert.ToBase64String(salt)}${Convert.ToBase64String(hash)}";
+    }
+
+    /// <summary>
+    /// 校验密码；旧库与初始用户（admin/sadmin）的密码仍是Base64，也予接受，登录时改存散列
+    /// </summary>
+    public static bool VerifyPassword(string? password, string? stored)
+    {
+        if (!IsHashed(stored)) return stored == ToBase64(password);
+        string[] parts = stored!.Split('$');
+        byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password ?? "", Convert.FromBase64String(parts[2]), int.Parse(parts[1]), HashAlgorithmName.SHA256, 32);
+        return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[3]));
+    }
+
+    private static bool IsHashed(string? stored) => stored?.StartsWith(HashPrefix) == true;
+
+    /// <summary>
     /// 登录：成功时签发JWT（Bearer）并保存登录记录
     /// </summary>
     public async Task<LoginToken> LoginAsync(User loginDto)
     {
-        string password = ToBase64(loginDto.Password);
-        User? user = await userRepository.Entities.FirstOrDefaultAsync(u => u.Account == loginDto.Account && u.Password == password);
+        User? user = (await userRepository.Entities.Where(u => u.Account == loginDto.Account).ToListAsync())
+            .FirstOrDefault(u => VerifyPassword(loginDto.Password, u.Password));
         if (user == null) return new LoginToken { IsSuccess = false };
+        if (!IsHashed(user.Password))
+        {
+            // 旧的Base64密码改存散列
+            user.Password = HashPassword(loginDto.Password);
+            await userRepository.UpdateNowAsync(user);
+        }
 
         // 每个用户只保留一条登录记录
         var oldTokens = loginTokenRepository.Entities.Where(t => t.UserId == user.Id).ToList();
@@ -140,7 +176,7 @@ public class UserService : IUserService
     {
         try
         {
-            user.Password = ToBase64(user.Password);
+            user.Password = HashPassword(user.Password);
             var entry = await userRepository.InsertNowAsync(user);
             return entry.Entity;
         }

@@ -10,6 +10,7 @@ using Swan.IPCAS.Protobuf;
 using Swan.IPCAS.Server.Core.Service;
 using Swan.IPCAS.Server.Database.Entitys.Account;
 using Swan.IPCAS.Server.Services.Account;
+using Swan.IPCAS.Server.Services.Account.Impl;
 using Swan.IPCAS.Server.Services.AutoMapper;
 
 namespace Swan.IPACS.Server.GRPCController.Controllers;
@@ -74,10 +75,9 @@ public class UserController : UserRpc.UserRpcBase
 
     public override Task<IsSuccessReply> AdminCheck(CheckRequest request, ServerCallContext context)
     {
-        var pass = Convert.ToBase64String(Encoding.UTF8.GetBytes(request.AdminPass));
         var admins = _service.GetAdmins();
         var success = false;
-        if (admins.Any(u=>u.Account == request.AdminName && u.Password == pass))
+        if (admins.Any(u=>u.Account == request.AdminName && UserService.VerifyPassword(request.AdminPass, u.Password)))
         {
             success = true;
         }
@@ -102,12 +102,11 @@ public class UserController : UserRpc.UserRpcBase
             };
         }
 
-        var newPass = Convert.ToBase64String(Encoding.UTF8.GetBytes(request.NewPass));
+        var newPass = UserService.HashPassword(request.NewPass);
         if (!request.IsAdmin)
         {
             // 非 管理员 修改密码
-            string oldPass = Convert.ToBase64String(Encoding.UTF8.GetBytes(request.OldPass));
-            if (oldPass == update.Password)
+            if (UserService.VerifyPassword(request.OldPass, update.Password))
             {
                 update.Password = newPass;
                 await _service.UpdateAsync(update);
@@ -127,9 +126,8 @@ public class UserController : UserRpc.UserRpcBase
         else
         {
             var admins = _service.GetAdmins();
-            string adminPass = Convert.ToBase64String(Encoding.UTF8.GetBytes(request.AdminPass));
             var admin = admins.FirstOrDefault(u =>
-                u.Account == request.AdminName && u.Password == adminPass);
+                u.Account == request.AdminName && UserService.VerifyPassword(request.AdminPass, u.Password));
             if (admin is null) return new IsSuccessReply { IsSuccess = false };
             update.Password = newPass;
             await _service.UpdateAsync(update);
@@ -158,13 +156,10 @@ public class UserController : UserRpc.UserRpcBase
         try
         {
             var username = request.AdminName;
-            var password = Convert.ToBase64String(Encoding.UTF8.GetBytes(request.AdminPass));
-
-
             var admins = _service.GetAdmins();
 
 
-            if (!admins.Any(u => u.Account == request.AdminName && u.Password == password))
+            if (!admins.Any(u => u.Account == request.AdminName && UserService.VerifyPassword(request.AdminPass, u.Password)))
             {
                 throw new Exception("管理员账号或密码错误。");
             }
@@ -243,6 +238,7 @@ public class UserController : UserRpc.UserRpcBase
         foreach (var item in users)
         {
             var user = item.AutoMap<UserProp>();
+            user.Password = "";
             res.Users.Add(user);
         }
 
