@@ -246,6 +246,11 @@ public class AudioJobsTests(ServerFixture server)
             lock (states) states.Clear();
         }
 
+        public int Count(Func<RemoteTaskState, bool> match)
+        {
+            lock (states) return states.Count(match);
+        }
+
         public void Dispose() => call.Dispose();
     }
 
@@ -500,5 +505,45 @@ public class AudioJobsTests(ServerFixture server)
         await Task.Delay(waitMs);
         link.Send([2], second, isCommand);
         Assert.Equal(delivered, await sim.ReceiveAsync(b => b[0] == 2, 500) != null);
+    }
+
+    /// <summary>
+    /// 两个实时音频客户端：一个断开不停止另一个的发送；控制流收到并发推送的全部状态，关闭后取消订阅
+    /// </summary>
+    [Fact]
+    public async Task RealTime_ClientsCloseIndependently()
+    {
+        using var term = await new SimTerminal(server, 81).LinkAsync();
+        await term.CollectAsync(200);
+        var headers = await server.LoginAsync();
+        var client = new RealTimeRpc.RealTimeRpcClient(server.Channel);
+        using var a = client.AudioStream(headers);
+        using var b = client.AudioStream(headers);
+        var req = new AudioPackageRequest { TaskId = Random.Shared.Next(100000, 200000), Priority = 5, TargetType = TargetType.Term, AudioFormat = AudioFormat.Mp3,
+            WaveFormat = new WaveFormatInfo { SampleRate = 22050, BitDepth = 16, Channel = 1 }, TargetIds = { term.IdAddress } };
+        req.Data.Add(new AudioPackageRequest.Types.AudioPackage { IsControlMessage = true, Command = PlayControlCommand.Play });
+        await a.RequestStream.WriteAsync(req);
+        // 开始命令之后清空缓存的音频
+        Assert.NotNull(await term.ReceiveAsync(SimTerminal.Is(CommandType.PlayControl, 0x10), 2000));
+        await Task.Delay(200);
+        req.Data.Clear();
+        for (int key = 1; key <= 30; key++)
+            req.Data.Add(new AudioPackageRequest.Types.AudioPackage { Key = key, Count = 100, Data = Google.Protobuf.ByteString.CopyFrom(new byte[100]) });
+        await a.RequestStream.WriteAsync(req);
+        await b.RequestStream.WriteAsync(new AudioPackageRequest());
+        await Task.Delay(50);
+        await b.RequestStream.CompleteAsync();
+        Assert.Equal(30, (await term.CollectAsync(2500)).Count(IsHcap));
+        await a.RequestStream.CompleteAsync();
+
+        var service = Swan.IPACS.Command.Controller.PlayService.PlayTaskService.GetInstance()!;
+        int Subscribed() => service.RemotePalyInfoDelegate?.GetInvocationList().Length ?? 0;
+        var stream = new ControlStream(server, headers);
+        Assert.True(await ServerFixture.Eventually(() => Subscribed() > 0));
+        int id = Random.Shared.Next(200000, 300000);
+        for (int i = 0; i < 200000; i++) service.RemotePalyInfoDelegate?.Invoke(new RemoteTaskState { TaskId = id, Index = i });
+        Assert.True(await ServerFixture.Eventually(() => stream.Count(s => s.TaskId == id) == 200000));
+        stream.Dispose();
+        Assert.True(await ServerFixture.Eventually(() => Subscribed() == 0));
     }
 }

@@ -52,59 +52,68 @@ public class RealTimeController : RealTimeRpc.RealTimeRpcBase
             throw new ArgumentNullException();
 
         var time = DateTime.Now;
-        while (!token.IsCancellationRequested && await requestStream.MoveNext())
+        // 本次调用建立的发送任务
+        var ownTaskIds = new List<int>();
+        try
         {
-            AudioPackageRequest req = requestStream.Current;
-            var taskId = req.TaskId;
-            if (taskId == 0)
+            while (!token.IsCancellationRequested && await requestStream.MoveNext())
             {
-                _logger.LogDebug($"empty package count :{req.Priority}");
-                continue;
-            }
-
-            if (!senders.ContainsKey(taskId))
-            {
-                playTaskController?.CloseExistPlayer(req.TargetType, req.TargetIds.ToList(), req.Priority);
-                playTaskController?.CloseExistStream(req.TargetType, req.TargetIds.ToList(), req.Priority);
-                var cts = new CancellationTokenSource();
-                var sendAudioHandler = new SendAudioHandler(cts, req);
-                senders.Add(taskId, sendAudioHandler);
-                sendAudioHandler.StartSendAudio();
-            }
-            var count = 0;
-            SendAudioHandler? sender = senders[taskId];
-
-            foreach (var item in req.Data)
-            {
-                if (item.IsControlMessage)
+                AudioPackageRequest req = requestStream.Current;
+                var taskId = req.TaskId;
+                if (taskId == 0)
                 {
-                    if (item.Command == PlayControlCommand.StopPlay)
-                    {
-                        sender?.Cts?.Cancel();
-                        senders.Remove(taskId);
-                    }
-                    sender?.SendPlayControlCommand(item.Command, item.CommandValue);
+                    _logger.LogDebug($"empty package count :{req.Priority}");
                     continue;
                 }
-                var data = item.Data.ToByteArray();           // 这里有一次内存拷贝
-                var audioBuffer = new AudioBuffer()
-                {
-                    Key = item.Key,
-                    Count = item.Count,
-                    Data = data
-                };
-                sender?.AudioBuffers?.Enqueue(audioBuffer);
-                count += data.Length;
-            }
-            var span = DateTime.Now - time;
-            time = DateTime.Now;
-        }
 
-        foreach (var sender in senders.Values)
-        {
-            sender.Cts.Cancel();
+                if (!senders.ContainsKey(taskId))
+                {
+                    playTaskController?.CloseExistPlayer(req.TargetType, req.TargetIds.ToList(), req.Priority);
+                    playTaskController?.CloseExistStream(req.TargetType, req.TargetIds.ToList(), req.Priority);
+                    var cts = new CancellationTokenSource();
+                    var sendAudioHandler = new SendAudioHandler(cts, req);
+                    senders.Add(taskId, sendAudioHandler);
+                    ownTaskIds.Add(taskId);
+                    sendAudioHandler.StartSendAudio();
+                }
+                var count = 0;
+                SendAudioHandler? sender = senders[taskId];
+
+                foreach (var item in req.Data)
+                {
+                    if (item.IsControlMessage)
+                    {
+                        if (item.Command == PlayControlCommand.StopPlay)
+                        {
+                            sender?.Cts?.Cancel();
+                            senders.Remove(taskId);
+                        }
+                        sender?.SendPlayControlCommand(item.Command, item.CommandValue);
+                        continue;
+                    }
+                    var data = item.Data.ToByteArray();           // 这里有一次内存拷贝
+                    var audioBuffer = new AudioBuffer()
+                    {
+                        Key = item.Key,
+                        Count = item.Count,
+                        Data = data
+                    };
+                    sender?.AudioBuffers?.Enqueue(audioBuffer);
+                    count += data.Length;
+                }
+                var span = DateTime.Now - time;
+                time = DateTime.Now;
+            }
         }
-        senders.Clear();
+        finally
+        {
+            // 客户端断开（含异常断开）时只结束本次调用的发送任务，其他客户端的不受影响
+            foreach (var sender in senders.Values.Where(s => ownTaskIds.Contains(s.Id)).ToList())
+            {
+                sender.Cts.Cancel();
+                senders.Remove(sender.Id);
+            }
+        }
     }
 
 
@@ -164,8 +173,11 @@ public class RealTimeController : RealTimeRpc.RealTimeRpcBase
                     if (stateList.Count > 0)
                     {
                         var allStatus = new RemoteTaskReply();
-                        allStatus.RemoteTaskStates.AddRange(stateList);
-                        stateList = new List<RemoteTaskState>();
+                        lock (stateList)
+                        {
+                            allStatus.RemoteTaskStates.AddRange(stateList);
+                            stateList.Clear();
+                        }
 
                         try
                         {
@@ -180,9 +192,16 @@ public class RealTimeController : RealTimeRpc.RealTimeRpcBase
                 }
                 catch
                 {
-                    stateList = new List<RemoteTaskState>();
+                    lock (stateList)
+                    {
+                        stateList.Clear();
+                    }
                 }
             }
         });
+
+        // 流关闭后取消订阅，不在单例上留下回调
+        if (playTaskController != null)
+            playTaskController.RemotePalyInfoDelegate -= callback;
     }
 }
