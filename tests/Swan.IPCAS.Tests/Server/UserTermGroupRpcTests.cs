@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Furion.DatabaseAccessor;
 using Swan.IPCAS.Command;
 using Swan.IPCAS.Protobuf;
+using Swan.IPCAS.Server.Core.Utils;
 using Swan.IPCAS.Server.Database.Entitys.Account;
 using Swan.IPCAS.Server.Database.Entitys.Terms;
 using Xunit;
@@ -298,5 +299,26 @@ public class UserTermGroupRpcTests(ServerFixture server)
         var all = (await users.AllUserAsync(new GetRequest(), auth)).Users;
         Assert.All(all, u => Assert.Equal("", u.Password));
         Assert.True((await users.DeleteUsersAsync(new DeleteUsersRequest { AdminName = "admin", AdminPass = "admin", Users = { all.Where(u => u.Account == name) } }, auth)).IsSuccess);
+    }
+
+    [Fact]
+    public async Task Groups_StatusStreamKeepsConcurrentUpdates()
+    {
+        using var cts = new CancellationTokenSource(10000);
+        var status = new GroupRpc.GroupRpcClient(server.Channel).UpdateStatusStream(new GetRequest(), await server.LoginAsync(), cancellationToken: cts.Token);
+        // 等到流已订阅：反复通知直到收到第一条
+        using var ready = new CancellationTokenSource();
+        _ = Task.Run(async () => { while (!ready.IsCancellationRequested) { DataUpdateDelegate.InvokeStatus(ReplyType.VolumeUpdated, new TermInfo { Id = -1 }); await Task.Delay(50); } });
+        Assert.True(await status.ResponseStream.MoveNext(cts.Token));
+        ready.Cancel();
+
+        // 多个线程同时通知：逐条写入，一条不丢
+        int id = Random.Shared.Next(500000, 600000), got = 0;
+        Parallel.For(0, 1000, _ => DataUpdateDelegate.InvokeStatus(ReplyType.VolumeUpdated, new TermInfo { Id = id }));
+        while (got < 1000 && await status.ResponseStream.MoveNext(cts.Token))
+        {
+            if (status.ResponseStream.Current.UpdateItem.Unpack<TermInfo>().Id == id) got++;
+        }
+        cts.Cancel();
     }
 }

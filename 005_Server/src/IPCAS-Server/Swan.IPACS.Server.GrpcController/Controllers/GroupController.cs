@@ -29,20 +29,30 @@ using System.Threading.Tasks;
 namespace Swan.IPACS.Server.GRPCController.Controllers
 {
     [Authorize(AuthenticationSchemes = "Bearer")]
-    public class GroupController : GroupRpc.GroupRpcBase
+    public class GroupController : GroupRpc.GroupRpcBase, IDisposable
     {
         private readonly ILogger<GroupController> _logger;
         private readonly IServiceProvider serviceProvider;
         private readonly ITermService _termService;
         private readonly IMapper _mapper;
         private readonly IMemoryCache memoryCache;
+        private readonly IServiceScope scope;
         public GroupController(ILogger<GroupController> logger,IServiceProvider serviceProvider)
         {
             _termService = serviceProvider.GetRequiredService<ITermService>();
             _logger = logger;
-            this.serviceProvider= serviceProvider.CreateScope().ServiceProvider;
+            scope = serviceProvider.CreateScope();
+            this.serviceProvider= scope.ServiceProvider;
             _mapper = serviceProvider.GetRequiredService<IMapper>();
             memoryCache = serviceProvider.GetRequiredService<IMemoryCache>();
+        }
+
+        /// <summary>
+        /// 调用结束时释放本次调用的作用域
+        /// </summary>
+        public void Dispose()
+        {
+            scope.Dispose();
         }
 
         public override async Task<SuccessReply> SetVolume(GroupData request, ServerCallContext context)
@@ -285,6 +295,20 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
         {
             var cancellationToken = context.CancellationToken;
             List<int> onlineTerms = new List<int>();
+            // 同一流上的写入逐个进行
+            var writeLock = new SemaphoreSlim(1, 1);
+            async Task Write(UpdateStatusReply reply)
+            {
+                await writeLock.WaitAsync();
+                try
+                {
+                    await responseStream.WriteAsync(reply);
+                }
+                finally
+                {
+                    writeLock.Release();
+                }
+            }
             Action<ReplyType, IMessage> handler = (type, message) =>
             {
                 if (type == ReplyType.OnlineStatus)
@@ -304,7 +328,7 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
                         Type = type,
                         UpdateItem = Google.Protobuf.WellKnownTypes.Any.Pack(message),
                     };
-                    responseStream.WriteAsync(reply);
+                    _ = Write(reply);
                 }
             };
             DataUpdateDelegate.UpdateStatus += handler;
@@ -326,7 +350,7 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
                         reply.UpdateId.AddRange(onlineTerms);
                         onlineTerms.Clear();
                     }
-                    await responseStream.WriteAsync(reply);
+                    await Write(reply);
                     await Task.Delay(1000);
                 }
                 catch (Exception e)
