@@ -64,6 +64,9 @@ public class MediaRingConfRpcTests(ServerFixture server)
         MediaData a = await UploadAsync(auth, "../a.mp3", Guid.NewGuid().ToByteArray());
         Assert.Equal(Path.Combine(folder, "a.mp3"), a.FilePath);
         Assert.True(File.Exists(b.FilePath));
+        // 同名不同内容另存，原文件不被覆盖
+        Assert.NotEqual(b.FilePath, (await UploadAsync(auth, "b.mp3", Guid.NewGuid().ToByteArray())).FilePath);
+        Assert.Equal(b.MD5, Swan.IPCAS.Server.Core.Utils.MD5AlgorithmUtil.GetMD5HashCodeFromFile(b.FilePath));
         string rename = "renamed-" + a.Id;
         Assert.True((await media.EditMediaAsync(new MediaData(a) { MediaName = rename }, auth)).IsSuccess);
         MediaDatas all = await media.GetAllMediaAsync(new GetRequest(), auth);

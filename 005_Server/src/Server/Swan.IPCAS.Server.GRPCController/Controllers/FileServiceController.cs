@@ -44,6 +44,9 @@ public class FileServiceController : FileServiceRpc.FileServiceRpcBase
                 {
                     //只取文件名，防止写到媒体目录之外
                     filePath = Path.Combine(mediaPathConfig.Value, Path.GetFileName(chunk.Name));
+                    //同名文件已存在时另取文件名，不覆盖已有的媒体文件
+                    for (int i = 1; File.Exists(filePath); i++)
+                        filePath = Path.Combine(mediaPathConfig.Value, $"{Path.GetFileNameWithoutExtension(chunk.Name)}({i}){Path.GetExtension(chunk.Name)}");
                     stream = File.Create(filePath);
                 }
                 chunk.Data.WriteTo(stream);
@@ -72,6 +75,9 @@ public class FileServiceController : FileServiceRpc.FileServiceRpcBase
         });
         if (media == null)
             throw new RpcException(new Status(StatusCode.ResourceExhausted, "媒体数量已达上限"));
+        //内容相同的媒体已在库中：删去这次另存的文件
+        if (media.FilePath != filePath)
+            File.Delete(filePath);
         _logger.LogDebug($"上传媒体文件{filePath}");
         return media.AutoMap<MediaData>();
     }
