@@ -83,16 +83,16 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
         /// <param name="request"></param>
         /// <param name="context"></param>
         /// <returns></returns>
-        public override Task<SuccessReply> SetImage(SetImageRequest request, ServerCallContext context)
+        public override async Task<SuccessReply> SetImage(SetImageRequest request, ServerCallContext context)
         {
             try
             {
-                SendImage(request.Buffer.ToByteArray(), request.Width, request.Height, request.IdAddress);
-                return Task.FromResult(new SuccessReply { IsSuccess = true });
+                await SendImage(request.Buffer.ToByteArray(), request.Width, request.Height, request.IdAddress);
+                return new SuccessReply { IsSuccess = true };
             }
             catch
             {
-                return Task.FromResult(new SuccessReply { IsSuccess = false });
+                return new SuccessReply { IsSuccess = false };
             }
         }
         /// <summary>
@@ -215,7 +215,7 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
                 };
                 intercom.Add(broadcastLink);
             }
-            intercom.OrderBy(i => i.Index);
+            intercom = intercom.OrderBy(i => i.Index).ToList();
 
             var res = await _termService.SaveIntercom(request.SourceId, intercom);
             return new SuccessReply { IsSuccess = res };
