@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Swan.IPCAS.Server.Database.Entitys.Account;
 using Swan.IPCAS.Server.Database.Entitys.Conf;
+using Swan.IPCAS.Server.Database.Entitys.Terms;
 using Swan.IPCAS.Server.Database.Extensions;
 using Xunit;
 
@@ -73,5 +74,13 @@ public class DatabaseTests : IDisposable
         List<SysConfig> configs = Get<IRepository<SysConfig>>().Entities.ToList();
         Assert.Equal(names, configs.Select(c => c.Name).Order());
         Assert.Equal("180", configs.Single(c => c.Name == "MaxVolume").Value);
+    }
+
+    [Fact]
+    public void TermComparer_MatchesAddressOrSN()
+    {
+        // 数据库编号不同、地址或序列号相同的终端只留一个
+        Term[] terms = [new() { Id = 1, IdAddress = 5, SNCode = "a" }, new() { Id = 2, IdAddress = 5, SNCode = "b" }, new() { Id = 3, IdAddress = 6, SNCode = "a" }, new() { Id = 4, IdAddress = 7, SNCode = "c" }];
+        Assert.Equal([1, 4], terms.Distinct(new TermComparer()).Select(t => t.Id));
     }
 }
