@@ -71,6 +71,7 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
             var medias = mediaDatas.AutoMap<Media[]>();
             List<int> libIds = _medialibService.GetLibIdsByMedia(medias);
             List<int> taskIds = taskService.GetTaskIdsByMedia(medias);
+            bool failed = false;
             foreach (var item in medias)
             {
                 try
@@ -79,6 +80,7 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
                 }
                 catch
                 {
+                    failed = true;
                 }
             }
 
@@ -89,6 +91,8 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
             {
                 TaskRunner.Update(item);
             }
+            //有媒体未能删除：调用方返回失败
+            if (failed) throw new IOException("delete media error");
         }
 
         public override async Task<SuccessReply> AddMediaLib(MediaLibInfo request, ServerCallContext context)
@@ -302,7 +306,8 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
             {
                 throw;
             }
-            string temp = Path.Combine(mediaPath, "temp.wav");
+            //每次合成用各自的临时文件，同时合成时互不覆盖
+            string temp = Path.Combine(mediaPath, $"temp-{Guid.NewGuid():N}.wav");
             string mp3 = Path.Combine(mediaPath, textTask.Name + ".mp3");
             string mediaFullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(mediaPath)) + Path.DirectorySeparatorChar;
             if (!Path.GetFullPath(mp3).StartsWith(mediaFullPath, StringComparison.OrdinalIgnoreCase))

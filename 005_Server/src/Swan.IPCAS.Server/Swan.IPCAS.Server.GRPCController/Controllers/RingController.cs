@@ -88,7 +88,8 @@ public class RingController : RingRpc.RingRpcBase
 
     public override async Task<SaveReply> SaveHolidayList(HolidayList request, ServerCallContext context)
     {
-        var holidayService = scopeFactory.CreateScope().ServiceProvider.GetRequiredService<IHolidayService>();
+        using var scope = scopeFactory.CreateScope();
+        var holidayService = scope.ServiceProvider.GetRequiredService<IHolidayService>();
         var holidays = request.Holidays.AutoMap<List<Holiday>>();
         var res = await holidayService.SaveRange(holidays);
 
@@ -97,7 +98,8 @@ public class RingController : RingRpc.RingRpcBase
 
     public override async Task<SaveReply> UpdateHolidayList(HolidayList request, ServerCallContext context)
     {
-        var holidayService = scopeFactory.CreateScope().ServiceProvider.GetRequiredService<IHolidayService>();
+        using var scope = scopeFactory.CreateScope();
+        var holidayService = scope.ServiceProvider.GetRequiredService<IHolidayService>();
         var Holidays = new List<Holiday>();
         foreach (var item in request.Holidays)
         {
@@ -110,7 +112,8 @@ public class RingController : RingRpc.RingRpcBase
     }
     public override Task<HolidayList> GetAllHoliday(GetRequest request, ServerCallContext context)
     {
-        var holidayService = scopeFactory.CreateScope().ServiceProvider.GetRequiredService<IHolidayService>();
+        using var scope = scopeFactory.CreateScope();
+        var holidayService = scope.ServiceProvider.GetRequiredService<IHolidayService>();
         var holidays = holidayService.GetAll();
         var infos = new HolidayList();
         foreach (var item in holidays)
