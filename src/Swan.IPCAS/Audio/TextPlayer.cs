@@ -33,11 +33,17 @@ public class TextPlayer
             synthesizer.Speak(text);
         }
         MediaFoundationApi.Startup();
-        using (var reader = new WaveFileReader(temp))
+        try
         {
-            MediaFoundationEncoder.EncodeToMp3(reader, path, 128000);
+            using (var reader = new WaveFileReader(temp))
+            {
+                MediaFoundationEncoder.EncodeToMp3(reader, path, 128000);
+            }
         }
-        MediaFoundationApi.Shutdown();
-        File.Delete(temp);
+        finally
+        {
+            MediaFoundationApi.Shutdown();
+            File.Delete(temp);
+        }
     });
 }

@@ -31,6 +31,7 @@ namespace Swan.IPCAS.Server.StartUp
             }, e.Args);
             if (!isFirst) {
                 this.Shutdown();
+                return;
             }
             base.OnStartup(e);
         }
