@@ -325,13 +325,19 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
             synthesizer.SetOutputToNull();
 
             MediaFoundationApi.Startup();
-            using (var reader = new WaveFileReader(temp))
+            try
             {
-                MediaFoundationEncoder.EncodeToMp3(reader, mp3, 192000);
+                using (var reader = new WaveFileReader(temp))
+                {
+                    MediaFoundationEncoder.EncodeToMp3(reader, mp3, 192000);
+                }
             }
-            MediaFoundationApi.Shutdown();
-
-            File.Delete(temp);
+            finally
+            {
+                //编码失败也关闭 Media Foundation 并删去临时文件
+                MediaFoundationApi.Shutdown();
+                File.Delete(temp);
+            }
             Media media = new Media();
             media.MediaName = Path.GetFileName(mp3);
             media.FilePath = mp3;
