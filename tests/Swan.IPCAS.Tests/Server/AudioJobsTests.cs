@@ -144,7 +144,10 @@ public class AudioJobsTests(ServerFixture server)
         Send(OnDemandSubCmd.OnDemand, CommandHandler.Convert2bit(first.IdCode));
         await Task.Delay(200);
         Send(mode);
-        List<byte[]> got = await term.CollectAsync(3000);
+        // 随机可能先抽到打不开的媒体（略过前等 1 秒）：随机时收到另一首即止，最多等 6 秒
+        bool random = mode == OnDemandSubCmd.Random;
+        var got = new List<byte[]>();
+        await term.ReceiveAsync(b => { got.Add(b); return random && Names(got).Distinct().Count() == 2; }, random ? 6000 : 3000);
         Send(OnDemandSubCmd.Stop);
         // 每首开始时发 开始 命令；歌曲名 2 秒后再发给点播终端一次
         int starts = got.Count(b => SimTerminal.Is(CommandType.PlayControl, 0x10)(b));
