@@ -1,10 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Swan.IPCAS.Server.Database.DbContexts;
 
 #nullable disable
 
 namespace Swan.IPCAS.Server.Database.Migrations;
 
 /// <inheritdoc />
+[DbContext(typeof(DefaultDbContext))]
+[Migration("20230220062615_v1.3.0Init")]
 public partial class v130Init : Migration
 {
     /// <inheritdoc />
