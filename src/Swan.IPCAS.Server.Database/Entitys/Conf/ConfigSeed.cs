@@ -7,9 +7,9 @@ namespace Swan.IPCAS.Server.Database.Entitys.Conf
     {
         public static async Task InitSysConfigSeed(IRepository<SysConfig> repo)
         {
-            List<SysConfig> confis = GetConfigs();
+            List<SysConfig> configs = GetConfigs();
             bool save = false;
-            foreach (SysConfig conf in confis)
+            foreach (SysConfig conf in configs)
             {
                 IQueryable<SysConfig> items = repo.Where(c => c.Name == conf.Name);
                 if (items.Count() == 1)

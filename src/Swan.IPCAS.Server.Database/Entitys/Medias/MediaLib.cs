@@ -8,8 +8,7 @@ namespace Swan.IPCAS.Server.Database.Entitys.Medias;
 public class DefaultLibs {
     public List<Medialib> Medialibs {
         get {
-            var list = new List<Medialib>() { new Medialib { Id=1, Name="默认列表", Describe="默认列表" } };
-            return list;
+            return new List<Medialib>() { new Medialib { Id=1, Name="默认列表", Describe="默认列表" } };
         }
     }
 }
