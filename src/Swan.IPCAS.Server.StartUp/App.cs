@@ -43,8 +43,7 @@ namespace Swan.IPCAS.Server.StartUp
         }
 
         protected override Window CreateShell() {
-            var m = Container.Resolve<MainWindow>();
-            return m;
+            return Container.Resolve<MainWindow>();
         }
     }
 }

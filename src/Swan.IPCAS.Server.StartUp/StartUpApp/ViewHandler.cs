@@ -40,8 +40,7 @@ namespace Swan.IPCAS.Server.StartUpApp {
         public static bool? Confirm(string message = null) {
             var confirmDialog = new ConfirmDialog(message);
 
-            var res = confirmDialog.ShowDialog();
-            return res;
+            return confirmDialog.ShowDialog();
         }
     }
 }

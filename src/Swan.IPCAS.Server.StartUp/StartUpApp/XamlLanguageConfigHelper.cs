@@ -10,7 +10,7 @@ namespace Swan.IPCAS.Server.StartUpApp
         public static void Init()
         {
             var language = ConfigHelper.ReadKey(key);
-            var uri = string.Format(uriFormat, (object)language);
+            var uri = string.Format(uriFormat, language);
             var res = (ResourceDictionary)Application.LoadComponent(new System.Uri(uri, UriKind.Relative));
             if (res != null)
             {
@@ -22,7 +22,7 @@ namespace Swan.IPCAS.Server.StartUpApp
             var language = ConfigHelper.ReadKey(key);
             if (language == languageTag) return;
 
-            var uri = string.Format(uriFormat, (object)languageTag);
+            var uri = string.Format(uriFormat, languageTag);
             var res = (ResourceDictionary)Application.LoadComponent(new System.Uri(uri, UriKind.Relative));
             if (res != null)
             {

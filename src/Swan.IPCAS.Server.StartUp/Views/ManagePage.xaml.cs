@@ -16,12 +16,10 @@ namespace Swan.IPCAS.Server.StartUp.Views
             this.DataContext = new ManagePageViewModel();
             var time = ConfigHelper.ReadKey("RebootTime");
             if (String.IsNullOrEmpty(time)) {
-                var t = DateTime.Now;
-                timePicker.SelectedTime = t;
+                timePicker.SelectedTime = DateTime.Now;
             }
             else {
-                var t = DateTime.Parse(time);
-                timePicker.SelectedTime = t;
+                timePicker.SelectedTime = DateTime.Parse(time);
             }
         }
 
@@ -29,16 +27,15 @@ namespace Swan.IPCAS.Server.StartUp.Views
             Application.Current.Shutdown();
         }
         private void NotifyIconContextContent_Click(object sender, RoutedEventArgs e) {
-            var m = Application.Current.MainWindow;
-            m.Show();
-            m.WindowState = WindowState.Normal;
-            m.Topmost = true;
-            m.Topmost = false;
+            var window = Application.Current.MainWindow;
+            window.Show();
+            window.WindowState = WindowState.Normal;
+            window.Topmost = true;
+            window.Topmost = false;
         }
 
         private void timePicker_ClockClosed(object sender, RoutedEventArgs e) {
-            var m = timePicker.SelectedTime.Value.TimeOfDay.ToString();
-            ConfigHelper.SetKey("RebootTime", m);
+            ConfigHelper.SetKey("RebootTime", timePicker.SelectedTime.Value.TimeOfDay.ToString());
         }
         private void closeManage_Click(object sender, RoutedEventArgs e) {
 
