@@ -3,16 +3,16 @@ using System.Configuration;
 namespace Swan.IPCAS.Server.StartUpApp {
     public class ConfigHelper {
         public static string ReadKey(string key) {
-            Configuration cfa = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            KeyValueConfigurationElement kvconfig = cfa.AppSettings.Settings[key];
+            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            KeyValueConfigurationElement kvconfig = config.AppSettings.Settings[key];
             if (kvconfig != null)
-                return kvconfig.Value.ToString();
+                return kvconfig.Value;
             return "";
         }
         public static void SetKey(string key, string value = "") {
-            Configuration cfa = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            cfa.AppSettings.Settings[key].Value = value;
-            cfa.Save();
+            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            config.AppSettings.Settings[key].Value = value;
+            config.Save();
         }
     }
 }

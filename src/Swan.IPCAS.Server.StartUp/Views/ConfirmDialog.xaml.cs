@@ -20,11 +20,11 @@ namespace Swan.IPCAS.Server.StartUp.Views {
             TestFirst,
             CheckDogFail
         }
-        public ConfirmDialog(DialogType type, int close = 0) {
-            if (close > 0) {
+        public ConfirmDialog(DialogType type, int closeDelay = 0) {
+            if (closeDelay > 0) {
                 Task.Run(async () =>
                 {
-                    await Task.Delay(close);
+                    await Task.Delay(closeDelay);
                     Application.Current.Dispatcher.Invoke(() => Close());
                 });
             }

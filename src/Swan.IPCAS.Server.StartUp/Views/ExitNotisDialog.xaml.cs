@@ -4,7 +4,7 @@ using System.Windows;
 namespace Swan.IPCAS.Server.StartUp.Views
 {
     /// <summary>
-    /// Interaction logic for ExitNotis.xaml
+    /// Interaction logic for ExitNotisDialog.xaml
     /// </summary>
     public partial class ExitNotisDialog : Window
     {

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 namespace Swan.IPCAS.Server.StartUp.Views
 {
     /// <summary>
-    /// Interaction logic for MainWindowView.xaml
+    /// Interaction logic for MainWindow.xaml
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -22,9 +22,9 @@ namespace Swan.IPCAS.Server.StartUp.Views
 
             Loaded += (r, s) =>
             {
-                this.MenuBar.MouseDown += (x, y) =>
+                this.MenuBar.MouseDown += (sender, args) =>
                 {
-                    if (y.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
+                    if (args.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
                     {
                         this.DragMove();
                     }
@@ -43,12 +43,12 @@ namespace Swan.IPCAS.Server.StartUp.Views
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) {
-            var m = container.Resolve<ExitNotisDialog>();
-            m.Owner = this; m.ShowDialog();
+            var dialog = container.Resolve<ExitNotisDialog>();
+            dialog.Owner = this; dialog.ShowDialog();
         }
         private bool ServerIsRunning() {
-            Process[] pro = Process.GetProcessesByName("IPCASServer");
-            return (pro.Length == 0 ? false : true);
+            Process[] processes = Process.GetProcessesByName("IPCASServer");
+            return processes.Length != 0;
         }
 
         private void BtnMin_Click(object sender, RoutedEventArgs e) {
