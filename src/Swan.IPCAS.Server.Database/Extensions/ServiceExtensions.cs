@@ -97,16 +97,7 @@ namespace Swan.IPCAS.Server.Database.Extensions
         }
         public static List<EventId> GetIgnoreEventId()
         {
-            int LogEvent01 = 20002;
-            int LogEvent02 = 20101;
-            int LogEvent03 = 10004;
-            int LogEvent04 = 20002;
-            int LogEvent05 = 20003;
-            int LogEvent06 = 10008;
-            int LogEvent07 = 20300;
-            int LogEvent08 = 10403;
-
-            return new List<EventId>() { CoreEventId.SkipCollectionChangeDetected, LogEvent01, LogEvent03, LogEvent04, LogEvent05, LogEvent06, LogEvent07, LogEvent02, LogEvent08 };
+            return new List<EventId>() { CoreEventId.SkipCollectionChangeDetected, RelationalEventId.ConnectionClosing, CoreEventId.SaveChangesStarting, RelationalEventId.ConnectionClosing, RelationalEventId.ConnectionClosed, 10008, RelationalEventId.DataReaderDisposing, RelationalEventId.CommandExecuted, CoreEventId.ContextInitialized };
         }
     }
 }
