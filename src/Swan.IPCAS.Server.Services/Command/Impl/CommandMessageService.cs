@@ -42,8 +42,7 @@ public class CommandMessageService : ICommandMessageService
     public List<CommandMessage> GetAllCommand()
     {
         var repository = serviceProvider.GetRepository<CommandMessage>();
-        var temp = repository.Entities.AsNoTracking();
-        return temp.ToList();
+        return repository.Entities.AsNoTracking().ToList();
     }
 
     /// <summary>
@@ -230,11 +229,11 @@ public class CommandMessageService : ICommandMessageService
     {
         var repository = serviceProvider.GetRequiredService<IRepository<Term>>();
         var term = await repository.FirstOrDefaultAsync(g => g.Id == command.TermId);
-        var ip_Address = System.Net.IPAddress.Parse(term.IPAddress);
-        var ie_Point = new System.Net.IPEndPoint(ip_Address, term.Port);
-        var messageBase64 = Convert.FromBase64String(command.Message);
-        var sender = new UdpSender(ie_Point);
-        sender.Send(messageBase64);
+        var ipAddress = System.Net.IPAddress.Parse(term.IPAddress);
+        var endPoint = new System.Net.IPEndPoint(ipAddress, term.Port);
+        var message = Convert.FromBase64String(command.Message);
+        var sender = new UdpSender(endPoint);
+        sender.Send(message);
     }
 
     /// <summary>
@@ -417,7 +416,7 @@ public class CommandMessageService : ICommandMessageService
         {
             try
             {
-                var commandMessages = commandSet.Where(c => c.TermId == term.Id && (int)c.MessageType == 0)
+                var commandMessages = commandSet.Where(c => c.TermId == term.Id && (int)c.MessageType == (int)MessageType.Channel)
                     .ToList();
                 if (commandMessages.Count > 0)
                     await commandSet.DeleteAsync(commandMessages);
@@ -452,7 +451,7 @@ public class CommandMessageService : ICommandMessageService
         try
         {
             var commandSet = serviceProvider.GetRepository<CommandMessage>();
-            await commandSet.DeleteAsync(commandSet.Where(c => c.TermId == term.Id && (int)c.MessageType == 0)
+            await commandSet.DeleteAsync(commandSet.Where(c => c.TermId == term.Id && (int)c.MessageType == (int)MessageType.Channel)
                 .ToArray());
             int commandId = 0;
             while (commandSet.Where(c => c.TermId == term.Id).Any(c => c.CommandId == commandId))
