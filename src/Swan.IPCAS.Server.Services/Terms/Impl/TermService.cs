@@ -119,8 +119,7 @@ public class TermService : ITermService
         List<int> ids = Furion.App.GetRequiredService<IRepository<TaskTerm>>().Where(tt => tt.TaskId == id).Select(tt => tt.TermId).ToList();
         List<Term> terms = new();
         if (ids.Count == 0) return terms;
-        var term = GetByIds(ids);
-        return term;
+        return GetByIds(ids);
     }
 
     public List<Term> GetByIds(List<int> tarIds)
@@ -287,16 +286,16 @@ public class TermService : ITermService
 
     private Term? UpdateCache(int id)
     {
-        var t1 = Terms.FirstOrDefault(t => t.Id == id);
-        if (t1 != null) this.Terms.Remove(t1);
+        var oldTerm = Terms.FirstOrDefault(t => t.Id == id);
+        if (oldTerm != null) this.Terms.Remove(oldTerm);
 
-        var t2 = service.Include(t => t.EQ).Include(t => t.Group).Include(t => t.Intercom).AsNoTracking().FirstOrDefault(t => t.Id == id);
-        if (t2 != null)
+        var newTerm = service.Include(t => t.EQ).Include(t => t.Group).Include(t => t.Intercom).AsNoTracking().FirstOrDefault(t => t.Id == id);
+        if (newTerm != null)
         {
-            this.Terms.Add(t2);
-            ConnectionPool.GetInstance().Update(t2); // 更新缓存
+            this.Terms.Add(newTerm);
+            ConnectionPool.GetInstance().Update(newTerm); // 更新缓存
         }
-        return t2;
+        return newTerm;
     }
 
 
@@ -515,21 +514,21 @@ public class TermService : ITermService
     public void CallClient(ReplyType replyType, Term? term)
     {
         if (term == null) return;
-        var t = term.AutoMap<TermInfo>();
+        var termInfo = term.AutoMap<TermInfo>();
         if (term.Intercom != null && term.Intercom.Count > 0)
         {
             foreach (var item in term.Intercom)
             {
-                if (t.Intercom.Any(i => i.IsTerm == item.IsTerm && i.TargetId == item.TargetId))
+                if (termInfo.Intercom.Any(i => i.IsTerm == item.IsTerm && i.TargetId == item.TargetId))
                 {
                     continue;
                 }
-                var i = item.AutoMap<IntercomInfo>();
-                t.Intercom.Add(i);
+                var intercomInfo = item.AutoMap<IntercomInfo>();
+                termInfo.Intercom.Add(intercomInfo);
             }
         }
 
-        DataUpdateDelegate.InvokeStatus(replyType, t);
+        DataUpdateDelegate.InvokeStatus(replyType, termInfo);
     }
 
     /// <summary>
@@ -539,8 +538,8 @@ public class TermService : ITermService
     public bool IPConflict()
     {
         var echoTerms = Terms.Where(t => DateTime.Now - t.OnlineTime < TimeSpan.FromSeconds(5));
-        var num = echoTerms.GroupBy(t => t.IPAddress).Where(t => t.Count() > 1).Count();
-        return num > 0;
+        var conflictCount = echoTerms.GroupBy(t => t.IPAddress).Where(t => t.Count() > 1).Count();
+        return conflictCount > 0;
     }
 
     /// <summary>
