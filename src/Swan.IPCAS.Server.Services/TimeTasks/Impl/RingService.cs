@@ -17,8 +17,7 @@ public class RingService : IRingService
 	public List<Ring> GetAll()
 	{
 		var query = this.service.Include(ring => ring.Tasks);
-		var r = query.ToList();
-		return r;
+		return query.ToList();
 	}
 
 	public async Task<bool> Save(Ring ring)

@@ -79,8 +79,8 @@ namespace Swan.IPCAS.Server.Services.TimeTasks.Impl
             };
             List<TimeTask> timeTasks = timeTaskService.Entities.AsNoTracking().Include(t => t.TaskMedias).ThenInclude(tm => tm.Media).Include(t => t.TaskGroups).ThenInclude(tg => tg.Group).Include(t => t.TaskTerms).ThenInclude(tt => tt.Term).Where(t => t.RepeadWeekDays == (int)Day.None && t.StartDate.Year == DateTime.Now.Year && t.StartDate.DayOfYear == DateTime.Now.DayOfYear).ToList();
             var daycode = (int)weekDay[DateTime.Now.DayOfWeek];
-            List<TimeTask> timeTasks1 = timeTaskService.Entities.AsNoTracking().Include(t => t.TaskMedias).ThenInclude(tm => tm.Media).Include(t => t.TaskGroups).ThenInclude(tg => tg.Group).Include(t => t.TaskTerms).ThenInclude(tt => tt.Term).Where(t => t.RepeadWeekDays != (int)Day.None && t.StartDate < DateTime.Now).Where(t => ((int)t.RepeadWeekDays & daycode) != 0).Where(t => t.NotContinue && t.StopDate > DateTime.Now || t.NotContinue == false).ToList();
-            timeTasks.AddRange(timeTasks1);
+            List<TimeTask> repeatTasks = timeTaskService.Entities.AsNoTracking().Include(t => t.TaskMedias).ThenInclude(tm => tm.Media).Include(t => t.TaskGroups).ThenInclude(tg => tg.Group).Include(t => t.TaskTerms).ThenInclude(tt => tt.Term).Where(t => t.RepeadWeekDays != (int)Day.None && t.StartDate < DateTime.Now).Where(t => (t.RepeadWeekDays & daycode) != 0).Where(t => t.NotContinue && t.StopDate > DateTime.Now || t.NotContinue == false).ToList();
+            timeTasks.AddRange(repeatTasks);
             var result = timeTasks.Where(t => Convert.ToDateTime(t.StartTime) - DateTime.Now > TimeSpan.Zero && Convert.ToDateTime(t.StartTime) - DateTime.Now < TimeSpan.FromMinutes(10) && t.Freeze == false).ToList();
             return result;
         }
@@ -154,9 +154,9 @@ namespace Swan.IPCAS.Server.Services.TimeTasks.Impl
             var taskids = new List<int>();
             foreach (var media in medias)
             {
-                var p = taskMediaRepository.Where(t => t.MediaId == media.Id).ToList();
-                var s = p.Select(t => t.TaskId);
-                taskids.AddRange(s);
+                var taskMedias = taskMediaRepository.Where(t => t.MediaId == media.Id).ToList();
+                var ids = taskMedias.Select(t => t.TaskId);
+                taskids.AddRange(ids);
             }
             taskids = taskids.Distinct().ToList();
             return taskids;
