@@ -125,7 +125,7 @@ namespace Swan.IPCAS.Server.Services.Network
                 {
                     try
                     {
-                        var flag = MulticashClients.TryGetValue(ipAddress, out var client);
+                        _ = MulticashClients.TryGetValue(ipAddress, out var client);
                         if (client != null)
                         {
                             continue;

@@ -33,11 +33,10 @@ public class GroupService : IGroupService
 	/// </summary>
 	public List<Group> GetAll()
 	{
-		IQueryable<Group> mapResult = groupRepository
+		IQueryable<Group> query = groupRepository
 			.Include(g => g.Terms).ThenInclude(t => t.EQ)
 			.Select(g => g);
-		List<Group> list = mapResult.ToList();
-		return list;
+		return query.ToList();
 	}
 
 	/// <summary>

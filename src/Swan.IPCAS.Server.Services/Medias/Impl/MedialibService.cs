@@ -157,8 +157,8 @@ namespace Swan.IPCAS.Server.Services.Medias.Impl
         /// <returns></returns>
         public IEnumerable<Drive> DriveInfos()
         {
-            DriveInfo[] DS = DriveInfo.GetDrives();
-            foreach (var d in DS)
+            DriveInfo[] drives = DriveInfo.GetDrives();
+            foreach (var d in drives)
             {
                 if (d.IsReady && !System.Text.RegularExpressions.Regex.IsMatch(d.RootDirectory.FullName, @"[Cc]\:"))
                 {
