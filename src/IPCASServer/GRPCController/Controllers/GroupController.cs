@@ -81,9 +81,9 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
 
         public override Task<GetGroupsReply> GetGroups(GetGroupsRequest request, ServerCallContext context)
         {
-            return Task.FromResult(QueryTerms(request));
+            return Task.FromResult(QueryGroups(request));
         }
-        public GetGroupsReply QueryTerms(GetGroupsRequest request)
+        public GetGroupsReply QueryGroups(GetGroupsRequest request)
         {
             List<Group> data = null;
             GetGroupsReply reply = new GetGroupsReply();
@@ -120,10 +120,10 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
 
         public override Task<GetGroupReply> GetGroupData(GetGroupRequest request, ServerCallContext context)
         {
-            return Task.FromResult(QueryTerm(request));
+            return Task.FromResult(QueryGroup(request));
         }
 
-        public GetGroupReply QueryTerm(GetGroupRequest request)
+        public GetGroupReply QueryGroup(GetGroupRequest request)
         {
             GetGroupReply reply = new GetGroupReply();
 
@@ -156,7 +156,7 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
         }
         public override async Task<SaveGroupReply> SaveGroupData(GroupData groupData, ServerCallContext context)
         {
-            SaveGroupReply saveTermReply = new SaveGroupReply();
+            SaveGroupReply saveGroupReply = new SaveGroupReply();
             try
             {
                 
@@ -164,20 +164,20 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
 
                 group.Port = group.Channel + 30000;
                 var _service = serviceProvider.GetRequiredService<IGroupService>();
-                var temp = await _service.InsertAsync(group);
-                if (temp == null) throw new ArgumentNullException("Group");
-                groupData.Id = temp.Id;
+                var savedGroup = await _service.InsertAsync(group);
+                if (savedGroup == null) throw new ArgumentNullException("Group");
+                groupData.Id = savedGroup.Id;
                 await ChangeTerm(groupData);
-                saveTermReply.IsSuccess = true;
+                saveGroupReply.IsSuccess = true;
                 ConnectionPool.GetInstance().DeleteDb();
             }
             catch (Exception e)
             {
                 _logger.LogError(e.Message);
-                saveTermReply.IsSuccess = false;
+                saveGroupReply.IsSuccess = false;
             }
 
-            return saveTermReply;
+            return saveGroupReply;
         }
         private async Task ChangeTerm(GroupData group)
         {
