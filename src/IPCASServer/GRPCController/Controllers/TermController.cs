@@ -248,9 +248,9 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
             int offset = 0;
             while (offset < data.Length)
             {
-                var d = UpdateTermBuilder.UpdateTermData(frame++, ref offset, data, 1024);
-                if (d.Length != 0)
-                    msgs.Add(d);
+                var packet = UpdateTermBuilder.UpdateTermData(frame++, ref offset, data, 1024);
+                if (packet.Length != 0)
+                    msgs.Add(packet);
             }
             byte[] upEnd = UpdateTermBuilder.End(frame);
             connectPool.SendCommand(upStart, TargetType.Point, request.TermInfos.Select(t => t.IdAddress).ToList(), 0, false);
@@ -293,8 +293,8 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
         {
             int? port = Convert.ToInt32(configuration.CommandSendPort);
             string? iPAddress = configuration.MulticastAddress;
-            IPEndPoint remoteEndPoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 50912);
-            IPEndPoint remoteEndPoint1 = new IPEndPoint(System.Net.IPAddress.Parse(iPAddress ?? "255.255.255.255"), port ?? 50912);
+            IPEndPoint broadcastEndPoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 50912);
+            IPEndPoint multicastEndPoint = new IPEndPoint(System.Net.IPAddress.Parse(iPAddress ?? "255.255.255.255"), port ?? 50912);
             //发送自枚举命令，读取终端的发过来的参数，在ws中进行存数据
             var message = ConfigBuilder.EnumCmd(HeadType.HostToTerm, 0, 0xFFFF, 0);
 
@@ -313,9 +313,9 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
                 await responseStream.WriteAsync(reply);
                 if (App.HostEnvironment.IsDevelopment())
                 {
-                    socketService.MultiNetworkCard(message, remoteEndPoint);
+                    socketService.MultiNetworkCard(message, broadcastEndPoint);
                 }
-                socketService.MultiNetworkCard(message, remoteEndPoint1);
+                socketService.MultiNetworkCard(message, multicastEndPoint);
 
                 _logger.LogDebug($"自枚举第{reply.Count}次。");
                 await Task.Delay(3 * 1000);
@@ -326,9 +326,9 @@ namespace Swan.IPACS.Server.GRPCController.Controllers
             await responseStream.WriteAsync(reply);
             if (App.HostEnvironment.IsDevelopment())
             {
-                socketService.MultiNetworkCard(VersionMessage, remoteEndPoint);
+                socketService.MultiNetworkCard(VersionMessage, broadcastEndPoint);
             }
-            socketService.MultiNetworkCard(VersionMessage, remoteEndPoint1);
+            socketService.MultiNetworkCard(VersionMessage, multicastEndPoint);
             reply.Count++;
 
             _logger.LogDebug("请求型号信息。");
