@@ -40,7 +40,7 @@ public class RealTimeController : RealTimeRpc.RealTimeRpcBase
 
     public override async Task AudioStream(IAsyncStreamReader<AudioPackageRequest> requestStream, IServerStreamWriter<PlayingReply> responseStream, ServerCallContext context)
     {
-        Metadata replyHeaders = context.RequestHeaders;
+        Metadata requestHeaders = context.RequestHeaders;
         var token = context.CancellationToken;
 
         if (playTaskController == null)
