@@ -177,14 +177,11 @@ public class RingController : RingRpc.RingRpcBase
 
             res.Status.Add(status);
         }
-        var task = Task.FromResult(res);
-
-        return task;
+        return Task.FromResult(res);
     }
 
     private TimeTaskInfo MapToInfo(TimeTask timeTask)
     {
-        var info = timeTask.AutoMap<TimeTaskInfo>();
-        return info;
+        return timeTask.AutoMap<TimeTaskInfo>();
     }
 }

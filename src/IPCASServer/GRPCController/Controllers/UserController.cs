@@ -82,11 +82,10 @@ public class UserController : UserRpc.UserRpcBase
             success = true;
         }
 
-        var res = Task.FromResult(new IsSuccessReply()
+        return Task.FromResult(new IsSuccessReply()
         {
             IsSuccess = success
         });
-        return res;
     }
 
     public override async Task<IsSuccessReply> EditPass(EditPassRequest request, ServerCallContext context)
