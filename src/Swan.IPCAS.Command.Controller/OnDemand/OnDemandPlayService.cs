@@ -207,16 +207,16 @@ public class OnDemandPlayService : IOnDemandService
         if (players == null || players.Count <= 0)
             return;
 
-        byte[]? g = CommandHandler.GetData(requestMessage);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(requestMessage);
+        if (data == null || data.Length < 4)
             return;
 
-        int termType = g[1];
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termType = data[1];
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.CommandHandler("Prev");
+            player.CommandHandler("Prev");
         }
     }
 
@@ -234,16 +234,16 @@ public class OnDemandPlayService : IOnDemandService
         if (players == null || players.Count <= 0)
             return;
 
-        byte[]? g = CommandHandler.GetData(requestMessage);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(requestMessage);
+        if (data == null || data.Length < 4)
             return;
 
-        int termType = g[1];
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termType = data[1];
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.CommandHandler("Next");
+            player.CommandHandler("Next");
         }
     }
 
@@ -254,22 +254,22 @@ public class OnDemandPlayService : IOnDemandService
 
         logger.LogDebug("暂停");
 
-        byte[]? g = CommandHandler.GetData(message);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(message);
+        if (data == null || data.Length < 4)
             return;
         int termType = 0;
         try
         {
-            termType = g[1];
+            termType = data[1];
         }
         catch
         {
         }
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.CommandHandler("Pause");
+            player.CommandHandler("Pause");
         }
     }
 
@@ -280,23 +280,23 @@ public class OnDemandPlayService : IOnDemandService
 
         logger.LogDebug("恢复");
 
-        byte[]? g = CommandHandler.GetData(message);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(message);
+        if (data == null || data.Length < 4)
             return;
         int termType = 0;
         try
         {
-            termType = g[1];
+            termType = data[1];
         }
         catch
         {
             return;
         }
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.CommandHandler("Resume");
+            player.CommandHandler("Resume");
         }
     }
 
@@ -307,23 +307,23 @@ public class OnDemandPlayService : IOnDemandService
 
         logger.LogDebug("停止");
 
-        byte[]? g = CommandHandler.GetData(message);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(message);
+        if (data == null || data.Length < 4)
             return;
         int termType = 0;
         try
         {
-            termType = g[1];
+            termType = data[1];
         }
         catch
         {
         }
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.Stop();
-            players?.Remove(i);
+            player.Stop();
+            players?.Remove(player);
         }
     }
 
@@ -335,16 +335,16 @@ public class OnDemandPlayService : IOnDemandService
         if (players == null || players.Count <= 0)
             return;
 
-        byte[]? g = CommandHandler.GetData(requestMessage);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(requestMessage);
+        if (data == null || data.Length < 4)
             return;
 
-        int termType = g[1];
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termType = data[1];
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.CommandHandler(nameof(Single));
+            player.CommandHandler(nameof(Single));
             logger.LogDebug("单曲");
         }
     }
@@ -357,16 +357,16 @@ public class OnDemandPlayService : IOnDemandService
         if (players == null || players.Count <= 0)
             return;
 
-        byte[]? g = CommandHandler.GetData(requestMessage);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(requestMessage);
+        if (data == null || data.Length < 4)
             return;
 
-        int termType = g[1];
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termType = data[1];
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.CommandHandler("SingleCycle");
+            player.CommandHandler("SingleCycle");
             logger.LogDebug("单曲循环");
         }
     }
@@ -378,16 +378,16 @@ public class OnDemandPlayService : IOnDemandService
         if (players == null || players.Count <= 0)
             return;
 
-        byte[]? g = CommandHandler.GetData(requestMessage);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(requestMessage);
+        if (data == null || data.Length < 4)
             return;
 
-        int termType = g[1];
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termType = data[1];
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.CommandHandler("Cycle");
+            player.CommandHandler("Cycle");
             logger.LogDebug("循环");
         }
     }
@@ -399,16 +399,16 @@ public class OnDemandPlayService : IOnDemandService
         if (players == null || players.Count <= 0)
             return;
 
-        byte[]? g = CommandHandler.GetData(requestMessage);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(requestMessage);
+        if (data == null || data.Length < 4)
             return;
 
-        int termType = g[1];
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termType = data[1];
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.CommandHandler("InOrder");
+            player.CommandHandler("InOrder");
             logger.LogDebug("顺序");
         }
     }
@@ -420,16 +420,16 @@ public class OnDemandPlayService : IOnDemandService
         if (players == null || players.Count <= 0)
             return;
 
-        byte[]? g = CommandHandler.GetData(requestMessage);
-        if (g == null || g.Length < 4)
+        byte[]? data = CommandHandler.GetData(requestMessage);
+        if (data == null || data.Length < 4)
             return;
 
-        int termType = g[1];
-        int termId = CommandHandler.Convert2bitBack(g[2..4]);
-        OnDemandPlayer? i = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
-        if (i != null)
+        int termType = data[1];
+        int termId = CommandHandler.Convert2bitBack(data[2..4]);
+        OnDemandPlayer? player = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
+        if (player != null)
         {
-            i.CommandHandler("Ramdon");
+            player.CommandHandler("Ramdon");
             logger.LogDebug("随机");
         }
     }
