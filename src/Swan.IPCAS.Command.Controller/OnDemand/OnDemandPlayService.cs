@@ -344,7 +344,7 @@ public class OnDemandPlayService : IOnDemandService
         OnDemandPlayer? player = players?.FirstOrDefault(pc => pc.termType == termType && pc.TargetId == termId);
         if (player != null)
         {
-            player.CommandHandler(nameof(Single));
+            player.CommandHandler(nameof(OnDemandPlayer.Single));
             logger.LogDebug("单曲");
         }
     }
