@@ -340,25 +340,25 @@ public class OnDemandTermListService : IOnDemandService
         {
             pageIndex = 0;
         }
-        var s = fds.Skip(pageIndex * pageSize).Take(pageSize);
-        var l = 0;
-        foreach (var item in s)
+        var page = fds.Skip(pageIndex * pageSize).Take(pageSize);
+        var length = 0;
+        foreach (var item in page)
         {
-            l += item.Length;
+            length += item.Length;
         }
-        var ms = new byte[l + 3];
+        var ms = new byte[length + 3];
         ms[0] = OnDemandSubCmd.TermList;
         ms[1] = (byte)pageIndex;
-        ms[2] = (byte)s.Count();
+        ms[2] = (byte)page.Count();
         int index = 3;
-        foreach (var item in s)
+        foreach (var item in page)
         {
             Array.Copy(item, 0, ms, index, item.Length);
             index += item.Length;
         }
         var msg = OnDemandBuilder.CreateMessage(id, ms);
 
-        logger.LogDebug($"共{fds.Count}个分区和在线终端:返回第{pageIndex}页，{s.Count()}个终端。");
+        logger.LogDebug($"共{fds.Count}个分区和在线终端:返回第{pageIndex}页，{page.Count()}个终端。");
         return msg;
     }
 
@@ -444,10 +444,10 @@ public class OnDemandTermListService : IOnDemandService
         var id = CommandHandler.GetSourcesId(requestMessage);
         var data = CommandHandler.GetData(requestMessage);
         if (data.Length < 3) return;
-        var i1 = data[1];
-        var i2 = data[2];
+        var pageIndex = data[1];
+        var pageSize = data[2];
 
-        byte[] ms = GetGroupPageListMsgs(id, i1, i2);
+        byte[] ms = GetGroupPageListMsgs(id, pageIndex, pageSize);
 
         SendMessages(id, ms);
     }
@@ -475,10 +475,10 @@ public class OnDemandTermListService : IOnDemandService
         var id = CommandHandler.GetSourcesId(requestMessage);
         var data = CommandHandler.GetData(requestMessage);
         if (data.Length < 3) return;
-        var i1 = data[1];
-        var i2 = data[2];
+        var pageIndex = data[1];
+        var pageSize = data[2];
 
-        var ms = GetTermPageListMsgs(id, i1, i2);
+        var ms = GetTermPageListMsgs(id, pageIndex, pageSize);
 
         SendMessages(id, ms);
     }
@@ -515,9 +515,9 @@ public class OnDemandTermListService : IOnDemandService
         var id = CommandHandler.GetSourcesId(requestMessage);
         var data = CommandHandler.GetData(requestMessage);
         if (data.Length < 3) return;
-        var i1 = data[1];
-        var i2 = data[2];
-        var ms = GetSpeakTermPageListMsgs(id, i1, i2);
+        var pageIndex = data[1];
+        var pageSize = data[2];
+        var ms = GetSpeakTermPageListMsgs(id, pageIndex, pageSize);
 
         SendMessages(id, ms);
         LogToFileConfig.LogByteMessage(logger, "", ms);
@@ -548,18 +548,18 @@ public class OnDemandTermListService : IOnDemandService
 
     byte[] BuildPageListMessageData(List<byte[]> datas, int pageIndex, int pageSize, byte subCmd)
     {
-        var s = datas.Skip(pageIndex * pageSize).Take(pageSize);
-        var l = 0;
-        foreach (var item in s)
+        var page = datas.Skip(pageIndex * pageSize).Take(pageSize);
+        var length = 0;
+        foreach (var item in page)
         {
-            l += item.Length;
+            length += item.Length;
         }
-        var data = new byte[l + 3];
+        var data = new byte[length + 3];
         data[0] = subCmd;
         data[1] = (byte)pageIndex;
-        data[2] = (byte)s.Count();
+        data[2] = (byte)page.Count();
         int index = 3;
-        foreach (var item in s)
+        foreach (var item in page)
         {
             Array.Copy(item, 0, data, index, item.Length);
             index += item.Length;
