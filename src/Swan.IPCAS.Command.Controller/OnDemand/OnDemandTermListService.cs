@@ -188,7 +188,7 @@ public class OnDemandTermListService : IOnDemandService
         var encoding = Encoding.GetEncoding("GB2312");
         var nameBytes = encoding.GetBytes(group.Name);
         bytes.AddRange(CommandHandler.Convert2bit(nameBytes.Length + 9));
-        bytes.Add(0x01);
+        bytes.Add(OnDemandSubCmd.GroupCode);
         bytes.AddRange(CommandHandler.Convert2bit(group.Channel));
         IPAddress address = IPAddress.Parse(multicastIp);
         bytes.AddRange(address.GetAddressBytes());
@@ -203,7 +203,7 @@ public class OnDemandTermListService : IOnDemandService
         var encoding = Encoding.GetEncoding("GB2312");
         var nameBytes = encoding.GetBytes(term.Name);
         bytes.AddRange(CommandHandler.Convert2bit(nameBytes.Length + 9));
-        bytes.Add(0x00);
+        bytes.Add(OnDemandSubCmd.TermCode);
         bytes.AddRange(CommandHandler.Convert2bit(term.IdAddress));
         IPAddress address = IPAddress.Parse(term.IPAddress);
         bytes.AddRange(address.GetAddressBytes());
@@ -369,7 +369,7 @@ public class OnDemandTermListService : IOnDemandService
         var nameBytes = encoding.GetBytes(group.Name);
         var name = encoding.GetString(nameBytes);
         bytes.AddRange(CommandHandler.Convert2bit(nameBytes.Length + 9));
-        bytes.Add(0x01);
+        bytes.Add(OnDemandSubCmd.GroupCode);
         bytes.AddRange(CommandHandler.Convert2bit(group.Channel));
         IPAddress address = IPAddress.Parse(multicastIp);
         bytes.AddRange(address.GetAddressBytes());
@@ -384,7 +384,7 @@ public class OnDemandTermListService : IOnDemandService
         var encoding = Encoding.UTF8;
         var nameBytes = encoding.GetBytes(term.Name);
         bytes.AddRange(CommandHandler.Convert2bit(nameBytes.Length + 9));
-        bytes.Add(0x00);
+        bytes.Add(OnDemandSubCmd.TermCode);
         bytes.AddRange(CommandHandler.Convert2bit(term.IdAddress));
         IPAddress address = IPAddress.Parse(term.IPAddress);
         bytes.AddRange(address.GetAddressBytes());
