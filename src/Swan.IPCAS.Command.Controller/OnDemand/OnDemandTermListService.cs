@@ -24,7 +24,7 @@ public class OnDemandTermListService : IOnDemandService
     ITermService termService;
 
     IGroupService groupService;
-    DateTime? TermList2;
+    DateTime? lastTermListTime;
     string multicastIp = "224.1.1.1";
     public OnDemandTermListService(ILogger<OnDemandPlayService> logger, IServiceScopeFactory serviceScopeFactory)
     {
@@ -233,7 +233,7 @@ public class OnDemandTermListService : IOnDemandService
         {
             GroupAndTermListPage1(senderIp, requestMessage);
         }
-        TermList2 = DateTime.Now;
+        lastTermListTime = DateTime.Now;
     }
     List<byte[]> GetGroupAndTermListMsgs(int id)
     {
