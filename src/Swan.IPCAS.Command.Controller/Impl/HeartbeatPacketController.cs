@@ -331,8 +331,7 @@ namespace Swan.IPACS.Command.Controller.Impl
         public static bool TermIsSpeak(byte[] message)
         {
             var bytes = CommandHandler.GetData(message);
-            int tempByte1 = bytes[0] & RequestToSpeak;
-            return tempByte1 == RequestToSpeak;
+            return (bytes[0] & RequestToSpeak) == RequestToSpeak;
         }
 
         /// <summary>
@@ -343,8 +342,7 @@ namespace Swan.IPACS.Command.Controller.Impl
         public static bool TermIsApply(byte[] message)
         {
             var bytes = CommandHandler.GetData(message);
-            int tempByte1 = bytes[0] & RequestToApply;
-            return tempByte1 == RequestToApply;
+            return (bytes[0] & RequestToApply) == RequestToApply;
         }
 
 
@@ -357,8 +355,7 @@ namespace Swan.IPACS.Command.Controller.Impl
         public static bool IsRequestToBroadcast(byte[] message)
         {
             var bytes = CommandHandler.GetData(message);
-            int tempByte1 = bytes[0] & RequestToBroadcast;
-            return tempByte1 == RequestToBroadcast;
+            return (bytes[0] & RequestToBroadcast) == RequestToBroadcast;
         }
 
 
