@@ -117,7 +117,6 @@ namespace Swan.IPACS.Command.Controller.Impl
                 }
 
 
-                var al = term.IsAlarm;
                 term.OnlineTime = DateTime.Now;
 
                 if (TermIsApply(message))
