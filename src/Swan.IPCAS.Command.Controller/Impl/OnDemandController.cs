@@ -26,11 +26,11 @@ namespace Swan.IPACS.Command.Controller.Impl
             this.logger = logger;
             this.serviceScopeFactory = serviceScopeFactory;
 
-            IServiceProvider _ = this.serviceScopeFactory.CreateScope().ServiceProvider;
-            this.configService = _.GetRequiredService<IBaseConfService>();
+            IServiceProvider serviceProvider = this.serviceScopeFactory.CreateScope().ServiceProvider;
+            this.configService = serviceProvider.GetRequiredService<IBaseConfService>();
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             iPEndPoints = new();
-            onDemandServices = _.GetRequiredService<IEnumerable<IOnDemandService>>();
+            onDemandServices = serviceProvider.GetRequiredService<IEnumerable<IOnDemandService>>();
         }
 
         public void CommandReciveHandler(IPEndPoint senderIp, CommandReciveEventArgs e)
