@@ -97,7 +97,7 @@ namespace Swan.IPACS.Command.Controller.Impl
                 var volume = (showVolume * maxVol) / 100;
 
 
-                if (termType == 0)
+                if (termType == OnDemandSubCmd.TermCode)
                     await SetTermVolume(termId, volume);
                 else
                     await SetGroupVolume(termId, volume);
