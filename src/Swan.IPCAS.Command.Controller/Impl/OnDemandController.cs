@@ -86,7 +86,7 @@ namespace Swan.IPACS.Command.Controller.Impl
             catch
             {
             }
-            var termId = CommandHandler.Convert2bitBack(data[2..4]);
+            var targetId = CommandHandler.Convert2bitBack(data[2..4]);
             var showVolume = data[4];
 
 
@@ -98,9 +98,9 @@ namespace Swan.IPACS.Command.Controller.Impl
 
 
                 if (termType == OnDemandSubCmd.TermCode)
-                    await SetTermVolume(termId, volume);
+                    await SetTermVolume(targetId, volume);
                 else
-                    await SetGroupVolume(termId, volume);
+                    await SetGroupVolume(targetId, volume);
             }
             catch (Exception ex)
             {
