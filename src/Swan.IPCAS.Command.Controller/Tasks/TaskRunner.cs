@@ -547,25 +547,25 @@ namespace Swan.IPACS.Command.Controller.Tasks
                 {DayOfWeek.Sunday, Day.Sunday}
             };
             // 筛选不重复的定时任务
-            List<TaskRunner> xx = MemoryTaskRunner.Where(t => t.TimeTask.RepeadWeekDays == (int)Day.None &&
+            List<TaskRunner> todayRunners = MemoryTaskRunner.Where(t => t.TimeTask.RepeadWeekDays == (int)Day.None &&
                                                               t.TimeTask.StartDate.Year == DateTime.Now.Year &&
                                                               t.TimeTask.StartDate.DayOfYear == DateTime.Now.DayOfYear)
                 .ToList();
 
             int daycode = (int)weekValue[DateTime.Now.DayOfWeek];
             // 筛选重复的定时任务
-            List<TaskRunner> ss = MemoryTaskRunner.Where(t => t.TimeTask.RepeadWeekDays != (int)Day.None && t.TimeTask.StartDate < DateTime.Now)
+            List<TaskRunner> repeatRunners = MemoryTaskRunner.Where(t => t.TimeTask.RepeadWeekDays != (int)Day.None && t.TimeTask.StartDate < DateTime.Now)
                 .Where(t => (t.TimeTask.RepeadWeekDays & daycode) != 0)
                 .Where(t =>
                     t.TimeTask.NotContinue && t.TimeTask.StopDate > DateTime.Now ||
                     t.TimeTask.NotContinue == false)
                 .ToList();
 
-            xx.AddRange(ss);
+            todayRunners.AddRange(repeatRunners);
 
-            if (xx.Count > 0)
+            if (todayRunners.Count > 0)
             {
-                foreach (TaskRunner taskRunner in xx)
+                foreach (TaskRunner taskRunner in todayRunners)
                 {
                     // 判断定时任务是否被冻结
                     if (taskRunner.TimeTask.Freeze)
