@@ -302,8 +302,7 @@ namespace Swan.IPACS.Command.Controller.Tasks
             RemoteTaskRequest message = new RemoteTaskRequest();
             var configService = App.GetRequiredService<IBaseConfService>();
             SysConfig sampleRateConfig = await configService.GetSysConfigByName("SampleRate");
-            bool boolean = int.TryParse(sampleRateConfig.Value, out int sampleRate);
-            if (!boolean)
+            if (!int.TryParse(sampleRateConfig.Value, out int sampleRate))
             {
                 sampleRate = 22050;
             }
