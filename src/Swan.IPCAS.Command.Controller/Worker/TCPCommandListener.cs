@@ -140,8 +140,7 @@ namespace Swan.IPCAS.Command.Controller.Worker
                     break;
                 }
             }
-            Task task = Task.CompletedTask;
-            return task;
+            return Task.CompletedTask;
         }
 
         /// <summary>
