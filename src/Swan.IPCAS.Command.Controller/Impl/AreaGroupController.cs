@@ -123,11 +123,11 @@ namespace Swan.IPACS.Command.Controller.Impl
         }
         private bool IsGetTermAreaResponse(byte[] message)
         {
-            return GetSubCmd(message) == (byte)0x10;
+            return GetSubCmd(message) == 0x10;
         }
         private bool IsTermJoinAreaResponse(byte[] message)
         {
-            return GetSubCmd(message) == (byte)0x12;
+            return GetSubCmd(message) == 0x12;
         }
         private string GetAreaName(byte[] message)
         {
