@@ -114,7 +114,6 @@ namespace Swan.IPACS.Command.Controller.Impl
 
         private bool IsAreaGroupCmd(byte[] message)
         {
-            byte cmdType = CommandHandler.GetCommandType(message);
             return CommandHandler.GetCommandType(message) == Swan.IPCAS.Command.CommandType.AreaGroupControl;
         }
         private byte GetSubCmd(byte[] message)
