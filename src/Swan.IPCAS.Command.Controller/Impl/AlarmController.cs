@@ -105,11 +105,11 @@ namespace Swan.IPACS.Command.Controller.Impl
             var term = termService.Terms.FirstOrDefault(t => t.IdAddress == sourceID);
             if (term != null)
             {
-                if (alarmType == 0)
+                if (alarmType == AlarmBuilder.AlarmStop)
                 {
                     term.IsAlarm = false;
                 }
-                if (alarmType == 1)
+                if (alarmType == AlarmBuilder.AlarmStart)
                 {
                     term.IsAlarm = true;
                 }
