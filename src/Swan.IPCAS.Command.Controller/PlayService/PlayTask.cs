@@ -761,8 +761,8 @@ public class PlayTask : IDisposable
         }
         else if (cmd == PlayControlCommand.Stop)
         {
-            var Stop = PlayControlBuilder.Stop(65535, 65535, Priority);
-            this.SendCommand(Stop);
+            var stopMessage = PlayControlBuilder.Stop(65535, 65535, Priority);
+            this.SendCommand(stopMessage);
             var powerOff = ConfigBuilder.PowerOffCmd(0xFFFF, 0);
             Task.Run(async () =>
             {
