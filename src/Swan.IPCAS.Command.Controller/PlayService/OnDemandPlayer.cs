@@ -42,7 +42,7 @@ public class OnDemandPlayer
         termType = targetType;
         this.StartTime = DateTime.Now;
         TargetId = targetId;
-        this.task.PlayStopAction += new Action(PlayStopHandler);
+        this.task.PlayStopAction += PlayStopHandler;
         StartInvokeCommad();
     }
 
