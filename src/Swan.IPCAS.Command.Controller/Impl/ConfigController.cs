@@ -42,7 +42,7 @@ namespace Swan.IPACS.Command.Controller.Impl
 
         private Dictionary<string, DateTime> filter;
 
-        public ConfigController(ILogger<ConfigController> logger, IServiceScopeFactory scopeFactory, IMapper mapper) : base()
+        public ConfigController(ILogger<ConfigController> logger, IServiceScopeFactory scopeFactory, IMapper mapper)
         {
             filter = new Dictionary<string, DateTime>();
             this.scopeFactory = scopeFactory;
