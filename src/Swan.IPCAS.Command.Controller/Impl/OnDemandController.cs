@@ -26,11 +26,11 @@ namespace Swan.IPACS.Command.Controller.Impl
             this.logger = logger;
             this.serviceScopeFactory = serviceScopeFactory;
 
-            IServiceProvider _ = this.serviceScopeFactory.CreateScope().ServiceProvider;
-            this.configService = _.GetRequiredService<IBaseConfService>();
+            IServiceProvider serviceProvider = this.serviceScopeFactory.CreateScope().ServiceProvider;
+            this.configService = serviceProvider.GetRequiredService<IBaseConfService>();
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             iPEndPoints = new();
-            onDemandServices = _.GetRequiredService<IEnumerable<IOnDemandService>>();
+            onDemandServices = serviceProvider.GetRequiredService<IEnumerable<IOnDemandService>>();
         }
 
         public void CommandReciveHandler(IPEndPoint senderIp, CommandReciveEventArgs e)
@@ -86,7 +86,7 @@ namespace Swan.IPACS.Command.Controller.Impl
             catch
             {
             }
-            var termId = CommandHandler.Convert2bitBack(data[2..4]);
+            var targetId = CommandHandler.Convert2bitBack(data[2..4]);
             var showVolume = data[4];
 
 
@@ -97,10 +97,10 @@ namespace Swan.IPACS.Command.Controller.Impl
                 var volume = (showVolume * maxVol) / 100;
 
 
-                if (termType == 0)
-                    await SetTermVolume(termId, volume);
+                if (termType == OnDemandSubCmd.TermCode)
+                    await SetTermVolume(targetId, volume);
                 else
-                    await SetGroupVolume(termId, volume);
+                    await SetGroupVolume(targetId, volume);
             }
             catch (Exception ex)
             {
